@@ -9,7 +9,6 @@ using PM = DORSARIOPackageManager;
 using DM = DORSARIODataManager;
 using ML = DORSARIOLogger;
 using ES = DORSARIOFileInOut;
-using TDef = DORSARIOStructManager.DORSARIOTableDefinition;
 namespace NorbeNix
 {
     namespace DORSARIONetService01
@@ -437,7 +436,7 @@ namespace NorbeNix
 
             public void CreateFileLogWeb()
             {
-                FileInOut fileLog = new FileInOut(this._variazione._mPropertyBag, this._variazione._logWriter);
+                ES.FileInOut fileLog = new ES.FileInOut(this._variazione._mPropertyBag, this._variazione._logWriter);
                 fileLog.banca = this.Banca.ToString();
                 fileLog.tipoReport = this.Tipo;
                 fileLog.nomeReport = this.Nome;
@@ -921,7 +920,7 @@ namespace NorbeNix
                 // When there is no row, or the value is a database null, the result is NoStato.
                 // Any other value is cast to the enum as an integer, without checking that it is
                 // defined.
-                return obj == null || obj == DBNull.Value ? DORSARIOVariazione.StatiReport.NoStato : (DORSARIOVariazione.StatiReport)Convert.ToInt32(obj);
+                return obj == null || obj == DBNull.Value ? DORSARIOVariazione.StatiReport.NonDefinito : (DORSARIOVariazione.StatiReport)Convert.ToInt32(obj);
             }
             private string[] _GetLogErrorReference()
             {

@@ -4,20 +4,17 @@ using System.Collections;
 using System.Data;
 using System.IO;
 using System.Data.SqlClient;
-using RDBDataManager;
-using RDBLogger;
-using NorbeNix; using RDB.BudgetAndVar.Common; using RDB.WebBudget.Common;
-using RDB.WebEvo.Common;
-using RDBRtxNet; using RDBStructManager; using RDBMultiThreading;
+using DORSARIODataManager;
+using DORSARIOLogger;
+using NorbeNix; using DORSARIO.WebBudget.Common;
+using DORSARIOStructManager; using DORSARIOMultiThreading;
 using Microsoft.Win32;
 using System.Collections.Generic;
-using RDBConfigManager;
-using RDBPackageManager;
+using DORSARIOPackageManager;
 using System.Text.RegularExpressions; using System.Linq;
-using RDB.WebShell.Common; using RDBReporting;
 
-namespace NorbeNix .RDBNetService01 {
-	public partial class RDBVariazione : IDisposable {  
+namespace NorbeNix .DORSARIONetService01 {
+	public partial class DORSARIOVariazione : IDisposable {  
 
         /// <summary>
         /// Compares only the keys, position by position; the authorisation values are ignored. Two
@@ -53,10 +50,10 @@ namespace NorbeNix .RDBNetService01 {
             string curorder=DateTime.Now.Hour.ToString("00") + DateTime.Now.Minute.ToString("00") + DateTime.Now.Second.ToString("00");
 
             ArrayList AlUser = new ArrayList();
-            RDBPermission.RDBWebPermission RPer = null;
+            DORSARIOPermission.DORSARIOWebPermission RPer = null;
             if (pMailUsers != null) {
 			if (V12CommonHelper._IsV12Context ) RPer = V12CommonHelper.WebPermissionFactory (V12BaseHelper);
-			else RPer = new RDBPermission.RDBWebPermission(_mPropertyBag);
+			else RPer = new DORSARIOPermission.DORSARIOWebPermission(_mPropertyBag);
             }
 			
             for (int i = 0; i < myIter.Count; i++) {
@@ -114,11 +111,11 @@ namespace NorbeNix .RDBNetService01 {
                 string Sql = "SELECT INDIRIZZO_MAIL FROM RWSUSR WHERE UID=@UID AND INDIRIZZO_MAIL <> ''";
                 object MailAddress = _mConnectDB.GetSingleValue(Sql, new SqlParameter[] { _SqlParam("@UID", pSendUser) });
                 if (MailAddress == null || MailAddress == DBNull.Value) {
-                    _WriteLog(new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.Diagnostic, "Invio mail", 0, 1, "Non è stato possibile inviare la mail all'utente: " + pSendUser + " inquanto l'indirizzo mail non è valorizzato."), 0);
+                    _WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.Diagnostic, "Invio mail", 0, 1, "Non è stato possibile inviare la mail all'utente: " + pSendUser + " inquanto l'indirizzo mail non è valorizzato."), 0);
                     return;
                 }
                 string MailTo = MailAddress.ToString();
-                NorbeNix.RDBSendMail.RDBSendMail Mail = new NorbeNix.RDBSendMail.RDBSendMail();
+                NorbeNix.DORSARIOSendMail.DORSARIOSendMail Mail = new NorbeNix.DORSARIOSendMail.DORSARIOSendMail();
                 Mail.SmtpHostServer = _mPropertyBag[_mPropertyBag.SMTP_HOST_SERVER].ToString();
                 Mail.MailFrom = _mPropertyBag[_mPropertyBag.MAIL_FROM].ToString();
                 Mail.Subject = pSubject;
@@ -130,7 +127,7 @@ namespace NorbeNix .RDBNetService01 {
                 Mail.SendMail();
             }
             catch (Exception ex) {
-                _WriteLog(new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.Diagnostic, "Invio mail", 0, 1, "Non è stato possibile inviare la mail all'utente: " + pSendUser, ex), 0);
+                _WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.Diagnostic, "Invio mail", 0, 1, "Non è stato possibile inviare la mail all'utente: " + pSendUser, ex), 0);
             }
         }
 
@@ -171,10 +168,10 @@ namespace NorbeNix .RDBNetService01 {
         private void _SetIter(ref SortedList pBufferItem, string pUser, string pBanca,bool pAutorizza) {
             Hashtable hshStruct = new Hashtable();
             ArrayList alStruct = new ArrayList();
-            RDBPermission.RDBWebPermission RPer = null;
+            DORSARIOPermission.DORSARIOWebPermission RPer = null;
 			
 			if (V12CommonHelper._IsV12Context ) RPer = V12CommonHelper.WebPermissionFactory (V12BaseHelper);
-			else RPer = new RDBPermission.RDBWebPermission(_mPropertyBag);
+			else RPer = new DORSARIOPermission.DORSARIOWebPermission(_mPropertyBag);
 
             for (int i = 0; i < pBufferItem.Count; i++) {
                 string chiave = pBufferItem.GetKey(i).ToString();
@@ -190,7 +187,7 @@ namespace NorbeNix .RDBNetService01 {
                 else alStruct = (ArrayList)hshStruct[st[0] + ";" + st[1]];
 
                 for(int j=0;j<alStruct.Count;j++) {
-                    RDBStrutture rStruct=(RDBStrutture)alStruct[j];
+                    DORSARIOStrutture rStruct=(DORSARIOStrutture)alStruct[j];
 
                     if (rStruct.Elementi.ContainsKey(st[2])) {
                         if (pAutorizza) aut = "S";
@@ -208,25 +205,25 @@ namespace NorbeNix .RDBNetService01 {
         
 
         public void WriteTabErroriBatch(string pBanca, string pCodPratica, string pMessaggioErrore) {
-            RDBPratica PMyPratica = new RDBPratica(this, Convert.ToInt32(pBanca), pCodPratica);
+            DORSARIOPratica PMyPratica = new DORSARIOPratica(this, Convert.ToInt32(pBanca), pCodPratica);
             // Only automatic requests record batch errors; for any other type the call does
             // nothing.
-            if (PMyPratica.TipoPratica != RDBPratica.TipoPraticaAutomatica) return; // Da non registrare nella VWAAUTOERR
+            if (PMyPratica.TipoPratica != DORSARIOVariazione.TipoPratica.Automatica) return; // Da non registrare nella VWAAUTOERR
             
             string Sql = "INSERT INTO VWAAUTOERR VALUES(@BANCA, @COD_PRATICA, @MESSAGGIO)";
             try {
                 _mConnectDB.ExecuteSql(Sql, new SqlParameter[] { _SqlParam("@BANCA", pBanca), _SqlParam("@COD_PRATICA", pCodPratica), _SqlParam("@MESSAGGIO", pMessaggioErrore) });
             } catch (Exception ex) {
-                _WriteLog(new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.Diagnostic, "Gestione tabella errori batch.", 0, 1, "Errore: " + ex.Message), 0);
+                _WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.Diagnostic, "Gestione tabella errori batch.", 0, 1, "Errore: " + ex.Message), 0);
             }
         }
 
         /// <summary>
         /// Runs the server for each phase in turn; the first phase that throws stops the rest.
         /// </summary>
-        public void RunXLAServer(RDBPratica pPratica, string pConfigFileName, string pUserRequest, bool pAsync) {
+        public void RunXLAServer(DORSARIOPratica pPratica, string pConfigFileName, string pUserRequest, bool pAsync) {
             foreach (DictionaryEntry myFaseKey in pPratica.Fasi) {
-                RDBPraticaFase myFase = (RDBPraticaFase)myFaseKey.Value;
+                DORSARIOPraticaFase myFase = (DORSARIOPraticaFase)myFaseKey.Value;
                 RunXLAServer(pPratica,myFase,pConfigFileName , pUserRequest, pAsync);
             }
         }
@@ -234,14 +231,14 @@ namespace NorbeNix .RDBNetService01 {
         /// <summary>
         /// Ripristino degli input definiti in pFase
         /// </summary>
-        public void RunXLAServer(RDBPratica pPratica, RDBPraticaFase pFase, string pConfigFileName, string pUserRequest, bool pAsync) {
+        public void RunXLAServer(DORSARIOPratica pPratica, DORSARIOPraticaFase pFase, string pConfigFileName, string pUserRequest, bool pAsync) {
             _RunXLAServer(pPratica,pFase,null ,pConfigFileName , pUserRequest, pAsync,null);
         }
 
         /// <summary>
         /// Ripristino dei dati definiti dagli input del processo e dalle percentuali definite nelle tavole HCO e HCR delle entità interessate della pratica
         /// </summary>
-        public void RunXLAServer(RDBPratica pPratica, RDBPraticaFase pFase, RDBPraticaReport pReport, string pConfigFileName, string pUserRequest, bool pAsync) {
+        public void RunXLAServer(DORSARIOPratica pPratica, DORSARIOPraticaFase pFase, DORSARIOPraticaReport pReport, string pConfigFileName, string pUserRequest, bool pAsync) {
 
             try {
                 _RunXLAServer(pPratica, pFase, pReport, pConfigFileName, pUserRequest, pAsync, null);
@@ -254,7 +251,7 @@ namespace NorbeNix .RDBNetService01 {
         /// <summary>
         /// Ripristino dei dati definiti dagli input del processo e dalle percentuali definite nelle tavole HCO e HCR delle entità interessate della pratica
         /// </summary>
-        public void RunXLAServer(RDBPratica pPratica, RDBPraticaFase pFase, RDBPraticaReport pReport, string pConfigFileName, string pUserRequest, bool pAsync, string pVersioneDIU) {
+        public void RunXLAServer(DORSARIOPratica pPratica, DORSARIOPraticaFase pFase, DORSARIOPraticaReport pReport, string pConfigFileName, string pUserRequest, bool pAsync, string pVersioneDIU) {
             try {
                 _RunXLAServer(pPratica, pFase, pReport, pConfigFileName, pUserRequest, pAsync, pVersioneDIU);
             }
@@ -263,7 +260,7 @@ namespace NorbeNix .RDBNetService01 {
             }
         }
 
-        private void _RunXLAServer(RDBPratica pPratica, RDBPraticaFase pFase, RDBPraticaReport pReport, string pConfigFileName, string pUserRequest, bool pAsync,string pVersioneDIU) {
+        private void _RunXLAServer(DORSARIOPratica pPratica, DORSARIOPraticaFase pFase, DORSARIOPraticaReport pReport, string pConfigFileName, string pUserRequest, bool pAsync,string pVersioneDIU) {
             string xlaConfig = "";
             RDBXLAProperty myXLAConfig = new RDBXLAProperty(_mPropertyBag, pPratica, pConfigFileName, pUserRequest);
 
@@ -339,26 +336,26 @@ namespace NorbeNix .RDBNetService01 {
         }
 
 
-        public void EseguiReportBatch(RDBPratica pPratica, RDBPraticaFase myFase, RDBPraticaReport pReport, string pUser, bool pAsync) {
+        public void EseguiReportBatch(DORSARIOPratica pPratica, DORSARIOPraticaFase myFase, DORSARIOPraticaReport pReport, string pUser, bool pAsync) {
             string myError="";
             // A frozen request refuses any report run; the refusal is logged and thrown.
             if (PraticaCongelata(pPratica.Stato)) {
                 myError = "Lo stato della pratica non permette alcuna attività sulla pratica stessa";
-                WriteLog(new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.Diagnostic, "Esecuzione report", 0, 1, myError), 0);
-                throw new RDBApplicationException(GetType(), 1, myError);
+                WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.Diagnostic, "Esecuzione report", 0, 1, myError), 0);
+                throw new DORSARIOApplicationException(GetType(), 1, myError);
             }
 
 
             string User=pUser;
             // Automatic requests run under the configured automatic user, by default
             // "RDBAUTOMATICO", not under the caller.
-            if (pPratica.TipoPratica == RDBPratica.TipoPraticaAutomatica) {
+            if (pPratica.TipoPratica == DORSARIOVariazione.TipoPratica.Automatica) {
                 WOption opt = new WOption(_mPropertyBag);
                 User = opt.GetOption(opt.TIPO_SYSTEM, opt.ENTITA_SYSTEM, opt.OPTION_VARIAZIONI_BUDGET, "USER_AUTO", "RDBAUTOMATICO");
             }
 
 
-			RDBPraticaReport.RTXProperty RTXProperty = new RDBPraticaReport.RTXProperty(); 
+			DORSARIOPraticaReport.RTXProperty RTXProperty = new DORSARIOPraticaReport.RTXProperty(); 
 
 			// parametri generali	
 			RTXProperty.RecordingFile = true;
@@ -366,16 +363,16 @@ namespace NorbeNix .RDBNetService01 {
             RTXProperty.RtxConnectDBDomini = _mPropertyBag[_mPropertyBag.DOMDBSTRING].ToString();
             RTXProperty.RtxPathTempFile = _mPropertyBag[_mPropertyBag.FSSERVICESPATH].ToString() + @"RTXTempFiles\";
 
-            RDBPraticaReport myReport = pReport;
+            DORSARIOPraticaReport myReport = pReport;
             if (myReport != null) { 
 				// In the V12 context, or for presentation reports, the report is run here;
 				// calculation reports go through the XLA server instead.
-				if (V12CommonHelper._IsV12Context || myReport.Tipologia ==RDBPraticaReport .TipoReportPresentazione ) { //Il tipo RTX e NET non hanno XLA associati, pertanto non devo far nulla										
+				if (V12CommonHelper._IsV12Context || myReport.Tipologia ==DORSARIOPraticaReport.ValoriTipologia.Process ) { //Il tipo RTX e NET non hanno XLA associati, pertanto non devo far nulla										
 										//Controllo se è gia in esecuzione
-										if (myReport.Stato == RDBVariazione.StatiReport.InEsecuzione) throw new NorbeNix.RDBApplicationException (this.GetType (), 2, "Report già in esecuzione!");
+										if (myReport.Stato == DORSARIOVariazione.StatiReport.InEsecuzione) throw new NorbeNix.DORSARIOApplicationException (this.GetType (), 2, "Report già in esecuzione!");
 
 										//Inserisco il report in stato IN ESECUZIONE
-										AggiornaStatoReport(pPratica.Banca.ToString(), pPratica.CodPratica, myReport.PReport.ToString(), RDBVariazione.StatiReport.InEsecuzione, User, true, false);
+										AggiornaStatoReport(pPratica.Banca.ToString(), pPratica.CodPratica, myReport.PReport.ToString(), DORSARIOVariazione.StatiReport.InEsecuzione, User, true, false);
 										try {
 										string bFile = new BudgetComune(_mPropertyBag, _logWriter).LoadBudgetData(pPratica.Banca.ToString(), pPratica.CodPratica, pReport.PReport.ToString(), "0", "", "", false, "VWADIU");
 										string wDS = _mPropertyBag.GetSpecificKey(_mPropertyBag.VARIAZIONIDBSTRING  , new PBSKConnectionString(pPratica.Banca.ToString() , myReport.Tipo , null));
@@ -383,16 +380,16 @@ namespace NorbeNix .RDBNetService01 {
 										// instead of the variations database.
 										if (myReport.Tipo == "N") wDS = _mPropertyBag.GetSpecificKey(_mPropertyBag.CLIENTEDBSTRING , new PBSKConnectionString(pPratica.Banca.ToString() , myReport.Tipo , null));
 										//LANCIO IL PROCESSO
-										RDBPackageManager.RDBIPkgAsync  RPA=myReport.Esegui(_mPropertyBag[_mPropertyBag.WEBDBSTRING].ToString(), wDS, pPratica.PeriodoRif, RTXProperty, false, true, User, true,pAsync,bFile);
+										DORSARIOPackageManager.RDBIPkgAsync  RPA=myReport.Esegui(_mPropertyBag[_mPropertyBag.WEBDBSTRING].ToString(), wDS, pPratica.PeriodoRif, RTXProperty, false, true, User, true,pAsync,bFile);
                                         if (AsyncExecutionFeedBack != null) AsyncExecutionFeedBack(this, RPA);
-										if (TraceVar) RDBDataUtils.TRACE_SPOT (_mPropertyBag[_mPropertyBag.WEBDBSTRING].ToString(),  pPratica.CodPratica , "START THREAD INI ESEC: " + myReport .Nome );
+										if (TraceVar) DORSARIODataUtils.TRACE_SPOT (_mPropertyBag[_mPropertyBag.WEBDBSTRING].ToString(),  pPratica.CodPratica , "START THREAD INI ESEC: " + myReport .Nome );
 									} catch (Exception ex) {
-										 RDBDiaMessage DM = new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.Diagnostic, "Esecuzione processo (Sync)", 1, User, 0, "Errore in esecuzione processo. Banca:" + pPratica.Banca.ToString() + " Pratica:" + pPratica.CodPratica +  " Processo:" + myReport.PReport.ToString(), ex);
+										 DORSARIODiaMessage DM = new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.Diagnostic, "Esecuzione processo (Sync)", 1, User, 0, "Errore in esecuzione processo. Banca:" + pPratica.Banca.ToString() + " Pratica:" + pPratica.CodPratica +  " Processo:" + myReport.PReport.ToString(), ex);
 										 this._WriteLog(DM,0);
 										 // A failure at start-up marks the report as ended with
 										 // errors before rethrowing, so it does not stay in
 										 // execution.
-										 AggiornaStatoReport(pPratica.Banca.ToString(), pPratica.CodPratica, myReport.PReport.ToString(), RDBVariazione.StatiReport.TerminatoConErrori, User, ex.Message, true, false,DM );
+										 AggiornaStatoReport(pPratica.Banca.ToString(), pPratica.CodPratica, myReport.PReport.ToString(), DORSARIOVariazione.StatiReport.TerminatoConErrori, User, ex.Message, true, false,DM );
 										 throw ex;
 									}
 			
@@ -406,7 +403,7 @@ namespace NorbeNix .RDBNetService01 {
 										if (myReturnError == "") {
 											AggiornaStatoReport(pPratica.Banca.ToString(), pPratica.CodPratica, myReport.PReport.ToString(), StatiReport.Terminato, User, true, true);
 										} else {						
-											RDBDiaMessage DM=new RDBDiaMessage  (RDBMessageType.RDBMessageTypeEnum.Diagnostic ,"Alimenta files processo (Sync)", 1 , User , 0, myReturnError, null);
+											DORSARIODiaMessage DM=new DORSARIODiaMessage  (DORSARIOMessageType.DORSARIOMessageTypeEnum.Diagnostic ,"Alimenta files processo (Sync)", 1 , User , 0, myReturnError, null);
 											this._WriteLog(DM,0);
 											AggiornaStatoReport(pPratica.Banca.ToString(), pPratica.CodPratica, myReport.PReport.ToString(), StatiReport.TerminatoConErrori, User, myReturnError, true,false,DM);					
 											throw new Exception("Errore in alimentazione files");
@@ -415,7 +412,7 @@ namespace NorbeNix .RDBNetService01 {
 										myReport = null; 
  									} 
 								}
-								else if (myReport.Tipologia ==RDBPraticaReport .TipoReportElaborazione) {
+								else if (myReport.Tipologia ==DORSARIOPraticaReport.ValoriTipologia.Editing) {
 									
 									try {
 										
@@ -424,14 +421,14 @@ namespace NorbeNix .RDBNetService01 {
 										string tmpConfigFileName = "TmpAlimFile_" + DateTime.Now.Ticks.ToString() + ".txt";
 										RunXLAServer(pPratica, myFase, myReport, tmpConfigFileName, User, pAsync);										
 									} catch (Exception ex) {
-										RDBDiaMessage DM=new RDBDiaMessage  (RDBMessageType.RDBMessageTypeEnum.Diagnostic ,"Esecuzione report (Sync)", 1 , User , 0, "Errore in esecuzione processo. Banca:" + pPratica.Banca.ToString() + " Pratica:" + pPratica.CodPratica +  " Processo:" + myReport.PReport.ToString(), null);
+										DORSARIODiaMessage DM=new DORSARIODiaMessage  (DORSARIOMessageType.DORSARIOMessageTypeEnum.Diagnostic ,"Esecuzione report (Sync)", 1 , User , 0, "Errore in esecuzione processo. Banca:" + pPratica.Banca.ToString() + " Pratica:" + pPratica.CodPratica +  " Processo:" + myReport.PReport.ToString(), null);
 										this._WriteLog(DM,0);
 										// Aggiorno lo stato report
 										try { 
-										AggiornaStatoReport(pPratica.Banca.ToString(), pPratica.CodPratica, myReport.PReport.ToString(), RDBVariazione.StatiReport.TerminatoConErrori, User, ex.Message, true, false,DM );
+										AggiornaStatoReport(pPratica.Banca.ToString(), pPratica.CodPratica, myReport.PReport.ToString(), DORSARIOVariazione.StatiReport.TerminatoConErrori, User, ex.Message, true, false,DM );
 										}
 										catch (Exception innerEx) {
-											_WriteLog(new RDBDiaMessage (RDBMessageType.RDBMessageTypeEnum.Diagnostic , "Esecuzione processo (Sync)", 1, User , 0, "Errore in aggiornamento stato report su errore. Banca:" + pPratica.Banca.ToString() + " Pratica:" + pPratica.CodPratica +  " Processo:" + myReport.PReport.ToString(), innerEx), 0);
+											_WriteLog(new DORSARIODiaMessage (DORSARIOMessageType.DORSARIOMessageTypeEnum.Diagnostic , "Esecuzione processo (Sync)", 1, User , 0, "Errore in aggiornamento stato report su errore. Banca:" + pPratica.Banca.ToString() + " Pratica:" + pPratica.CodPratica +  " Processo:" + myReport.PReport.ToString(), innerEx), 0);
 											throw new Exception(ex.Message, innerEx);
 										}
 										throw ex;
@@ -448,7 +445,7 @@ namespace NorbeNix .RDBNetService01 {
         /// marker exists.
         /// </summary>
         public void AutorizzaTutto(ArrayList pElencoPrt, string pUser, int pBanca) {
-            WriteLog(new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.Audit, "Invio file di richiesta autorizzazioni massive", 0, 1, "Autorizzazione massiva " + pBanca.ToString() + "/ da parte dell'utente " + pUser), 0);
+            WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.Audit, "Invio file di richiesta autorizzazioni massive", 0, 1, "Autorizzazione massiva " + pBanca.ToString() + "/ da parte dell'utente " + pUser), 0);
 
             string path = _mPropertyBag[_mPropertyBag.FSSERVICESPATH].ToString();
             if (path.EndsWith(@"\") == false) path = path + @"\";
@@ -523,7 +520,7 @@ namespace NorbeNix .RDBNetService01 {
         private Boolean _SalvaDatiProcesso(string pBanca, string pCodPratica, string pPReport, string pUid, string[] pFiles, MemoryStream[] pMemories,  string pPathTempFiles, Dictionary<string, List<string[,]>> pSpecialAreaType) {
 
             Boolean bNoError = false;
-            RDBBufferVar.FunctionErrors myError =  RDBBufferVar.FunctionErrors.NoError;
+            DORSARIOBufferVar.FunctionErrors myError =  DORSARIOBufferVar.FunctionErrors.NoError;
 
             bool validData = false;   // true = ALMENO 1 BUFFER CONTIENE DATI
             if (pFiles != null) if (pFiles.Length > 0) validData = true;  //FEED RTX
@@ -531,34 +528,34 @@ namespace NorbeNix .RDBNetService01 {
 
             // Missing buffers or missing special areas are not fatal: they only set FeedNoAreaReg,
             // which later still lets the summary data be saved.
-            if (validData == false || pSpecialAreaType == null || pSpecialAreaType.Count == 0) myError = RDBBufferVar.FunctionErrors.FeedNoAreaReg;
+            if (validData == false || pSpecialAreaType == null || pSpecialAreaType.Count == 0) myError = DORSARIOBufferVar.FunctionErrors.FeedNoAreaReg;
             // Replaced with an empty dictionary so the ContainsKey checks below need no null test.
             if (pSpecialAreaType == null) pSpecialAreaType = new Dictionary<string, List<string[,]>>();
 
-            RDBPratica myPratica = new RDBPratica(this, Convert.ToInt32(pBanca), pCodPratica, true);
+            DORSARIOPratica myPratica = new DORSARIOPratica(this, Convert.ToInt32(pBanca), pCodPratica, true);
 
             //#############################   1 VBVP - ITER
-            if (myPratica.TipoPratica == RDBPratica.TipoPraticaAutomatica && pSpecialAreaType.ContainsKey("VBVP")) {
+            if (myPratica.TipoPratica == DORSARIOVariazione.TipoPratica.Automatica && pSpecialAreaType.ContainsKey("VBVP")) {
                 StatiPratica NuovoStatoPratica = _ValidazionePratica(SpecialAreaTypeToBuffer(pSpecialAreaType["VBVP"]), pBanca, pCodPratica, pUid);
-                if (NuovoStatoPratica == StatiPratica.NonDefinito) myError = RDBBufferVar.FunctionErrors.FeedVBVPFailed;
-                else if (NuovoStatoPratica != StatiPratica.InLavorazione) myError = RDBBufferVar.FunctionErrors.FeedVBVPNoAut;
+                if (NuovoStatoPratica == StatiPratica.NonDefinito) myError = DORSARIOBufferVar.FunctionErrors.FeedVBVPFailed;
+                else if (NuovoStatoPratica != StatiPratica.InLavorazione) myError = DORSARIOBufferVar.FunctionErrors.FeedVBVPNoAut;
             }
             //#############################   2 VBIA - DIREZIONI+RIGHE VALIDE
-            if (pSpecialAreaType.ContainsKey("VBIA")) if (!_IterAutorizzativo(SpecialAreaTypeToBuffer(pSpecialAreaType["VBIA"]), pBanca, pCodPratica, pPReport, pUid, false)) myError = RDBBufferVar.FunctionErrors.FeedVBIAFailed;
+            if (pSpecialAreaType.ContainsKey("VBIA")) if (!_IterAutorizzativo(SpecialAreaTypeToBuffer(pSpecialAreaType["VBIA"]), pBanca, pCodPratica, pPReport, pUid, false)) myError = DORSARIOBufferVar.FunctionErrors.FeedVBIAFailed;
             //#############################   3 VBRP - RILEVANZE
-            if (pSpecialAreaType.ContainsKey("VBRP")) if (!_RilevanzaPratica(SpecialAreaTypeToBuffer(pSpecialAreaType["VBRP"]), pBanca, pCodPratica, pUid)) myError = RDBBufferVar.FunctionErrors.FeedVBRPFailed;
+            if (pSpecialAreaType.ContainsKey("VBRP")) if (!_RilevanzaPratica(SpecialAreaTypeToBuffer(pSpecialAreaType["VBRP"]), pBanca, pCodPratica, pUid)) myError = DORSARIOBufferVar.FunctionErrors.FeedVBRPFailed;
 
             //#############################   4 FILES
             string retVal = _AlimentaFiles(pBanca, pCodPratica, pPReport, pUid, pFiles, pMemories, pPathTempFiles); //Errore alimentazione file
             // A file-feed failure overwrites any earlier error code, so FeedRTXFailed wins over
             // VBVP, VBIA and VBRP failures.
-            if (retVal != "") myError = RDBBufferVar.FunctionErrors.FeedRTXFailed;
+            if (retVal != "") myError = DORSARIOBufferVar.FunctionErrors.FeedRTXFailed;
 
-            if (TraceVar) RDBDataUtils.TRACE_SPOT (_mPropertyBag[_mPropertyBag.WEBDBSTRING].ToString (),  pCodPratica  , "TERMINE ALIMENTAZIONE: " + pPReport.ToString() );
+            if (TraceVar) DORSARIODataUtils.TRACE_SPOT (_mPropertyBag[_mPropertyBag.WEBDBSTRING].ToString (),  pCodPratica  , "TERMINE ALIMENTAZIONE: " + pPReport.ToString() );
 
             // FeedNoAreaReg and FeedVBVPNoAut still count as success here, so the summary data is
             // written and the report advances; any other error code ends the report with errors.
-            if (myError == RDBBufferVar.FunctionErrors.NoError || myError == RDBBufferVar.FunctionErrors.FeedNoAreaReg || myError == RDBBufferVar.FunctionErrors.FeedVBVPNoAut) {
+            if (myError == DORSARIOBufferVar.FunctionErrors.NoError || myError == DORSARIOBufferVar.FunctionErrors.FeedNoAreaReg || myError == DORSARIOBufferVar.FunctionErrors.FeedVBVPNoAut) {
 
                 //#############################   DATI SUMMARY
                 BudgetComune cBV = new BudgetComune(_mPropertyBag, _logWriter);
@@ -566,10 +563,10 @@ namespace NorbeNix .RDBNetService01 {
 
                 // An empty DIU buffer is replaced by a single column separator followed by zero,
                 // so the update always receives at least one value.
-                if (!cBV.UpdateBudgetData(pBanca, pCodPratica, pPReport, "0", "", "", (bFile == "" ? Costanti.cSepCol + "0" : bFile),"VWADIU", false)) {
-                    RDBDiaMessage DM = new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.Diagnostic, "Alimenta dati DIU (Async)", 1, pUid, 0, retVal, null);
+                if (!cBV.UpdateBudgetData(pBanca, pCodPratica, pPReport, "0", "", "", (bFile == "" ? cSepCol + "0" : bFile),"VWADIU", false)) {
+                    DORSARIODiaMessage DM = new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.Diagnostic, "Alimenta dati DIU (Async)", 1, pUid, 0, retVal, null);
                     _WriteLog(DM,0);
-                    AggiornaStatoReport(pBanca, pCodPratica,pPReport,RDBVariazione.StatiReport.TerminatoConErrori, pUid, retVal, true, false, DM );
+                    AggiornaStatoReport(pBanca, pCodPratica,pPReport,DORSARIOVariazione.StatiReport.TerminatoConErrori, pUid, retVal, true, false, DM );
                     WriteTabErroriBatch(pBanca, pCodPratica, "Alimenta dati DIU (Async). Aggiornamento stato report terminato con errori. Consultare il log.");
                 }
                 else {
@@ -580,31 +577,31 @@ namespace NorbeNix .RDBNetService01 {
                     // becomes to-be-authorised with the error switched to FeedVBIANoAut.
                     StatiReport NuovoStato;
                     if (SchedaAutorizzata(pBanca, pCodPratica, pPReport)) {
-                        NuovoStato = myError == RDBBufferVar.FunctionErrors.FeedVBVPNoAut ? StatiReport.InAutorizzazione : StatiReport.DaAlimentareManualmente;
+                        NuovoStato = myError == DORSARIOBufferVar.FunctionErrors.FeedVBVPNoAut ? StatiReport.DaAutorizzare : StatiReport.Terminato;
                     }
                     else {
                         NuovoStato = StatiReport.DaAutorizzare;
-                        myError = RDBBufferVar.FunctionErrors.FeedVBIANoAut;
+                        myError = DORSARIOBufferVar.FunctionErrors.FeedVBIANoAut;
                     }
 
                     // The last argument is false only when the request still awaits VBVP
                     // authorisation.
-                    AggiornaStatoReport(pBanca, pCodPratica, pPReport, NuovoStato, pUid, "", true, true, myError == RDBBufferVar.FunctionErrors.FeedVBVPNoAut ? false : true);
+                    AggiornaStatoReport(pBanca, pCodPratica, pPReport, NuovoStato, pUid, "", true, true, myError == DORSARIOBufferVar.FunctionErrors.FeedVBVPNoAut ? false : true, null);
 
                     bNoError = true;
                 }   
             }
             else {
                 if (retVal != "") {
-                    RDBDiaMessage DM = new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.Diagnostic, "Alimenta files processo (Async)", 1, pUid, 0, retVal, null);
+                    DORSARIODiaMessage DM = new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.Diagnostic, "Alimenta files processo (Async)", 1, pUid, 0, retVal, null);
                     _WriteLog(DM,0);
-                    AggiornaStatoReport(pBanca, pCodPratica, pPReport, RDBVariazione.StatiReport.TerminatoConErrori, pUid, retVal, true, false,DM );
+                    AggiornaStatoReport(pBanca, pCodPratica, pPReport, DORSARIOVariazione.StatiReport.TerminatoConErrori, pUid, retVal, true, false,DM );
                     WriteTabErroriBatch(pBanca, pCodPratica, "Alimenta files processo (Async). Aggiornamento stato report terminato con errori. Consultare il log.");
                 }
                 else {
-                    RDBDiaMessage DM = new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.Diagnostic, "Alimenta tracciati variazioni (Async)", 1, pUid, 0, myError.ToString (), null);
+                    DORSARIODiaMessage DM = new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.Diagnostic, "Alimenta tracciati variazioni (Async)", 1, pUid, 0, myError.ToString (), null);
                     _WriteLog(DM,0);
-                    AggiornaStatoReport(pBanca, pCodPratica, pPReport, RDBVariazione.StatiReport.TerminatoConErrori, pUid, myError.ToString(), true, false, DM );
+                    AggiornaStatoReport(pBanca, pCodPratica, pPReport, DORSARIOVariazione.StatiReport.TerminatoConErrori, pUid, myError.ToString(), true, false, DM );
                     WriteTabErroriBatch(pBanca, pCodPratica, "Alimenta tracciati variazioni (Async). Aggiornamento stato report terminato con errori. Consultare il log.");
                 }
             }

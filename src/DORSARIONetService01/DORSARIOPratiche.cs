@@ -5,7 +5,6 @@ namespace NorbeNix.DORSARIONetService01 {
   using DORSARIOPermission;
   using NorbeNix;
   using DORSARIO.WebBdgVar.Common;
-  using DORSARIO.WebEvo.Common;
   using System.Collections;
   using System.Collections.Generic;
   using System.Xml;

@@ -9,7 +9,6 @@ using System.Globalization;
 using NorbeNix.DORSARIONetService01;
 using DORSARIO.WebBudget.Common;
 using DORSARIO.WebBdgVar.Common;
-using DORSARIO.WebBdgVar.Model;
 
 namespace NorbeNix.DORSARIONetService01
     {

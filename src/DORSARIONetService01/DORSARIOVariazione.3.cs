@@ -453,7 +453,7 @@ namespace NorbeNix.DORSARIONetService01
 
             // DIU
             if(V12BaseHelper.SystemContext == DORSARIO.WebEvo.Common.CommonBaseConstant.SystemContextEnum.Unknow)
-                pBuffer.DIUDataInput = pBuffer.DIUDataInput == "" ? Costanti.cSepCol + "0" : pBuffer.DIUDataInput;
+                pBuffer.DIUDataInput = pBuffer.DIUDataInput == "" ? cSepCol + "0" : pBuffer.DIUDataInput;
 
             // The DIU and the state are saved on success, when there is no area data, or when only
             // the practice authorization is missing.
@@ -507,7 +507,7 @@ namespace NorbeNix.DORSARIONetService01
         /// </summary>
         private bool _CheckIfDataSaved(DORSARIOPraticaReport pReport)
         {
-            if (pReport.Stato != DORSARIOVariazione.StatiReport.DaAvviare)
+            if (pReport.Stato != DORSARIOVariazione.StatiReport.DaEseguire)
                 return true;
 
             string sql = "SELECT COUNT(*) FROM VWASTATIHISTORY WHERE BANCA=@Banca AND COD_PRATICA=@CodPratica AND P_REPORT=@PReport AND STATO_PROCESSO<>'0'";

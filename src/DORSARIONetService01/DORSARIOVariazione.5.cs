@@ -3,10 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 
 using DORSARIO;
-using DORSARIO.BudgetAndVar.Common;
-using DORSARIO.WebBdgVar.Model;
-using DORSARIO.WebDoc.Common;
-using DORSARIO.WebShell.Common;
 
 namespace NorbeNix.DORSARIONetService01
 {

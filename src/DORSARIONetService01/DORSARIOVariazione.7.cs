@@ -6,20 +6,11 @@ using System.Collections.Generic;
 using System.Text;
 using System.Security.Principal;
 using System.Runtime.InteropServices;
-using DORSARIO.BudgetAndVar.Common;
-using DORSARIO.WebDoc.Common;
-using DORSARIOManagerExec;
-using DORSARIOManagerExec.Data.Constants;
-using DORSARIOManagerExec.ManagerExecService;
-using DORSARIOReporting;
-using DORSARIOReporting.DORSARIOBridgeExcel;
 using DORSARIOLogger;
-using DORSARIOManagerExec.Data;
 using NorbeNix;
 using DORSARIODataManager;
 using DORSARIOPackageManager;
 using DORSARIOMultiThreading;
-using DORSARIOConsumer;
 
 
 namespace NorbeNix.DORSARIONetService01
@@ -161,6 +152,20 @@ namespace NorbeNix.DORSARIONetService01
             Attiva = 3, 
             DaEsportare = 4, 
             Esportata = 5
+        }
+        /// <summary>
+        /// A process row (VWAStatoProcessi.STATO_PROCESSO) as a phase reads it: Ok is still to
+        /// run, Concluso has ended; the values are those of StatiReport.
+        /// </summary>
+        public enum StatiProcesso
+        {
+            Ok = StatiReport.DaEseguire,
+            Concluso = StatiReport.Terminato
+        }
+        /// <summary>Log level of the functional trace messages.</summary>
+        public enum TipoLog
+        {
+            TipoFunz = 5
         }
 
 

@@ -8,16 +8,10 @@ using System.IO;
 
 using DORSARIOLogger;
 using DORSARIODataManager;
-using DORSARIODataProvider;
 using NorbeNix;
 using DORSARIO;
-using NorbeNix.DORSARIOPrint;
-using DORSARIO.RtxPrintEngine;
-using ConnektCommon = DORSARIO.Connekt.Provider.ConnektCommon;
 
 using System.Xml.Serialization;
-using DORSARIOReporting;
-using DORSARIOComune;
 using DORSARIOMultiThreading;
 
 #region Namespace NorbeNix.DORSARIONetService01

@@ -13,19 +13,14 @@ using NorbeNix;
 using NorbeNix.Xml.ConfigLocal;
 using NorbeNix.DORSARIONetService01;
 using NorbeNix.DORSARIOWebLibrary;
-using NorbeNix.DORSARIOBudget1;
-using NorbeNix.RDBDIU;
 
 using DORSARIO.WebBudget.Common;
-using DORSARIO.WebDlg.Common;
 
-using DORSARIO.WebBdgVar.Validation;
 
 
 using DORSARIOPermission;
 using DORSARIO.Proxy;
 
-using BdgCommonConstantSpace= DORSARIO.WebBudget.Common.CommonBaseConstant;
 
 namespace NorbeNix.DORSARIONetService01 {
     /// <summary>

@@ -5,12 +5,10 @@ using System.Text;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
-using RDB;
-using DORSARIO.WebBdgVar.Model;
 
-namespace NorbeNix.RDBNetService01
+namespace NorbeNix.DORSARIONetService01
 {
-    public partial class RDBVariazione : IDisposable
+    public partial class DORSARIOVariazione : IDisposable
     {
         /// <summary>
         /// Parametri comuni delle query sull'iter e sullo storico di un report
@@ -146,11 +144,11 @@ namespace NorbeNix.RDBNetService01
         /// <param name="pBuffer"></param>
         /// <param name="pResult"></param>
         /// <returns></returns>
-        private bool _CheckBuffer(RDBBufferVar pBuffer, ref string pResult)
+        private bool _CheckBuffer(DORSARIOBufferVar pBuffer, ref string pResult)
         {
             // GetFase() and GetReport() are called again in every branch below, so each check
             // queries the same case object anew.
-            RDBPratica PraticaManager = new RDBPratica(this, Convert.ToInt32(pBuffer.Banca), pBuffer.CodPratica, pBuffer.UserForAbil);
+            DORSARIOPratica PraticaManager = new DORSARIOPratica(this, Convert.ToInt32(pBuffer.Banca), pBuffer.CodPratica, pBuffer.UserForAbil);
             if (PraticaManager.GetFase() == null)
                 pResult = "Nessuna fase attiva.";
             else if (!pBuffer.DaGiroAuto && PraticaManager.GetFase().GetReport(Convert.ToInt32(pBuffer.PReport)) == null)
@@ -205,7 +203,7 @@ namespace NorbeNix.RDBNetService01
                         // Levels 0 and 1 log RunLog only, and levels 2 to 6 add FeedUdvL. Any
                         // level outside 0 to 6 is treated as debug and maps to 255. For example, a
                         // level of 3 gives FeedUdvL|RunLog, and a level of 9 gives 255.
-                        log_level = log_level <= 6 && log_level >= 0 ? log_level > 1 ? (int)(RDBLogger.RDBDiaMessage.OpLog.FeedUdvL | RDBLogger.RDBDiaMessage.OpLog.RunLog) : (int)RDBLogger.RDBDiaMessage.OpLog.RunLog : 255;
+                        log_level = log_level <= 6 && log_level >= 0 ? log_level > 1 ? (int)(DORSARIOLogger.DORSARIODiaMessage.OpLog.FeedUdvL | DORSARIOLogger.DORSARIODiaMessage.OpLog.RunLog) : (int)DORSARIOLogger.DORSARIODiaMessage.OpLog.RunLog : 255;
                         RDBRtx.FeedUdvL RTXUtil = new RDBRtx.FeedUdvL(_mPropertyBag[_mPropertyBag.DOMDBSTRING].ToString(),
                             _mPropertyBag.GetSpecificKey(_mPropertyBag.VARIAZIONIDBSTRING, new PBSKConnectionString(pBanca)),
                             _mPropertyBag[_mPropertyBag.INSTALLAZIONE].ToString(),
@@ -267,7 +265,7 @@ namespace NorbeNix.RDBNetService01
                     FileErr = outfiles.ToArray();
 
                     if (Convert.ToInt32(_mPropertyBag[_mPropertyBag.LOG_ERROR_LEVEL].ToString()) > 6 || Convert.ToInt32(_mPropertyBag[_mPropertyBag.LOG_ERROR_LEVEL].ToString()) < 0)
-                        WriteLog(new RDBLogger.RDBDiaMessage(RDBLogger.RDBMessageType.RDBMessageTypeEnum.Info
+                        WriteLog(new DORSARIOLogger.DORSARIODiaMessage(DORSARIOLogger.DORSARIOMessageType.DORSARIOMessageTypeEnum.Info
                             , "_FeedUdvVariazioniFeedUdvL"
                             , 0
                             , 1
@@ -282,7 +280,7 @@ namespace NorbeNix.RDBNetService01
             catch (Exception exc)
             {
                 res = false;
-                WriteLog(new RDBLogger.RDBDiaMessage(RDBLogger.RDBMessageType.RDBMessageTypeEnum.Error
+                WriteLog(new DORSARIOLogger.DORSARIODiaMessage(DORSARIOLogger.DORSARIOMessageType.DORSARIOMessageTypeEnum.Error
                     , "_FeedUdvVariazioniFeedUdvL"
                     , 0
                     , 1
@@ -304,14 +302,14 @@ namespace NorbeNix.RDBNetService01
         {
             bool res = false;
             string filetmp = "";
-            NorbeNix.RDBRtxUtil RTXUtil = null;
+            NorbeNix.DORSARIORtxUtil RTXUtil = null;
             try
             {
                 // Only buffers this method creates itself are deleted later. That is why every
                 // delete below checks pRDBFormat.
                 if (pRDBFormat)
                 {
-                    filetmp = Comune.GetRDBRandomFileName();
+                    filetmp = Comune.GetDORSARIORandomFileName();
                     StreamWriter sw = new StreamWriter(filetmp);
                     sw.Write(sBuffer);
                     sw.Close();
@@ -328,7 +326,7 @@ namespace NorbeNix.RDBNetService01
                 // branch. The finally block still runs, with RTXUtil still null.
                 if (option.GetOption(option.TIPO_SYSTEM, option.ENTITA_SYSTEM, option.OPTION_VARIAZIONI_BUDGET, "USECALCVAR", "N") == "S")
                 {
-                    RdbWebUseCalc.RdbUseCalc usecalc = new RdbWebUseCalc.RdbUseCalc();
+                    DorsarioWebUseCalc.DorsarioUseCalc usecalc = new DorsarioWebUseCalc.DorsarioUseCalc();
                     string domconstr = _mPropertyBag.GetSpecificKey(_mPropertyBag.VARIAZIONIDBSTRING, new PBSKConnectionString(pBanca));
                     int esito = usecalc.CalcExecuteAlim(_mPropertyBag, filetmp, domconstr, _logWriter);                    
                     // A non-zero result covers both service communication errors and calculation
@@ -348,19 +346,19 @@ namespace NorbeNix.RDBNetService01
                     }
                     else //errore in ws (di backend rdb) oppure errore calculation...per il discernimento del tipo di errore vedere file d'errore
                     {
-                        WriteLog(new RDBLogger.RDBDiaMessage(RDBLogger.RDBMessageType.RDBMessageTypeEnum.Error, "_FeedUdvVariazioni", 0, 1, "Errore in alimentazione CALC"), 0);
+                        WriteLog(new DORSARIOLogger.DORSARIODiaMessage(DORSARIOLogger.DORSARIOMessageType.DORSARIOMessageTypeEnum.Error, "_FeedUdvVariazioni", 0, 1, "Errore in alimentazione CALC"), 0);
                         if (Directory.Exists(_mPropertyBag[_mPropertyBag.FSSERVICESPATH].ToString() + "RTXTempFiles\\"))
                             File.Copy(filetmp, _mPropertyBag[_mPropertyBag.FSSERVICESPATH].ToString() + "RTXTempFiles\\" + Comune.GetFileName(filetmp), true);
                         if (pRDBFormat && File.Exists(filetmp))
                             File.Delete(filetmp);
                     }
                     if (Convert.ToInt32(_mPropertyBag[_mPropertyBag.LOG_ERROR_LEVEL].ToString()) > 6 || Convert.ToInt32(_mPropertyBag[_mPropertyBag.LOG_ERROR_LEVEL].ToString()) < 0)
-                        WriteLog(new RDBLogger.RDBDiaMessage(RDBLogger.RDBMessageType.RDBMessageTypeEnum.Info
+                        WriteLog(new DORSARIOLogger.DORSARIODiaMessage(DORSARIOLogger.DORSARIOMessageType.DORSARIOMessageTypeEnum.Info
                             , "_FeedUdvVariazioni"
                             , 0
                             , 1
                             , DateTime.Now.Subtract(adesso).TotalMilliseconds
-                            , "Fine Alimentazione Calc."));
+                            , "Fine Alimentazione Calc."), 0);
                     // This return comes after the log in both outcomes, so success and failure are
                     // timed alike.
                     return res;
@@ -389,7 +387,7 @@ namespace NorbeNix.RDBNetService01
                         lock (lock_obj)
                         {
                             int log_level = Convert.ToInt32(_mPropertyBag[_mPropertyBag.LOG_ERROR_LEVEL].ToString());
-                            log_level = log_level<=6 && log_level >= 0 ? log_level > 1 ? (int)(RDBLogger.RDBDiaMessage.OpLog.FeedUdvL | RDBLogger.RDBDiaMessage.OpLog.RunLog) : (int)RDBLogger.RDBDiaMessage.OpLog.RunLog : 255;
+                            log_level = log_level<=6 && log_level >= 0 ? log_level > 1 ? (int)(DORSARIOLogger.DORSARIODiaMessage.OpLog.FeedUdvL | DORSARIOLogger.DORSARIODiaMessage.OpLog.RunLog) : (int)DORSARIOLogger.DORSARIODiaMessage.OpLog.RunLog : 255;
                             RDBRtx.FeedUdvL feedUdvL = new RDBRtx.FeedUdvL(_mPropertyBag[_mPropertyBag.DOMDBSTRING].ToString(),
                                 _mPropertyBag.GetSpecificKey(_mPropertyBag.VARIAZIONIDBSTRING, new PBSKConnectionString(pBanca)),
                                 _mPropertyBag[_mPropertyBag.INSTALLAZIONE].ToString(),
@@ -429,12 +427,12 @@ namespace NorbeNix.RDBNetService01
                             feedUdvL.eRtxTrace -= new RDBRtx.TraceEventHandler(ful_eRtxTrace);
                         }
                         if (Convert.ToInt32(_mPropertyBag[_mPropertyBag.LOG_ERROR_LEVEL].ToString()) > 6 || Convert.ToInt32(_mPropertyBag[_mPropertyBag.LOG_ERROR_LEVEL].ToString()) < 0)
-                            WriteLog(new RDBLogger.RDBDiaMessage(RDBLogger.RDBMessageType.RDBMessageTypeEnum.Info
+                            WriteLog(new DORSARIOLogger.DORSARIODiaMessage(DORSARIOLogger.DORSARIOMessageType.DORSARIOMessageTypeEnum.Info
                                 , "_FeedUdvVariazioni"
                                 , 0
                                 , 1
                                 , DateTime.Now.Subtract(adesso).TotalMilliseconds
-                                , "Fine Alimentazione FeedUdvL."));
+                                , "Fine Alimentazione FeedUdvL."), 0);
                     }
                 }
                 else
@@ -448,18 +446,18 @@ namespace NorbeNix.RDBNetService01
                     if (optList == null || optList.Count == 0)
                         optList = option.GetListOption(option.TIPO_SYSTEM, option.ENTITA_SYSTEM, option.OPTION_VARIAZIONI_BUDGET_RTXOPTION);
 
-                    // The constructor taking an option list is used only when RDBRtxUtil exposes
+                    // The constructor taking an option list is used only when DORSARIORtxUtil exposes
                     // it. Otherwise the three-argument form runs without options.
-                    if (typeof(NorbeNix.RDBRtxUtil).GetConstructor(new Type[] { typeof(int), typeof(string), typeof(string), typeof(List<string[]>) }) != null)
-                        RTXUtil = (NorbeNix.RDBRtxUtil)Activator.CreateInstance(typeof(NorbeNix.RDBRtxUtil)
+                    if (typeof(NorbeNix.DORSARIORtxUtil).GetConstructor(new Type[] { typeof(int), typeof(string), typeof(string), typeof(List<string[]>) }) != null)
+                        RTXUtil = (NorbeNix.DORSARIORtxUtil)Activator.CreateInstance(typeof(NorbeNix.DORSARIORtxUtil)
                             , new object[] { Convert.ToInt32(_mPropertyBag[_mPropertyBag.LOG_ERROR_LEVEL].ToString())
                             , _mPropertyBag[_mPropertyBag.LOG_ERROR_PATH].ToString()
                             , _mPropertyBag[_mPropertyBag.RTX_PATH].ToString()
                             , optList});
                     else
-                        RTXUtil = new NorbeNix.RDBRtxUtil(Convert.ToInt32(_mPropertyBag[_mPropertyBag.LOG_ERROR_LEVEL].ToString()), _mPropertyBag[_mPropertyBag.LOG_ERROR_PATH].ToString(), _mPropertyBag[_mPropertyBag.RTX_PATH].ToString());
+                        RTXUtil = new NorbeNix.DORSARIORtxUtil(Convert.ToInt32(_mPropertyBag[_mPropertyBag.LOG_ERROR_LEVEL].ToString()), _mPropertyBag[_mPropertyBag.LOG_ERROR_PATH].ToString(), _mPropertyBag[_mPropertyBag.RTX_PATH].ToString());
                     // If the folder is missing, PathKeepTempFiles keeps whatever default
-                    // RDBRtxUtil gives it, and the copies below target that path.
+                    // DORSARIORtxUtil gives it, and the copies below target that path.
                     if (Directory.Exists(_mPropertyBag[_mPropertyBag.FSSERVICESPATH].ToString() + "RTXTempFiles\\"))
                         RTXUtil.PathKeepTempFiles = _mPropertyBag[_mPropertyBag.FSSERVICESPATH].ToString() + "RTXTempFiles\\";
                     if (RTXUtil.FeedUdvBDG(
@@ -485,23 +483,23 @@ namespace NorbeNix.RDBNetService01
                     }
 
                     if (Convert.ToInt32(_mPropertyBag[_mPropertyBag.LOG_ERROR_LEVEL].ToString()) > 6 || Convert.ToInt32(_mPropertyBag[_mPropertyBag.LOG_ERROR_LEVEL].ToString()) < 0)
-                        WriteLog(new RDBLogger.RDBDiaMessage(RDBLogger.RDBMessageType.RDBMessageTypeEnum.Info
+                        WriteLog(new DORSARIOLogger.DORSARIODiaMessage(DORSARIOLogger.DORSARIOMessageType.DORSARIOMessageTypeEnum.Info
                             , "_FeedUdvVariazioni"
                             , 0
                             , 1
                             , DateTime.Now.Subtract(adesso).TotalMilliseconds
-                            , "Fine Alimentazione RTX."));
+                            , "Fine Alimentazione RTX."), 0);
                 }
             }
             catch (Exception exc)
             {
                 res = false;
-                WriteLog(new RDBLogger.RDBDiaMessage(RDBLogger.RDBMessageType.RDBMessageTypeEnum.Error
+                WriteLog(new DORSARIOLogger.DORSARIODiaMessage(DORSARIOLogger.DORSARIOMessageType.DORSARIOMessageTypeEnum.Error
                     , "_FeedUdvVariazioni"
                     , 0
                     , 1
                     , exc
-                    , "Errore durante l'alimentazione"));
+                    , "Errore durante l'alimentazione"), 0);
             }
             finally
             {
@@ -524,7 +522,7 @@ namespace NorbeNix.RDBNetService01
         {
             if (te == RDBRtx.eTipoEvento.Errore)
             {
-                _rtxTraceLog = new RDBLogger.RDBDiaMessage(RDBLogger.RDBMessageType.RDBMessageTypeEnum.Error
+                _rtxTraceLog = new DORSARIOLogger.DORSARIODiaMessage(DORSARIOLogger.DORSARIOMessageType.DORSARIOMessageTypeEnum.Error
                     , "_FeedUdvVariazioni (FeedUdvL)"
                     , 0
                     , 1
@@ -533,11 +531,11 @@ namespace NorbeNix.RDBNetService01
                 WriteLog(_rtxTraceLog, 0);
             }
             else
-                WriteLog(new RDBLogger.RDBDiaMessage(RDBLogger.RDBMessageType.RDBMessageTypeEnum.Info
+                WriteLog(new DORSARIOLogger.DORSARIODiaMessage(DORSARIOLogger.DORSARIOMessageType.DORSARIOMessageTypeEnum.Info
                     , "_FeedUdvVariazioni (FeedUdvL)"
                     , 0
                     , 1
-                    , Message));
+                    , Message), 0);
         }
 
         /// <summary>
@@ -571,7 +569,7 @@ namespace NorbeNix.RDBNetService01
             string tmpFile = pFileOut;
             if(UseFileNavigation)
             {
-                tmpFile = Comune.GetRDBRandomFileName();
+                tmpFile = Comune.GetDORSARIORandomFileName();
             }
             // The bytes are decoded with the system default code page and re-encoded by
             // WriteAllText, which writes UTF-8 without a BOM. So non-ASCII content is not

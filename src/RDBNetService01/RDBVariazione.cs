@@ -6,14 +6,14 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Security.Principal;
 using NorbeNix;
-using NorbeNix.RDBNetService01.Poller;
-using RDBDataManager;
-using RDBFileUtility;
-using RDBLogger;
+using NorbeNix.DORSARIONetService01.Poller;
+using DORSARIODataManager;
+using DORSARIOFileUtility;
+using DORSARIOLogger;
 
-namespace NorbeNix.RDBNetService01
+namespace NorbeNix.DORSARIONetService01
 {
-	public partial class RDBVariazione : IDisposable
+	public partial class DORSARIOVariazione : IDisposable
 	{
 		/// <summary>
 		/// Turning this on rewrites the file-system and log paths in the property bag. It runs only
@@ -71,17 +71,17 @@ namespace NorbeNix.RDBNetService01
 		private System.Collections.Hashtable TabStati = new System.Collections.Hashtable();
 
 		internal PropertyBag _mPropertyBag = null;
-		internal RDBDataManager.RDBConnection _mConnectDB = null;
-		internal RDBLogger.RDBDiaWriter _logWriter = null;
+		internal DORSARIODataManager.DORSARIOConnection _mConnectDB = null;
+		internal DORSARIOLogger.DORSARIODiaWriter _logWriter = null;
 		internal int _logErrorLevel = 0;
 		internal int _logInfoLevel = 0;
 		internal int _logWarnLevel = 0;
 
 		private System.Collections.Generic.Dictionary<string, string> _cacheCDL = null;
 
-		private RDBLogger.RDBDiaMessage _rtxTraceLog = null;
+		private DORSARIOLogger.DORSARIODiaMessage _rtxTraceLog = null;
 
-		private RDB.WebBudget.Common.WebCommonBaseHelper _v12basehelper = null;
+		private DORSARIO.WebBudget.Common.WebCommonBaseHelper _v12basehelper = null;
 
 		private bool? _trace_var = null;
 		/// <summary>
@@ -106,7 +106,7 @@ namespace NorbeNix.RDBNetService01
 		public event NotifyExecEventHandler AsyncExecutionXLAFeedBack;
 		public event ExportPraticheHandler ExportPratiche;
 
-		public RDBVariazione(NorbeNix.PropertyBag pb, WindowsIdentity pWI, RDBDiaWriter mDiaWriter)
+		public DORSARIOVariazione(NorbeNix.PropertyBag pb, WindowsIdentity pWI, DORSARIODiaWriter mDiaWriter)
 			: this( pb, pWI, mDiaWriter, new FileSystemUtility() )
 		{
 		}
@@ -115,13 +115,13 @@ namespace NorbeNix.RDBNetService01
 		/// This is the only constructor that keeps a file utility. The other constructors leave _fn
 		/// and _fileUtility null and never turn on file navigation.
 		/// </summary>
-		public RDBVariazione(NorbeNix.PropertyBag pb, System.Security.Principal.WindowsIdentity pWI, RDBLogger.RDBDiaWriter mDiaWriter, IFileUtility fileUtility)
+		public DORSARIOVariazione(NorbeNix.PropertyBag pb, System.Security.Principal.WindowsIdentity pWI, DORSARIOLogger.DORSARIODiaWriter mDiaWriter, IFileUtility fileUtility)
 		{
 			_mPropertyBag = pb;
 			_wi = pWI;
 			// The connection always takes its error level from the property bag, even in the
 			// constructors that accept explicit log levels.
-			_mConnectDB = new RDBConnection(this._mPropertyBag[this._mPropertyBag.WEBDBSTRING].ToString(), System.Convert.ToInt32(this._mPropertyBag[this._mPropertyBag.LOG_ERROR_LEVEL]), (string)this._mPropertyBag[this._mPropertyBag.LOG_SQL_PATH]);
+			_mConnectDB = new DORSARIOConnection(this._mPropertyBag[this._mPropertyBag.WEBDBSTRING].ToString(), System.Convert.ToInt32(this._mPropertyBag[this._mPropertyBag.LOG_ERROR_LEVEL]), (string)this._mPropertyBag[this._mPropertyBag.LOG_SQL_PATH]);
 			_logWriter = mDiaWriter;
 			_logErrorLevel = System.Convert.ToInt32(this._mPropertyBag[this._mPropertyBag.LOG_ERROR_LEVEL]);
 			_logWarnLevel = System.Convert.ToInt32(this._mPropertyBag[this._mPropertyBag.LOG_WARN_LEVEL]);
@@ -135,11 +135,11 @@ namespace NorbeNix.RDBNetService01
 			_logWriter.WriteLine( "RDBVarizionie _useFileNavigation is" + UseFileNavigation.ToString() );
 		}
 
-		public RDBVariazione(NorbeNix.PropertyBag pb, RDBLogger.RDBDiaWriter mDiaWriter)
+		public DORSARIOVariazione(NorbeNix.PropertyBag pb, DORSARIOLogger.DORSARIODiaWriter mDiaWriter)
 		{
 			_mPropertyBag = pb;
 			_wi = null;
-			_mConnectDB = new RDBConnection(this._mPropertyBag[this._mPropertyBag.WEBDBSTRING].ToString(), System.Convert.ToInt32(this._mPropertyBag[this._mPropertyBag.LOG_ERROR_LEVEL]), (string)this._mPropertyBag[this._mPropertyBag.LOG_SQL_PATH]);
+			_mConnectDB = new DORSARIOConnection(this._mPropertyBag[this._mPropertyBag.WEBDBSTRING].ToString(), System.Convert.ToInt32(this._mPropertyBag[this._mPropertyBag.LOG_ERROR_LEVEL]), (string)this._mPropertyBag[this._mPropertyBag.LOG_SQL_PATH]);
 			_logWriter = mDiaWriter;
 			_logErrorLevel = System.Convert.ToInt32(this._mPropertyBag[this._mPropertyBag.LOG_ERROR_LEVEL]);
 			_logWarnLevel = System.Convert.ToInt32(this._mPropertyBag[this._mPropertyBag.LOG_WARN_LEVEL]);
@@ -147,11 +147,11 @@ namespace NorbeNix.RDBNetService01
 			TabStati = this._GetTabStati();
 		}
 
-		public RDBVariazione(NorbeNix.PropertyBag pb, System.Security.Principal.WindowsIdentity pWI, RDBLogger.RDBDiaWriter mDiaWriter, int pLogErrorLevel, int pLogWarnLevel, int pLogInfoLevel)
+		public DORSARIOVariazione(NorbeNix.PropertyBag pb, System.Security.Principal.WindowsIdentity pWI, DORSARIOLogger.DORSARIODiaWriter mDiaWriter, int pLogErrorLevel, int pLogWarnLevel, int pLogInfoLevel)
 		{
 			_mPropertyBag = pb;
 			_wi = pWI;
-			_mConnectDB = new RDBConnection(this._mPropertyBag[this._mPropertyBag.WEBDBSTRING].ToString(), System.Convert.ToInt32(this._mPropertyBag[this._mPropertyBag.LOG_ERROR_LEVEL]), (string)this._mPropertyBag[this._mPropertyBag.LOG_SQL_PATH]);
+			_mConnectDB = new DORSARIOConnection(this._mPropertyBag[this._mPropertyBag.WEBDBSTRING].ToString(), System.Convert.ToInt32(this._mPropertyBag[this._mPropertyBag.LOG_ERROR_LEVEL]), (string)this._mPropertyBag[this._mPropertyBag.LOG_SQL_PATH]);
 			_logWriter = mDiaWriter;
 			_logErrorLevel = pLogErrorLevel;
 			_logWarnLevel = pLogWarnLevel;
@@ -159,11 +159,11 @@ namespace NorbeNix.RDBNetService01
 			TabStati = this._GetTabStati();
 		}
 
-		public RDBVariazione(NorbeNix.PropertyBag pb, RDBLogger.RDBDiaWriter mDiaWriter, int pLogErrorLevel, int pLogWarnLevel, int pLogInfoLevel)
+		public DORSARIOVariazione(NorbeNix.PropertyBag pb, DORSARIOLogger.DORSARIODiaWriter mDiaWriter, int pLogErrorLevel, int pLogWarnLevel, int pLogInfoLevel)
 		{
 			_mPropertyBag = pb;
 			_wi = null;
-			_mConnectDB = new RDBConnection(this._mPropertyBag[this._mPropertyBag.WEBDBSTRING].ToString(), System.Convert.ToInt32(this._mPropertyBag[this._mPropertyBag.LOG_ERROR_LEVEL]), (string)this._mPropertyBag[this._mPropertyBag.LOG_SQL_PATH]);
+			_mConnectDB = new DORSARIOConnection(this._mPropertyBag[this._mPropertyBag.WEBDBSTRING].ToString(), System.Convert.ToInt32(this._mPropertyBag[this._mPropertyBag.LOG_ERROR_LEVEL]), (string)this._mPropertyBag[this._mPropertyBag.LOG_SQL_PATH]);
 			_logWriter = mDiaWriter;
 			_logErrorLevel = pLogErrorLevel;
 			_logWarnLevel = pLogWarnLevel;
@@ -186,7 +186,7 @@ namespace NorbeNix.RDBNetService01
 			if (lTable == null || lTable == DBNull.Value)
 				throw new Exception("Tabella non trovata: " + pTable);
 
-			return RDBDataManager.RDBDataUtils.GetDataTable(this._mConnectDB.CurrentDefinition, "SELECT * FROM " + lTable.ToString());
+			return DORSARIODataManager.DORSARIODataUtils.GetDataTable(this._mConnectDB.CurrentDefinition, "SELECT * FROM " + lTable.ToString());
 		}
 
 		/// <summary>
@@ -227,7 +227,7 @@ namespace NorbeNix.RDBNetService01
 			// must check for the empty string.
 			if (!lFlagSuccesso)
 			{
-				this._WriteLog(new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.ERROR, "Creazione Pratica", 0, 1, "Non è stato possibile assegnare un numero pratica: riprovare tra qualche istante."), 0);
+				this._WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.ERROR, "Creazione Pratica", 0, 1, "Non è stato possibile assegnare un numero pratica: riprovare tra qualche istante."), 0);
 				return "";
 			}
 			else
@@ -242,14 +242,14 @@ namespace NorbeNix.RDBNetService01
 		public System.Collections.Hashtable GetReportAbil(string pProfile)
 		{
 			// Under a V12 context the profile argument is not used.
-			if (V12.Common.Helpers.V12CommonHelper._IsV12Context)
+			if (V12CommonHelper._IsV12Context)
 			{
 				return this._GetReportAbilV12();
 			}
 			else
 			{
 				System.Collections.Hashtable lRetVal = new System.Collections.Hashtable();
-				using (RDBPermission.RDBWebPermission lPermission = new RDBPermission.RDBWebPermission(this._mPropertyBag))
+				using (DORSARIOPermission.DORSARIOWebPermission lPermission = new DORSARIOPermission.DORSARIOWebPermission(this._mPropertyBag))
 				{
 					System.Data.IDataReader lRdr = this._mConnectDB.GetDataReader("SELECT * FROM VWRELR WHERE PROFILO IN (" + lPermission.GetProfileSons(pProfile) + ")");
 					while (lRdr.Read())
@@ -271,13 +271,13 @@ namespace NorbeNix.RDBNetService01
 		public System.Collections.ArrayList ElencoModalita(string pProfilo, string pTipologia, string pBanca)
 		{
 			System.Collections.ArrayList lRetVal = new System.Collections.ArrayList();
-			if (V12.Common.Helpers.V12CommonHelper._IsV12Context)
+			if (V12CommonHelper._IsV12Context)
 			{
 				lRetVal = _GetElencoModalitaV12(pTipologia, pBanca);
 			}
 			else
 			{
-				using (RDBPermission.RDBWebPermission lPermission = new RDBPermission.RDBWebPermission(this._mPropertyBag))
+				using (DORSARIOPermission.DORSARIOWebPermission lPermission = new DORSARIOPermission.DORSARIOWebPermission(this._mPropertyBag))
 				{
 					// Enabling is inherited: the profile and all its descendant profiles count.
 					string ProfiloSons = lPermission.GetProfileSons(pProfilo);
@@ -392,11 +392,11 @@ namespace NorbeNix.RDBNetService01
 		/// <param name="pParametri">PARAMETRI</param>
 		/// <param name="pUser">UTENTE</param>
 		/// <returns>VALORE DI RITORNO VUOTO IN CASO DI SUCCESSO</returns>
-		public RDBPratica NuovaPratica(string pBanca, string pDescrizione, string pTipologia, string pModalita, string pPeriodoRif, System.Collections.Hashtable pParametri, string pUser)
+		public DORSARIOPratica NuovaPratica(string pBanca, string pDescrizione, string pTipologia, string pModalita, string pPeriodoRif, System.Collections.Hashtable pParametri, string pUser)
         {
             string NumPratica = GetNewNumPratica(pBanca);
 			if (TraceVar)
-				RDBDataManager.RDBDataUtils.TRACE_SPOT(this._mPropertyBag[this._mPropertyBag.WEBDBSTRING].ToString(), new string[] { NumPratica, "START CREAZIONE" });
+				DORSARIODataManager.DORSARIODataUtils.TRACE_SPOT(this._mPropertyBag[this._mPropertyBag.WEBDBSTRING].ToString(), new string[] { NumPratica, "START CREAZIONE" });
 
             if (string.IsNullOrEmpty(NumPratica))
 				throw new Exception("Impossibile assegnare un numero pratica");
@@ -407,7 +407,7 @@ namespace NorbeNix.RDBNetService01
 				throw new Exception( ret );
 			else
 			{
-				// Type "C" cases are saved but return null instead of an RDBPratica, so callers
+				// Type "C" cases are saved but return null instead of an DORSARIOPratica, so callers
 				// must handle null. Only type "M" can send the creation e-mail.
 				if( pTipologia == "C" )
 				{
@@ -429,10 +429,10 @@ namespace NorbeNix.RDBNetService01
 
 			// Convert.ToInt32 throws if the bank code is not numeric, and this happens after the
 			// case has already been saved.
-			return new RDBPratica( this, Convert.ToInt32( pBanca ), NumPratica );
+			return new DORSARIOPratica( this, Convert.ToInt32( pBanca ), NumPratica );
 		}
 
-		public RDBPratica NuovaPratica(string pBanca, string pDescrizione, string pTipologia, string pPeriodoRif, System.Collections.Hashtable pParametri, string pUser)
+		public DORSARIOPratica NuovaPratica(string pBanca, string pDescrizione, string pTipologia, string pPeriodoRif, System.Collections.Hashtable pParametri, string pUser)
         {
 			// The default modality is the one whose P_MODALITA, as trimmed text, equals the
 			// MODALITA_DEFAULT system option, restricted to the requested type.
@@ -458,7 +458,7 @@ namespace NorbeNix.RDBNetService01
 				throw new Exception("Impossibile assegnare un numero pratica");
 
 			if (TraceVar)
-				RDBDataManager.RDBDataUtils.TRACE_SPOT(this._mPropertyBag[this._mPropertyBag.WEBDBSTRING].ToString(), new string[] { NumPratica, "START CREAZIONE" });
+				DORSARIODataManager.DORSARIODataUtils.TRACE_SPOT(this._mPropertyBag[this._mPropertyBag.WEBDBSTRING].ToString(), new string[] { NumPratica, "START CREAZIONE" });
 
 			string ret = _salvaPraticaReport(pBanca, NumPratica, pDescrizione, pTipologia, lModalitaDefault, pPeriodoRif, pParametri, pUser);
 
@@ -481,12 +481,12 @@ namespace NorbeNix.RDBNetService01
 				}
 			}
 
-			return new RDBPratica(this, Convert.ToInt32(pBanca), NumPratica);
+			return new DORSARIOPratica(this, Convert.ToInt32(pBanca), NumPratica);
         }
 
 		private void _sendNewPrtMail(string pBanca, string pCodPratica, string pPeriodoRif, System.Collections.Hashtable pParametri, string pUser, WOption mOption)
         {
-			this._WriteLog(new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.ERROR,
+			this._WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.ERROR,
 						  "_sendNewPrtMail", 0, 1, "Invio mail"), 0);
 
 			try
@@ -537,7 +537,7 @@ namespace NorbeNix.RDBNetService01
 					// logged by the inner handler.
 					if (mOption.ExistOption(mOption.TIPO_BANCA, int.Parse(pBanca).ToString("####"), mOption.OPTION_VARIAZIONI_BUDGET, "MAIL_NEWPRT_TO"))
 					{
-						NorbeNix.RDBSendMail.RDBSendMail adp = new NorbeNix.RDBSendMail.RDBSendMail();
+						NorbeNix.DORSARIOSendMail.DORSARIOSendMail adp = new NorbeNix.DORSARIOSendMail.DORSARIOSendMail();
 
 						toRec = mOption.GetOption(mOption.TIPO_BANCA, int.Parse(pBanca).ToString("####"), mOption.OPTION_VARIAZIONI_BUDGET, "MAIL_NEWPRT_TO");
 
@@ -555,19 +555,19 @@ namespace NorbeNix.RDBNetService01
 					}
 					else
 					{
-						this._WriteLog(new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.ERROR,
+						this._WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.ERROR,
 							  "Invio e-mail creazione pratica ", 0, 1, "Non è stato possibile inviare la mail. Utenti dest. non censiti."), 0);
 					}
 				}
 				catch (Exception ex)
 				{
-					this._WriteLog(new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.ERROR,
+					this._WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.ERROR,
 						"Invio e-mail creazione pratica ", 0, 1, ex, "Non è stato possibile inviare la e-mail. Errore:" + (ex.InnerException ?? ex).Message), 0);
 				}
 			}
 			catch (Exception ex2)
             {
-				this._WriteLog(new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.ERROR,
+				this._WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.ERROR,
 					  "Errore in gestione e-mail", 0, 1, ex2, "Non è stato possibile inviare la e-mail. Errore:" + (ex2.InnerException ?? ex2).Message), 0);
 			}
         }
@@ -589,7 +589,7 @@ namespace NorbeNix.RDBNetService01
 			{
 				if (mOption.ExistOption(mOption.TIPO_BANCA, int.Parse(pBanca).ToString("####"), mOption.OPTION_VARIAZIONI_BUDGET, "MAIL_NEWPRT_TO"))
 				{
-					NorbeNix.RDBSendMail.RDBSendMail adp = new NorbeNix.RDBSendMail.RDBSendMail();
+					NorbeNix.DORSARIOSendMail.DORSARIOSendMail adp = new NorbeNix.DORSARIOSendMail.DORSARIOSendMail();
 
 					toRec = mOption.GetOption(mOption.TIPO_BANCA, int.Parse(pBanca).ToString("####"), mOption.OPTION_VARIAZIONI_BUDGET, "MAIL_NEWPRT_TO");
 
@@ -605,13 +605,13 @@ namespace NorbeNix.RDBNetService01
 				}
 				else
 				{
-					this._WriteLog(new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.ERROR,
+					this._WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.ERROR,
 						  "Invio e-mail autorizzazione pratica", 0, 1, "Non è stato possibile inviare la mail. Utenti dest. non censiti."), 0);
 				}
 			}
 			catch (Exception ex)
 			{
-				this._WriteLog(new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.ERROR,
+				this._WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.ERROR,
 					"Invio e-mail autorizzazione pratica", 0, 1, ex, "Non è stato possibile inviare la e-mail. Errore:" + (ex.InnerException ?? ex).Message), 0);
 			}
 		}
@@ -632,8 +632,8 @@ namespace NorbeNix.RDBNetService01
 		{
 			try
 			{
-				RDBPratica p = new RDBPratica(this, Convert.ToInt32(pBanca), pCodPratica);
-				RDBPraticaFase fase = p.GetFase();
+				DORSARIOPratica p = new DORSARIOPratica(this, Convert.ToInt32(pBanca), pCodPratica);
+				DORSARIOPraticaFase fase = p.GetFase();
 				string lNewFase = "";
 				// With no current phase, the first one is started. With a closed current phase,
 				// the next one after it is started. A phase that is still open leaves everything
@@ -659,23 +659,23 @@ namespace NorbeNix.RDBNetService01
 			}
 			catch (Exception ex)
 			{
-				this._WriteLog(new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.ERROR,
+				this._WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.ERROR,
 					  "Attiva fase", 0, 1, ex, "Errore imprevisto in attivazione fase: " + ex.Message), 0);
 				// The error is logged and then rethrown, so callers still see the failure.
 				throw ex;
 			}
 		}
 
-		private void _AttivaFase(RDBPratica pPratica, string pCodFase, string pUser, bool pForceNoExec)
+		private void _AttivaFase(DORSARIOPratica pPratica, string pCodFase, string pUser, bool pForceNoExec)
 		{
-			RDBPraticaFase fase = pPratica.GetFase(pCodFase);
+			DORSARIOPraticaFase fase = pPratica.GetFase(pCodFase);
 
 			// Every non-"V" report is marked to run, with history, before any report is executed.
 			// A batch run that reads the states of its sibling reports therefore finds them all
 			// already queued.
 			for (int i = 0; i < fase.ReportsAll.Count; i++)
 			{
-				RDBPraticaReport r = (RDBPraticaReport)fase.ReportsAll.GetByIndex(i);
+				DORSARIOPraticaReport r = (DORSARIOPraticaReport)fase.ReportsAll.GetByIndex(i);
 				// These calls use DaEseguire, never Terminato, so they do not re-enter AttivaFase.
 				if (r.Tipologia != "V")
 					AggiornaStatoReport(pPratica.Banca.ToString(), pPratica.CodPratica, r.PReport.ToString(), StatiReport.DaEseguire, pUser, true, false);
@@ -685,7 +685,7 @@ namespace NorbeNix.RDBNetService01
 			{
 				foreach (DictionaryEntry lRep in fase.ReportsAll)
 				{
-					RDBPraticaReport r = (RDBPraticaReport)lRep.Value;
+					DORSARIOPraticaReport r = (DORSARIOPraticaReport)lRep.Value;
 					// Automatic ("A") cases run every non-"V" report. Manual ("M") cases run only
 					// "P" reports that are not flagged as manual. Other case types run nothing.
 					if (((pPratica.TipoPratica == "A") && (r.Tipologia != "V"))
@@ -712,7 +712,7 @@ namespace NorbeNix.RDBNetService01
 			AggiornaStatoReport(pBanca, pCodPratica, pReport, pStato, pUser, pDescri, pUpdateHistory, pUpdateVersione, true, "");
 		}
 
-		public void AggiornaStatoReport(string pBanca, string pCodPratica, string pReport, StatiReport pStato, string pUser, string pDescri, bool pUpdateHistory, bool pUpdateVersione, RDBDiaMessage MessageLogReference)
+		public void AggiornaStatoReport(string pBanca, string pCodPratica, string pReport, StatiReport pStato, string pUser, string pDescri, bool pUpdateHistory, bool pUpdateVersione, DORSARIODiaMessage MessageLogReference)
 		{
 			AggiornaStatoReport(pBanca, pCodPratica, pReport, pStato, pUser, pDescri, pUpdateHistory, pUpdateVersione, true, "", MessageLogReference);
 		}
@@ -730,7 +730,7 @@ namespace NorbeNix.RDBNetService01
 			AggiornaStatoReport(pBanca, pCodPratica, pReport, pStato, pUser, pDescri, pUpdateHistory, pUpdateVersione, pUpdateStatoPrt, pVersRipristinata, null);
 		}
 
-		public void AggiornaStatoReport(string pBanca, string pCodPratica, string pReport, StatiReport pStato, string pUser, string pDescri, bool pUpdateHistory, bool pUpdateVersione, bool pUpdateStatoPrt, string pVersRipristinata, RDBDiaMessage MessageLogReference=null)
+		public void AggiornaStatoReport(string pBanca, string pCodPratica, string pReport, StatiReport pStato, string pUser, string pDescri, bool pUpdateHistory, bool pUpdateVersione, bool pUpdateStatoPrt, string pVersRipristinata, DORSARIODiaMessage MessageLogReference=null)
 		{
 			try
 			{
@@ -772,7 +772,7 @@ namespace NorbeNix.RDBNetService01
 			}
 			catch (Exception ex)
 			{
-				this._WriteLog(new RDBDiaMessage(RDBMessageType.RDBMessageTypeEnum.ERROR,
+				this._WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.ERROR,
 					  "Aggiorna stato report", 0, 1, ex, "Errore imprevisto in aggiornamento stato report (BANCA,COD_PRATICA,P_REPORT,STATO)=(" + pBanca + "," + pCodPratica + "," + pReport.ToString() + "," + Convert.ToInt32(pStato).ToString() + ") : " + ex.Message), 0);
 				throw ex;
 			}

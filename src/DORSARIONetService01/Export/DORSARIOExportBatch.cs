@@ -5,8 +5,8 @@ using System.IO;
 using System.Data;
 using System.Data.SqlClient;
 using NorbeNix.DORSARIOSendMail ;
-using NorbeNix.DORSARIODataManager;
-using NorbeNix.DORSARIOLogger;
+using DORSARIODataManager;
+using DORSARIOLogger;
 using NorbeNix.DORSARIOWebLibrary;
 
 namespace NorbeNix.DORSARIONetService01.Export

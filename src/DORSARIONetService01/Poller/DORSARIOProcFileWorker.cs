@@ -12,32 +12,20 @@ using DORSARIOLogger;
 using NorbeNix;
 using DORSARIONetService;
 using System.Security.Cryptography;
-using DORSARIOComune;
 using DORSARIOFileInOut;
-using DORSARIOConfigManager;
 using NorbeNix.DORSARIOSendMail;
 using DORSARIOMultiThreading;
 using DORSARIOPackageManager;
-using RDBXLWRFFormatter;
-using WinPackageManager;
-using DORSARIORtxNet;
 using DorsarioWebUseCalc;
-using DORSARIOReporting;
 using NorbeNix.DORSARIOWebLibrary;
 using System.Security.Principal;
 using System.Linq;
-using DORSARIODataServiceManager;
 using DORSARIOStructManager;
 using DORSARIO.WebBudget.Common;
 using DORSARIO.Proxy;
-using DORSARIO.Proxy.Unit.V12Consumer;
 using DORSARIO.WebBdgVar.Common;
-using DORSARIO.BudgetAndVar.Common;
 using DORSARIOFileUtility;
-using DORSARIO.Proxy.Unit;
-using DORSARIO.BudgetAndVar.Common.DeepAnalysis;
 using DORSARIO.WebShell;
-using DORSARIOVariazioni;
 
 namespace NorbeNix.DORSARIONetService01.Poller
 {
@@ -877,7 +865,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 
 					//wait for workers end
 					_controller.StopAtEnd = true;
-                    if (_controller.State != Controller.StateEnum.NotStarted)
+                    if (_controller.State != Controller.StateEnum.Undefined)
                         while (_controller.State != Controller.StateEnum.Ended)
                             System.Threading.Thread.Sleep(5);
                     else
@@ -2481,10 +2469,10 @@ namespace NorbeNix.DORSARIONetService01.Poller
                                 // InTratto counts as finished. A new in-progress state added to
                                 // StatiPratica must also be listed here, or its cases will be
                                 // freed from the parallelism slot too early.
-                                if (idStato != (int)DORSARIOVariazione.StatiPratica.InEsecuzione
-                                        && idStato != (int)DORSARIOVariazione.StatiPratica.DaTrattare
+                                if (idStato != (int)DORSARIOVariazione.StatiPratica.InLavorazione
+                                        && idStato != (int)DORSARIOVariazione.StatiPratica.NonDefinito
                                         && idStato != (int)DORSARIOVariazione.StatiPratica.DaAutorizzare
-										&& idStato != (int)DORSARIOVariazione.StatiPratica.InTratto
+										&& idStato != (int)DORSARIOVariazione.StatiPratica.AutorizzataInLavorazione
                                         ) 
                                 {
                                     if (!_KeysToRemove.Contains(de.Key))

@@ -1,9 +1,9 @@
-namespace NorbeNix.RDBNetService01.Export
+namespace NorbeNix.DORSARIONetService01.Export
 {
 	/// <summary>
 	/// Set di parametri da utilizzare per l'inizializzazione della classe.
 	/// </summary>
-	public struct RDBInitParam
+	public struct DORSARIOInitParam
 	{
 		/// <summary>
 		/// La stringa di connessione di default,

@@ -1,0 +1,12 @@
+using System;
+
+namespace DORSARIONetService
+{
+    public class Program
+    {
+        public static int Main(string[] args)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

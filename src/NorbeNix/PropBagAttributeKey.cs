@@ -1,0 +1,13 @@
+using System;
+
+namespace NorbeNix
+{
+    /// <summary>Attributes of a PropertyBag key that GetKeyForAttribute can resolve.</summary>
+    public class PropBagAttributeKey
+    {
+        public enum Key
+        {
+            NAME
+        }
+    }
+}

@@ -19,9 +19,9 @@ namespace NorbeNix.DORSARIONetService01.Tests
             Folder = Path.Combine(Path.GetTempPath(), "dorsario-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Folder, "RTXTempFiles"));
             ConnString = "Data Source=" + Path.Combine(Folder, "dorsario.db");
-            string schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Database", "schema.sql"));
-            foreach (string batch in Regex.Split(schema, @"^GO\s*$", RegexOptions.Multiline))
-                Execute(batch);
+            foreach (string file in new[] { "schema.sql", "sample.sql" })
+                foreach (string batch in Regex.Split(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Database", file)), @"^GO\s*$", RegexOptions.Multiline))
+                    Execute(batch);
             foreach (string key in new[] { "WEBDBSTRING", "VARIAZIONIDBSTRING", "CLIENTEDBSTRING", "CONSUNTIVIDBSTRING", "DOMDBSTRING", "RICANADBSTRING" })
                 Config(key, ConnString);
             Config("INSTALLAZIONE", "1");

@@ -51,6 +51,16 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 return cn.GetSingleValue(pSql, pParams);
         }
 
+        /// <summary>The first column of every row, joined with ','.</summary>
+        public string Column(string pSql, params System.Data.SqlClient.SqlParameter[] pParams)
+        {
+            System.Collections.Generic.List<string> values = new System.Collections.Generic.List<string>();
+            using (DORSARIOConnection cn = new DORSARIOConnection(ConnString))
+            using (System.Data.IDataReader dr = cn.GetDataReader(pSql, pParams))
+                while (dr.Read()) values.Add(Convert.ToString(dr.GetValue(0)).Trim());
+            return string.Join(",", values);
+        }
+
         public void Config(string pKey, string pValue)
         {
             Execute("DELETE FROM RWDCFG WHERE CHIAVE=@K; INSERT INTO RWDCFG (CHIAVE, VALORE) VALUES (@K, @V)",

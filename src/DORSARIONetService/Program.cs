@@ -1,12 +1,79 @@
 using System;
+using System.Configuration;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using DORSARIOLogger;
+using DORSARIOMultiThreading;
+using NorbeNix;
+using NorbeNix.DORSARIONetService01.Export;
+using NorbeNix.DORSARIONetService01.Poller;
 
 namespace DORSARIONetService
 {
+    /// <summary>
+    /// The start of the services, configured by App.config:
+    /// "DORSARIONetService01.exe &lt;input file&gt; …" runs the automatic variations worker on each file in turn;
+    /// "DORSARIONetService01.exe export" and "… delete" run the export batch.
+    /// The exit code is 0 when every run ended well, 1 otherwise.
+    /// </summary>
     public class Program
     {
         public static int Main(string[] args)
         {
-            throw new NotImplementedException();
+            if (args.Length == 0)
+            {
+                Console.Error.WriteLine("Uso: DORSARIONetService01.exe <file di input> ... | export | delete");
+                return 1;
+            }
+            if (args[0] == "export" || args[0] == "delete")
+                return _ExportBatch(args[0] == "export");
+
+            PropertyBag bag = new PropertyBag(ConfigurationManager.AppSettings["ConfigConnectionString"], ConfigurationManager.AppSettings["ConfigTable"]);
+            DORSARIODiaWriter writer = new DORSARIODiaWriter(ConfigurationManager.AppSettings["LogFile"]);
+            int exitCode = 0;
+            foreach (string file in args)
+                if (!_Run(new DORSARIOProcFileWorker(file, bag, writer, new StringBuilder(ConfigurationManager.AppSettings["WorkerParameters"]))))
+                    exitCode = 1;
+            return exitCode;
+        }
+
+        /// <summary>Runs the worker on a thread of its own, printing its messages; true when it ends done.</summary>
+        private static bool _Run(DORSARIOProcFileWorker pWorker)
+        {
+            bool done = false;
+            ManualResetEvent end = new ManualResetEvent(false);
+            pWorker.Message += (s, e) => Console.WriteLine(e.Message);
+            pWorker.Done += (s, e) => { done = true; end.Set(); };
+            pWorker.Canceled += (s, e) => end.Set();
+            pWorker.Error += (s, e) => { Console.Error.WriteLine(e.ThreadError); end.Set(); };
+            new Thread(pWorker.Elabora).Start();
+            end.WaitOne();
+            return done;
+        }
+
+        /// <summary>
+        /// Runs the export batch with the parameters of App.config: every field of DORSARIOInitParam
+        /// is read from the key "Export.&lt;field&gt;", the connection from the service's own keys.
+        /// </summary>
+        private static int _ExportBatch(bool pExport)
+        {
+            object param = new DORSARIOInitParam();
+            foreach (FieldInfo field in typeof(DORSARIOInitParam).GetFields())
+            {
+                string value = ConfigurationManager.AppSettings["Export." + field.Name] ?? "";
+                field.SetValue(param, field.FieldType == typeof(bool) ? (object)(value == "S") : value);
+            }
+            DORSARIOInitParam init = (DORSARIOInitParam)param;
+            init.ConnString = ConfigurationManager.AppSettings["ConfigConnectionString"];
+            init.TableConfig = ConfigurationManager.AppSettings["ConfigTable"];
+            init.LogFile = ConfigurationManager.AppSettings["LogFile"];
+            DORSARIOExportBatch batch = new DORSARIOExportBatch(init);
+            if (pExport)
+                batch.Export();
+            else
+                batch.Delete();
+            return 0;
         }
     }
 }

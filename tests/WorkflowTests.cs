@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -39,7 +40,10 @@ namespace NorbeNix.DORSARIONetService01.Tests
         {
             using (TestDatabase db = new TestDatabase())
             {
-                DORSARIOVariazione var = new DORSARIOVariazione(db.Bag(), null, new DORSARIOLogger.DORSARIODiaWriter(db.Folder));
+                // As the poller's Controller joins it: a file utility, the feedback of the reports run in the background.
+                DORSARIOVariazione var = new DORSARIOVariazione(db.Bag(), null, new DORSARIOLogger.DORSARIODiaWriter(db.Folder), new DORSARIOFileUtility.FileSystemUtility());
+                int feedbacks = 0;
+                var.AsyncExecutionFeedBack += (s, run) => Interlocked.Increment(ref feedbacks);
                 Hashtable pars = new Hashtable { { "PTFCED", "P000000001\u0002Uno" }, { "PTFRIC", "P000000002\u0002Due" }, { "NDG", "0000000000000001\u0002ROSSI" } };
                 DORSARIOPratica prt = var.NuovaPratica("1", "Prova", "A", "AUTO", "202612", pars, "OPERATORE");
 
@@ -47,6 +51,11 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 Assert.Equal("7", WaitFor(db, "SELECT STATO_PRATICA FROM VWAPRT", "7"));
                 // Each report went to be run, ran and ended, the second only after the first.
                 Assert.Equal("1:0,1:1,1:2,2:0,2:1,2:2", WaitFor(db, "SELECT CAST(P_REPORT AS VARCHAR(5)) + ':' + CAST(STATO_PROCESSO AS VARCHAR(5)) FROM VWAStatoProcessi ORDER BY COUNTER", "1:0,1:1,1:2,2:0,2:1,2:2"));
+                Assert.Equal(2, feedbacks);
+                // The history of a report tells its activities, by user; the closing makes a new version.
+                ArrayList history = var.GetHistory("1", prt.CodPratica, "1");
+                Assert.Equal("apertura/OPERATORE/0,modifica/RDBAUTOMATICO/0,chiusura/RDBAUTOMATICO/1",
+                    string.Join(",", history.Cast<string[]>().Select(h => h[3] + "/" + h[2] + "/" + h[5])));
             }
         }
     
@@ -180,6 +189,29 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 DORSARIOApplicationException ex = Assert.Throws<DORSARIOApplicationException>(
                     () => var.EseguiReportBatch(prt, fase, new DORSARIOPratica(var, 1, prt.CodPratica).GetFase("ISTR").GetReport(1), "OPERATORE", true));
                 Assert.Equal(2, ex.Code);
+            }
+        }
+    
+        [Fact]
+        public void ASubPraticaIsActivatedAndRunsItsPhase()
+        {
+            using (TestDatabase db = new TestDatabase())
+            {
+                db.Option("S", "SYSTEM", "VARIAZIONI_BUDGET", "SOTTOPRATICA_CAMPO_UDV", "CAMPO_R2");
+                db.Execute("INSERT INTO VWDFasi (P_FASE, FASE, DESCRIZIONE) VALUES (3, 'SPVAL', 'Validazione sottopratica');"
+                    + "INSERT INTO VWDReport (P_REPORT, TIPO_REPORT, NOME_REPORT, TIPOLOGIA, DESCRIZIONE, FLAG_MANUALE, NUM_BUDGET) VALUES (3, 'U', 'VALIDASP', 'P', 'Validazione sottopratica', 'N', '1');"
+                    + "INSERT INTO VWDFasiReport (P_FASE, P_REPORT, PROGRESSIVO) VALUES (3, 3, 1);"
+                    + "INSERT INTO VWDModalitaFasiSottoPratica (P_MODALITA, P_FASE, PROGRESSIVO) VALUES (1, 3, 1)");
+                DORSARIOVariazione var = Variazione(db);
+                DORSARIOPratica prt = Finished(db, var, "A", "AUTO");
+                Assert.Equal(new ArrayList { "SPVAL" }, var.getFasiSottopratica(1, prt.CodPratica));
+                Assert.Equal("1:2:7", db.Column("SELECT CAST(SOTTOPRATICA AS VARCHAR(2)) + ':' + STATO_SOTTOPRATICA + ':' + STATO_PRATICA FROM VWAPRT"));
+
+                // The activation copies the sub-pratica's phase into the pratica and runs it.
+                Assert.True(var.AttivaSottoPratica(prt, "OPERATORE"));
+                Assert.Equal("ISTR,VALID,SPVAL", db.Column("SELECT FASE FROM VWAPRA ORDER BY PROGRESSIVO"));
+                Assert.Equal("3:0,3:1,3:2", WaitFor(db, "SELECT CAST(P_REPORT AS VARCHAR(5)) + ':' + CAST(STATO_PROCESSO AS VARCHAR(5)) FROM VWAStatoProcessi WHERE P_REPORT=3 ORDER BY COUNTER", "3:0,3:1,3:2"));
+                Assert.Equal("7", WaitFor(db, "SELECT STATO_PRATICA FROM VWAPRT", "7"));
             }
         }
     }

@@ -754,6 +754,7 @@ namespace NorbeNix.DORSARIONetService01 {
                         pBanca.ToString() + "§" + pFiltro.TipoEntita + "§" + pFiltro.PuntoDiVista + "§" + pFiltro.ValoreFiltro + "§" + pFiltro.Livello;
           if ( prebufferProfili.ContainsKey( codKey ) ) {
             // ho gia caricato una valutazione simile, faccio un insert nella tabella degli abilitati per coprire il valore dell'abilitazione corrente
+            objBulk.Flush();
             _variazione._mConnectDB.ExecuteSql( "INSERT INTO " + tmpNameAb + " SELECT @PARAMETRO as PARAMETRO, TIPO_ENTITA, PUNTO_DI_VISTA, COD_ENTITA, VAL_PARAMETRO FROM " + tmpNameAb + " WHERE PARAMETRO=@PARAMETRO_ORIG",
               new SqlParameter( "@PARAMETRO", pFiltro.Parametro ), new SqlParameter( "@PARAMETRO_ORIG", prebufferProfili[ codKey ] ) );
           } else {
@@ -783,6 +784,7 @@ namespace NorbeNix.DORSARIONetService01 {
                         pBanca.ToString() + "§" + pFiltro.TipoEntita + "§" + pFiltro.PuntoDiVista + "§" + pFiltro.ValoreFiltro + "§" + pFiltro.Livello;
           if ( prebufferProfili.ContainsKey( UIDFilter ) ) {
             // ho gia caricato una valutazione simile, faccio un insert nella tabella degli abilitati per coprire il valore dell'abilitazione corrente
+            objBulk.Flush();
             _variazione._mConnectDB.ExecuteSql( "INSERT INTO " + tmpName + " SELECT @PARAMETRO as PARAMETRO, TIPO_ENTITA, PUNTO_DI_VISTA, COD_ENTITA, VAL_PARAMETRO FROM " + tmpName + " WHERE PARAMETRO=@PARAMETRO_ORIG",
               new SqlParameter( "@PARAMETRO", pFiltro.Parametro ), new SqlParameter( "@PARAMETRO_ORIG", prebufferProfili[ UIDFilter ] ) );
           } else {

@@ -56,14 +56,19 @@ namespace DORSARIOPermission
         }
 
         /// <summary>
-        /// The entities the user may see for a parameter of a report; a user enabled to no entity of
-        /// the type and point of view is refused with code 1.
+        /// The entities the user may see for a parameter of a report, under the entity pCodEntita
+        /// when one is given (entities are not nested here: that entity alone); a user enabled to no
+        /// entity of the type and point of view is refused with code 1.
         /// </summary>
         public ArrayList GetUserParamPermission(string pUser, string pInstallazione, string pBanca, string pTipoEntita, string pParametro,
             string pPuntoDiVista, string pCodEntita, int pLivello, bool pCheckAbil)
         {
             ArrayList structures = GetUserParamPermission(pUser, pInstallazione, pBanca, pTipoEntita, pPuntoDiVista, pCheckAbil);
-            if (pCheckAbil && ((DORSARIOStrutture)structures[0]).Elementi.Count == 0)
+            Hashtable elements = ((DORSARIOStrutture)structures[0]).Elementi;
+            if (!string.IsNullOrEmpty(pCodEntita))
+                foreach (object key in new ArrayList(elements.Keys))
+                    if (key.ToString() != pCodEntita.Trim()) elements.Remove(key);
+            if (pCheckAbil && elements.Count == 0)
                 throw new DORSARIOApplicationException(GetType(), 1, "Utente " + pUser + " non abilitato al parametro " + pParametro);
             return structures;
         }

@@ -12,7 +12,8 @@ namespace DORSARIODataManager
     /// DORSARIODBProvider (default System.Data.SqlClient); callers pass SqlParameter objects.
     /// Every command opens its own physical connection, as a pooled SQL Server connection would,
     /// unless ForceSameConnection is set or a transaction is open: then one session is kept, so that
-    /// #temp tables and prepared commands survive between calls, until CloseConnection.
+    /// #temp tables and prepared commands survive between calls. Releasing ForceSameConnection
+    /// leaves the session to the readers still open on it; CloseConnection ends every session.
     /// SQL text is written to the SQL log when the level is 3 or more, a failed command with its
     /// error when the level is 1 or more.
     /// </summary>
@@ -21,6 +22,7 @@ namespace DORSARIODataManager
         private readonly DbProviderFactory _factory;
         private readonly RDBDBDefinition _definition;
         private DbConnection _session;
+        private readonly System.Collections.Generic.List<DbConnection> _released = new System.Collections.Generic.List<DbConnection>();
         private DbTransaction _transaction;
         private bool _forceSameConnection;
         private string _database;
@@ -47,7 +49,7 @@ namespace DORSARIODataManager
         public bool ForceSameConnection
         {
             get { return _forceSameConnection; }
-            set { _forceSameConnection = value; if (!value && _transaction == null) _CloseSession(); }
+            set { _forceSameConnection = value; if (!value && _transaction == null) _ReleaseSession(); }
         }
 
         /// <summary>The database the next commands work on; null keeps the one of the connection string.</summary>
@@ -210,20 +212,22 @@ namespace DORSARIODataManager
         {
             _transaction.Dispose();
             _transaction = null;
-            if (!_forceSameConnection) _CloseSession();
+            if (!_forceSameConnection) _ReleaseSession();
         }
 
-        private void _CloseSession()
+        private void _ReleaseSession()
         {
-            if (_session != null) _session.Dispose();
+            if (_session != null) _released.Add(_session);
             _session = null;
         }
 
-        /// <summary>Ends the kept session, and with it the #temp tables.</summary>
+        /// <summary>Ends the kept sessions, and with them the #temp tables.</summary>
         public void CloseConnection()
         {
             if (_transaction != null) Rollback();
-            _CloseSession();
+            _ReleaseSession();
+            foreach (DbConnection session in _released) session.Dispose();
+            _released.Clear();
         }
 
         public void Dispose()

@@ -557,3 +557,13 @@ BEGIN
     SELECT RIGHT('0000000000' + CAST(ULTIMO_NUMERO AS VARCHAR(10)), 10) AS NUMPRATICA FROM VWANUMPRATICA WHERE BANCA = @BANCA
     COMMIT
 END
+GO
+
+-- V12 web platform (stand-in): the documents of the reports by version (TIPO_DOCUMENTO 'R' the
+-- report, 'P' its package), saved to the file system when a report runs in a V12 context.
+CREATE TABLE VWDReportDocumenti (
+    P_REPORT INT,
+    VERSIONE INT,
+    TIPO_DOCUMENTO CHAR(1),
+    DOCUMENTO VARCHAR(8000)
+);

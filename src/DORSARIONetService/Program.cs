@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -28,6 +29,17 @@ namespace DORSARIONetService
             }
             if (args[0] == "export" || args[0] == "delete")
                 return _ExportBatch(args[0] == "export");
+            if (args[0] == "--v12")
+            {
+                // "--v12 <input file> …": the worker in the V12 automatic context, on the V12 platform's
+                // configuration V12Config of the file V12CNFGConnString, for the application V12Application.
+                int v12ExitCode = 0;
+                foreach (string file in args.Skip(1))
+                    if (!_Run(new DORSARIOProcFileWorker(file, new StringBuilder(ConfigurationManager.AppSettings["WorkerParameters"]),
+                        new[] { "V12Config", "V12CNFGConnString", "V12Application" }.ToDictionary(k => k, k => ConfigurationManager.AppSettings[k]))))
+                        v12ExitCode = 1;
+                return v12ExitCode;
+            }
 
             PropertyBag bag = new PropertyBag(ConfigurationManager.AppSettings["ConfigConnectionString"], ConfigurationManager.AppSettings["ConfigTable"]);
             DORSARIODiaWriter writer = new DORSARIODiaWriter(ConfigurationManager.AppSettings["LogFile"]);

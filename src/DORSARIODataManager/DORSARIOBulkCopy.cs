@@ -7,8 +7,9 @@ using System.Text;
 namespace DORSARIODataManager
 {
     /// <summary>
-    /// Loads rows into a table of a connection in batches of multi-row INSERTs. The rows are given
-    /// with the values of every column of the table, in the table's order.
+    /// Loads rows into a table of a connection in batches of multi-row INSERTs. As SqlBulkCopy
+    /// without column mappings, the values of a row go to the table's columns by position; columns
+    /// past the row's values stay NULL.
     /// </summary>
     public class DORSARIOBulkCopy : IDisposable
     {
@@ -26,6 +27,7 @@ namespace DORSARIODataManager
         private readonly string _table;
         private readonly int _batchSize;
         private readonly List<object[]> _rows = new List<object[]>();
+        private List<string> _columns;
 
         public DORSARIOBulkCopy(DORSARIOConnection pTarget, string pTable, int pBatchSize, bool pForceSameConnection)
         {
@@ -52,12 +54,18 @@ namespace DORSARIODataManager
         /// <summary>Writes the rows added so far.</summary>
         public void Flush()
         {
+            if (_columns == null && _rows.Count > 0)
+            {
+                _columns = new List<string>();
+                using (IDataReader dr = _target.GetDataReader("SELECT TOP 0 * FROM " + _table))
+                    for (int i = 0; i < dr.FieldCount; i++) _columns.Add(dr.GetName(i));
+            }
             int start = 0;
             while (start < _rows.Count)
             {
                 int columns = Math.Max(1, _rows[start].Length);
                 int count = Math.Min(Math.Min(MaxRowsPerInsert, MaxParamsPerInsert / columns), _rows.Count - start);
-                StringBuilder sql = new StringBuilder("INSERT INTO " + _table + " VALUES ");
+                StringBuilder sql = new StringBuilder("INSERT INTO " + _table + " (" + string.Join(",", _columns.GetRange(0, Math.Min(columns, _columns.Count))) + ") VALUES ");
                 List<SqlParameter> pars = new List<SqlParameter>();
                 for (int r = 0; r < count; r++)
                 {

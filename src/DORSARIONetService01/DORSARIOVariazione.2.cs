@@ -448,15 +448,16 @@ namespace NorbeNix.DORSARIONetService01
                     //Leggo il SV
                     string sSV2 = "";
                     if (sModuleSottopraticaActive) sSV2 = ", b.sottopratica";
-                    // The request count and the rejected count are embedded as constants in every
-                    // row, because MakeSV reads them from the first row.
+                    // The count of the requests to export and the rejected count are embedded as
+                    // constants in every row, because MakeSV reads them from the first row and adds
+                    // them up to the count of requests listed.
                     string sSV = string.Format(@"select {2} as TotPratiche, {3} as PraticheScartate, b.stato_pratica{4}, a.* from reaudv a " + Environment.NewLine
                         + "inner join {0} b on" + Environment.NewLine
                         + "a.banca=b.banca and" + Environment.NewLine
                         + "a.{1}=b.cod_pratica " + Environment.NewLine
                         + "where " + Environment.NewLine
                         + "a.num_budget in (select items from DORSARIOSplitNumBudget(b.num_budget, ',')) ",
-                        TempPratica, campoCodPratica, pPratiche.Length, pScartate.Count, sSV2);
+                        TempPratica, campoCodPratica, pPratiche.Length - pScartate.Count, pScartate.Count, sSV2);
                     if (sModuleSottopraticaActive)
                         {
                         // A sub-request in state 4 that already has an export date is excluded,

@@ -12,6 +12,15 @@ namespace NorbeNix.DORSARIONetService01.Tests
     {
         private static readonly string _Today = DateTime.Now.ToString("yyyyMMdd");
 
+        /// <summary>The pratica codes of the variations are entities of type '99', in column CAMPO_R1 of REAUDV.</summary>
+        private static TestDatabase _Database()
+        {
+            TestDatabase db = new TestDatabase();
+            db.Option("S", "SYSTEM", "TE_PRATICA", "VARIAZIONI", "99");
+            db.Execute("INSERT INTO READIML (BANCA, ID_APPLICAZIONE, TIPO_ENTITA, CAMPO_DB) VALUES (1, 'U', '99', 'CAMPO_R1')");
+            return db;
+        }
+
         private static DORSARIOVariazione _Variazione(TestDatabase pDb, PropertyBag pBag)
         {
             return new DORSARIOVariazione(pBag, null, new DORSARIOLogger.DORSARIODiaWriter(pDb.Folder));
@@ -57,7 +66,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
         [Fact]
         public void APraticaIsExportedToSuRuAndSvFiles()
         {
-            using (TestDatabase db = new TestDatabase())
+            using (TestDatabase db = _Database())
             {
                 PropertyBag bag = db.Bag();
                 DORSARIOVariazione var = _Variazione(db, bag);
@@ -96,7 +105,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
         [Fact]
         public void WithFeedKeysTheExportGoesToTheRtxOrCalcEngine()
         {
-            using (TestDatabase db = new TestDatabase())
+            using (TestDatabase db = _Database())
             {
                 // At log level 7 the file fed is kept in RTXTempFiles.
                 db.Config("LOG_ERROR_LEVEL", "7");
@@ -123,7 +132,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
         [Fact]
         public void EsportaPraticheExportsTheListAndRejectsAPraticaInAWrongState()
         {
-            using (TestDatabase db = new TestDatabase())
+            using (TestDatabase db = _Database())
             {
                 // Sub-pratiche on: their UDV rows are marked in CAMPO_R2; pratica 2 has an active one.
                 db.Option("S", "SYSTEM", "VARIAZIONI_BUDGET", "SOTTOPRATICA_CAMPO_UDV", "CAMPO_R2");
@@ -165,7 +174,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
         [Fact]
         public void TheBatchExportsThePraticheSelected()
         {
-            using (TestDatabase db = new TestDatabase())
+            using (TestDatabase db = _Database())
             {
                 foreach (string[] p in new[] { new[] { "1", "0000000001", "7" }, new[] { "1", "0000000002", "6" }, new[] { "1", "0000000003", "1" },
                     new[] { "1", "0000000010", "7" }, new[] { "1", "0000000050", "7" }, new[] { "2", "0000000001", "7" } })
@@ -214,7 +223,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
         [Fact]
         public void TheBatchDeletesThePraticheSelected()
         {
-            using (TestDatabase db = new TestDatabase())
+            using (TestDatabase db = _Database())
             {
                 foreach (string cod in new[] { "0000000001", "0000000002", "0000000003" })
                 {
@@ -234,7 +243,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
         [Fact]
         public void GetPRTSQLJoinsTheClausesOfTheFilters()
         {
-            using (TestDatabase db = new TestDatabase())
+            using (TestDatabase db = _Database())
             {
                 Assert.Equal("SELECT * FROM VWAPRT ", new DORSARIOExportBatch(_Param(db, "", "", "")).GetPRTSQL());
 
@@ -254,7 +263,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
         [Fact]
         public void APraticaNotToExportIsRefused()
         {
-            using (TestDatabase db = new TestDatabase())
+            using (TestDatabase db = _Database())
             {
                 _Pratica(db, 1, "0000000001", "7");
                 _Pratica(db, 1, "0000000002", "1");

@@ -72,7 +72,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 DORSARIOVariazione var = _Variazione(db, bag);
                 _NuovaPratica(db, var, "0000000001");
                 _Udv(db, 1, "0000000001");
-                _Udv(db, 1, "0000000002");
+                _Udv(db, 1, "0000000002");   // of another pratica: not exported
                 string file = Path.Combine(db.Folder, "ExportFiles", "1_0000000001_" + _Today + ".inp");
 
                 // SU: the consolidated database has CAMPO_R1; the pratica code in it is zeroed.
@@ -93,9 +93,11 @@ namespace NorbeNix.DORSARIONetService01.Tests
                     + "0000000000" + "N100000000" + "N200000000" + "D001";
                 Assert.Equal(new[] { ru + _Gennaio, ru + _Febbraio }, _Lines(file));
 
-                // SV when USA_TRK_SU is "N", with channel and product.
+                // SV when USA_TRK_SU is "N", with channel and product; into the bank's own output folder.
                 db.Option("S", "SYSTEM", "VARIAZIONI_BUDGET", "USA_TRK_SU", "N");
+                db.Option("B", "1", "VAR_OUTPUT_PATH_EXPORT", "VAR_OUTPUT_PATH_EXPORT", Path.Combine(db.Folder, "Uscita"));
                 new DORSARIOPratica(var, 1, "0000000001").Esporta("RDBEXPORTAUTO");
+                file = Path.Combine(db.Folder, "Uscita", Path.GetFileName(file));
                 string sv = "SVDF" + "00001" + "AB" + "00012" + "0000000000" + "EUR" + "000001" + "C1  " + "PROD      " + "SEG0000001" + "1"
                     + "P000000001" + "P000000002" + "0000000000" + "N100000000" + "N200000000" + "0000000000" + "R000000002" + "D001";
                 Assert.Equal(new[] { sv + _Gennaio, sv + _Febbraio }, _Lines(file));
@@ -163,7 +165,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 Assert.Equal("6:0,6:5,1:0", db.Column("SELECT STATO_PRATICA + ':' + STATO_SOTTOPRATICA FROM VWAPRT ORDER BY COD_PRATICA"));
             }
         }
-    
+
         private static DORSARIOInitParam _Param(TestDatabase pDb, string pBankIn, string pCodPrtIn, string pStateIn)
         {
             return new DORSARIOInitParam { ConnString = pDb.ConnString, TableConfig = "RWDCFG", LogFile = Path.Combine(pDb.Folder, "batch.log"), LogLevel = "4",
@@ -231,11 +233,14 @@ namespace NorbeNix.DORSARIONetService01.Tests
                     _Udv(db, 1, cod);
                 }
 
-                new DORSARIOExportBatch(_Param(db, "1", "2:3", "")).Delete();
+                // Asked to stop at the second of the two selected, the batch deletes the first only.
+                DORSARIOExportBatch batch = new DORSARIOExportBatch(_Param(db, "1", "2:3", ""));
+                batch.ProgressPratiche += (s, e) => batch.bInterrompi = e.CurrentPratica == 2;
+                batch.Delete();
 
                 foreach (string table in new[] { "VWAPRT", "VWAPRA", "VWAReport" })
-                    Assert.Equal("0000000001", db.Column("SELECT COD_PRATICA FROM " + table));
-                Assert.Equal("0000000001", db.Column("SELECT CAMPO_R1 FROM REAUDV"));
+                    Assert.Equal("0000000001,0000000003", db.Column("SELECT COD_PRATICA FROM " + table + " ORDER BY COD_PRATICA"));
+                Assert.Equal("0000000001,0000000003", db.Column("SELECT CAMPO_R1 FROM REAUDV ORDER BY CAMPO_R1"));
                 Assert.False(File.Exists(Path.Combine(db.Folder, "Sospensione", "Variazioni.sosp")));
             }
         }
@@ -280,5 +285,5 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 Assert.Single(Directory.GetFiles(Path.Combine(db.Folder, "ExportFiles")));
             }
         }
-}
+    }
 }

@@ -452,7 +452,7 @@ namespace NorbeNix.DORSARIONetService01
             }
 
             // DIU
-            if(V12BaseHelper.SystemContext == DORSARIO.WebEvo.Common.CommonBaseConstant.SystemContextEnum.Unknow)
+            if(V12BaseHelper == null || V12BaseHelper.SystemContext == DORSARIO.WebEvo.Common.CommonBaseConstant.SystemContextEnum.Unknow)
                 pBuffer.DIUDataInput = pBuffer.DIUDataInput == "" ? cSepCol + "0" : pBuffer.DIUDataInput;
 
             // The DIU and the state are saved on success, when there is no area data, or when only

@@ -138,7 +138,8 @@ namespace NorbeNix.DORSARIONetService01.Tests
             using (Xla x = new Xla())
             {
                 x.Var.SalvaDati(x.Request("SALVADATI", "FASE=\"INPUT\" IR=\"3\"", "DIU=\"A1;100\""));
-                DORSARIOBufferVar request = x.Request("ESEGUIREPORT", "FASE=\"INPUT\" IR=\"3\" PR=\"202612\" P=\"3|PTFCED;Portafoglio cedente;01;PTF;;0;P000000002;Due\"");
+                // Report 2 belongs to the next phase: it is passed over.
+                DORSARIOBufferVar request = x.Request("ESEGUIREPORT", "FASE=\"INPUT\" IR=\"3;2\" PR=\"202612\" P=\"3|PTFCED;Portafoglio cedente;01;PTF;;0;P000000002;Due\"");
                 x.Var.EseguiReport(request);
 
                 Assert.Equal("3§,,,,,,,,,NOMECELLA|,,,,,,,,,VALORE|§A1;100", request.DIUDataAsBuffer);

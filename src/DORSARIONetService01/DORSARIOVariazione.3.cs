@@ -650,7 +650,7 @@ namespace NorbeNix.DORSARIONetService01
                         // Recupero il contenuto della DIU (descrizione parametri di input per il report)
                         if (mReport.Tipologia == "P" || mReport.Tipologia == "E")
                         {
-                            string mDiu = new BudgetComune(_mPropertyBag, _logWriter).LoadBudgetData(pBuffer.Banca, pBuffer.CodPratica, pBuffer.PReport, "0", pBuffer.IDAttivitaDIU, "", false, "VWADIU");
+                            string mDiu = new BudgetComune(_mPropertyBag, _logWriter).LoadBudgetData(pBuffer.Banca, pBuffer.CodPratica, mPReport, "0", pBuffer.IDAttivitaDIU, "", false, "VWADIU");
                             // Entries in the DIU buffer are separated by cSepBuffer. Each one is
                             // report code, generic descriptor and DIU content.
                             if (pBuffer.DIUDataAsBuffer.Length > 0) pBuffer.DIUDataAsBuffer += DORSARIOVariazione.cSepBuffer;

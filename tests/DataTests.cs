@@ -43,7 +43,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 Assert.Throws<Exception>(() => var.GetErrorDecode("NON_ESISTE"));
 
                 Hashtable abil = var.GetReportAbil("ADMIN");
-                Assert.Equal(new[] { "UCALCOLO", "UVALIDA" }, new SortedList(abil).Keys.Cast<string>());
+                Assert.Equal(new[] { "UCALCOLO", "USCHEDA", "UVALIDA" }, new SortedList(abil).Keys.Cast<string>());
             }
         }
 

@@ -198,10 +198,10 @@ namespace NorbeNix.DORSARIONetService01.Tests
             using (TestDatabase db = new TestDatabase())
             {
                 db.Option("S", "SYSTEM", "VARIAZIONI_BUDGET", "SOTTOPRATICA_CAMPO_UDV", "CAMPO_R2");
-                db.Execute("INSERT INTO VWDFasi (P_FASE, FASE, DESCRIZIONE) VALUES (3, 'SPVAL', 'Validazione sottopratica');"
-                    + "INSERT INTO VWDReport (P_REPORT, TIPO_REPORT, NOME_REPORT, TIPOLOGIA, DESCRIZIONE, FLAG_MANUALE, NUM_BUDGET) VALUES (3, 'U', 'VALIDASP', 'P', 'Validazione sottopratica', 'N', '1');"
-                    + "INSERT INTO VWDFasiReport (P_FASE, P_REPORT, PROGRESSIVO) VALUES (3, 3, 1);"
-                    + "INSERT INTO VWDModalitaFasiSottoPratica (P_MODALITA, P_FASE, PROGRESSIVO) VALUES (1, 3, 1)");
+                db.Execute("INSERT INTO VWDFasi (P_FASE, FASE, DESCRIZIONE) VALUES (4, 'SPVAL', 'Validazione sottopratica');"
+                    + "INSERT INTO VWDReport (P_REPORT, TIPO_REPORT, NOME_REPORT, TIPOLOGIA, DESCRIZIONE, FLAG_MANUALE, NUM_BUDGET) VALUES (4, 'U', 'VALIDASP', 'P', 'Validazione sottopratica', 'N', '1');"
+                    + "INSERT INTO VWDFasiReport (P_FASE, P_REPORT, PROGRESSIVO) VALUES (4, 4, 1);"
+                    + "INSERT INTO VWDModalitaFasiSottoPratica (P_MODALITA, P_FASE, PROGRESSIVO) VALUES (1, 4, 1)");
                 DORSARIOVariazione var = Variazione(db);
                 DORSARIOPratica prt = Finished(db, var, "A", "AUTO");
                 Assert.Equal(new ArrayList { "SPVAL" }, var.getFasiSottopratica(1, prt.CodPratica));
@@ -210,7 +210,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 // The activation copies the sub-pratica's phase into the pratica and runs it.
                 Assert.True(var.AttivaSottoPratica(prt, "OPERATORE"));
                 Assert.Equal("ISTR,VALID,SPVAL", db.Column("SELECT FASE FROM VWAPRA ORDER BY PROGRESSIVO"));
-                Assert.Equal("3:0,3:1,3:2", WaitFor(db, "SELECT CAST(P_REPORT AS VARCHAR(5)) + ':' + CAST(STATO_PROCESSO AS VARCHAR(5)) FROM VWAStatoProcessi WHERE P_REPORT=3 ORDER BY COUNTER", "3:0,3:1,3:2"));
+                Assert.Equal("4:0,4:1,4:2", WaitFor(db, "SELECT CAST(P_REPORT AS VARCHAR(5)) + ':' + CAST(STATO_PROCESSO AS VARCHAR(5)) FROM VWAStatoProcessi WHERE P_REPORT=4 ORDER BY COUNTER", "4:0,4:1,4:2"));
                 Assert.Equal("7", WaitFor(db, "SELECT STATO_PRATICA FROM VWAPRT", "7"));
             }
         }

@@ -91,7 +91,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 DORSARIOVariazione var = new DORSARIOVariazione(new WebBdgVarAutoHelper(new AuthContext { Config = "PROVA", Application = "VARIAZIONI", User = "OPERATORE" }));
 
                 // The modalities offered are those whose first report the user's profile may use (VWRELR).
-                Assert.Equal("M;MAN;Variazione manuale", string.Join("|", var.ElencoModalita("", "M", "1").ToArray()));
+                Assert.Equal("M;MAN;Variazione manuale|M;SCHEDA;Variazione da scheda Excel", string.Join("|", var.ElencoModalita("", "M", "1").ToArray()));
                 DORSARIOPratica prt = var.NuovaPratica("1", "Prova", "M", "MAN", "202612", WorkflowTests.Parametri, "OPERATORE");
                 Assert.Equal("7", WorkflowTests.WaitFor(db, "SELECT STATO_PRATICA FROM VWAPRT", "7"));
 
@@ -103,9 +103,10 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 Assert.Equal(DORSARIOVariazione.StatiPratica.DaEsportare, letta.Stato);
                 Assert.Equal(DORSARIOVariazione.StatiPratica.Respinta, new DORSARIOPratica(var, 1, prt.CodPratica, "OPERATORE").Stato);
 
-                // Without the report, a profile is offered no modality.
+                // Without its first report, the modality is offered no more.
                 db.Execute("DELETE FROM VWRELR WHERE NOME_REPORT='CALCOLO'");
-                Assert.Empty(new DORSARIOVariazione(new WebBdgVarAutoHelper(new AuthContext { Config = "PROVA", User = "OPERATORE" })).ElencoModalita("", "M", "1"));
+                Assert.Equal("M;SCHEDA;Variazione da scheda Excel", string.Join("|", new DORSARIOVariazione(
+                    new WebBdgVarAutoHelper(new AuthContext { Config = "PROVA", User = "OPERATORE" })).ElencoModalita("", "M", "1").ToArray()));
             }
         }
 

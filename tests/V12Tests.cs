@@ -60,13 +60,14 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 Contesto(V12CommonHelper.VarBdgImplementationContextEnum.V11Version);
 
                 // As the start does it with --v12: the context is forced to V12 auto by the worker itself.
+                string sospensione = Configurazione(db) + ".PROVA.sosp";
                 DORSARIOProcFileWorker worker = new DORSARIOProcFileWorker(input,
                     new StringBuilder("01;02;03;PTFCED;PTFRIC;SEGCED;SEGRIC;UOCED;UORIC;NDG;OPERATORE;2;TPFCED;TPFRIC;04;6;N;Variazione multi NDG;N;S"),
                     new Dictionary<string, string> { { "V12Config", "PROVA" }, { "V12CNFGConnString", Configurazione(db) }, { "V12Application", "VARIAZIONI" } });
                 Exception error = null;
                 bool sospesa = false;
                 worker.Error += (s, e) => error = e.ThreadError;
-                worker.Message += (s, e) => sospesa |= e.Message.Contains("Creata pratica") && File.Exists(Configurazione(db) + ".PROVA.sosp");
+                worker.Message += (s, e) => sospesa |= e.Message.Contains("Creata pratica") && File.Exists(sospensione);
                 worker.Elabora();
 
                 Assert.Null(error);
@@ -77,7 +78,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 Assert.Equal("Package CALCOLO", File.ReadAllText(Path.Combine(db.Folder, "Template", "CALCOLO.pkg.v000")));
                 // The suspension of the configuration lasted the run.
                 Assert.True(sospesa);
-                Assert.False(File.Exists(Configurazione(db) + ".PROVA.sosp"));
+                Assert.False(File.Exists(sospensione));
             }
         }
 
@@ -95,7 +96,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 DORSARIOPratica prt = var.NuovaPratica("1", "Prova", "M", "MAN", "202612", WorkflowTests.Parametri, "OPERATORE");
                 Assert.Equal("7", WorkflowTests.WaitFor(db, "SELECT STATO_PRATICA FROM VWAPRT", "7"));
 
-                // A pratica read in the web context keeps what it read first: state, note, phase.
+                // A pratica read in the web context keeps what it read first: its state, its phase.
                 DORSARIOPratica letta = new DORSARIOPratica(var, 1, prt.CodPratica, "OPERATORE");
                 Assert.Equal(DORSARIOVariazione.StatiPratica.DaEsportare, letta.Stato);
                 Assert.Equal("VALID", letta.GetFase().CodFase);
@@ -120,8 +121,8 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 Assert.Equal(V12CommonHelper.VarBdgImplementationContextEnum.V12VersionWeb,
                     typeof(V12CommonHelper).GetMethod("_GetImplementationContext", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null));
 
-                // The worker's V12 helper is for the automatic context only: its V12 start forces
-                // the default once the context is read, too late; the classic start in a V12 context is refused as well.
+                // The worker's V12 helper is for the automatic context only: its V12 start forces the
+                // default after the context was read, too late; its classic start in V12 web is refused too.
                 StringBuilder parms = new StringBuilder("01;02;03;PTFCED;PTFRIC;SEGCED;SEGRIC;UOCED;UORIC;NDG;OPERATORE;2;TPFCED;TPFRIC;04;6;N;Variazione multi NDG;N;S");
                 Exception ex = Assert.Throws<Exception>(() => new DORSARIOProcFileWorker("x.txt", parms,
                     new Dictionary<string, string> { { "V12Config", "PROVA" }, { "V12CNFGConnString", Configurazione(db) } }));
@@ -130,9 +131,10 @@ namespace NorbeNix.DORSARIONetService01.Tests
 
                 // The client-data key is mandatory in the configuration.
                 Contesto(V12CommonHelper.VarBdgImplementationContextEnum.V12VersionAuto);
-                File.WriteAllText(Configurazione(db), File.ReadAllText(Configurazione(db)).Replace("DORSARIOWEBDOC_VARBDGDATICLI=CLI", ""));
+                string cfg = Configurazione(db);
+                File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("DORSARIOWEBDOC_VARBDGDATICLI=CLI", ""));
                 ex = Assert.Throws<Exception>(() => new DORSARIOProcFileWorker("x.txt", parms,
-                    new Dictionary<string, string> { { "V12Config", "PROVA" }, { "V12CNFGConnString", Path.Combine(db.Folder, "v12.cfg") } }));
+                    new Dictionary<string, string> { { "V12Config", "PROVA" }, { "V12CNFGConnString", cfg } }));
                 Assert.Equal("Chiave DORSARIOWEBDOC_VARBDGDATICLI obbligatoria non valorizzata nella Configurazione corrente.", ex.Message);
             }
         }

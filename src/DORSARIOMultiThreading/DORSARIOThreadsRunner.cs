@@ -13,7 +13,10 @@ namespace DORSARIOMultiThreading
     {
         private readonly Dictionary<DORSARIOThread, Thread> _inRun = new Dictionary<DORSARIOThread, Thread>();
 
-        /// <summary>Starts pWork on a new thread; its end raises done, or error with what it threw.</summary>
+        /// <summary>
+        /// Starts pWork on a new thread; its end raises done, or error with what it threw. The thread
+        /// keeps the process alive until the work and its handlers end.
+        /// </summary>
         public void Run(DORSARIOThread pThread, Action pWork)
         {
             pThread.Done += DORSARIOThread_Done;
@@ -34,7 +37,6 @@ namespace DORSARIOMultiThreading
                     pThread.FireError(pThread.IdThread, ex);
                 }
             });
-            thread.IsBackground = true;
             lock (_inRun) _inRun[pThread] = thread;
             thread.Start();
         }

@@ -91,8 +91,8 @@ namespace SqlServerStandIn
         /// <summary>The name reported by GetDataTypeName, as SqlClient does ("int", "varchar").</summary>
         public string DataTypeName { get { return Name == "INTEGER" ? "int" : Name.ToLowerInvariant(); } }
 
-        /// <summary>The declared type written into SQLite DDL; text columns compare case-insensitively,
-        /// as under SQL Server's default collation; dates keep text affinity, so '20240101' is not
+        /// <summary>The declared type written into SQLite DDL; text columns compare case-insensitively
+        /// and without trailing blanks (collation TSQL), as under SQL Server's default collation; dates keep text affinity, so '20240101' is not
         /// stored as a number.</summary>
         public string Decl
         {
@@ -102,7 +102,7 @@ namespace SqlServerStandIn
                 string s = Name;
                 if (Kind == SqlKind.Text && Name != "TEXT" && Name != "NTEXT" && Length > 0) s += "(" + Length + ")";
                 if (Kind == SqlKind.Decimal && Name != "MONEY" && Name != "SMALLMONEY") s += "(" + Length + "," + Scale + ")";
-                return Kind == SqlKind.Text ? s + " COLLATE NOCASE" : s;
+                return Kind == SqlKind.Text ? s + " COLLATE TSQL" : s;
             }
         }
 
@@ -344,6 +344,17 @@ namespace SqlServerStandIn
             if (double.TryParse(s, NumberStyles.Float, Inv, out d)) return d;
             ok = false;
             return v;
+        }
+
+        /// <summary>The comparison of text under SQL Server's default collation: case-insensitive,
+        /// trailing blanks ignored ('AUTO' = 'AUTO  ').</summary>
+        [SqliteFunction(Name = "TSQL", FuncType = FunctionType.Collation)]
+        sealed class Collation : SqliteFunction
+        {
+            public override int Compare(string x, string y)
+            {
+                return string.Compare(x.TrimEnd(' '), y.TrimEnd(' '), StringComparison.OrdinalIgnoreCase);
+            }
         }
 
         /// <summary>T-SQL '+': NULL if either side is NULL; concatenation when both sides are strings;

@@ -420,14 +420,15 @@ namespace SqlServerStandIn
         }
 
         // Comparisons follow SQL Server: a character value compared with a number is converted to
-        // a number; text compares case-insensitively (a column brings its own collation, which is
-        // NOCASE for the text columns the stand-in creates; other operands get COLLATE NOCASE).
+        // a number; text compares case-insensitively and without trailing blanks (a column brings its
+        // own collation, which is TSQL for the text columns the stand-in creates; other operands get
+        // COLLATE TSQL).
 
         /// <summary>The left side of IN / BETWEEN.</summary>
         static string Comparable(Expr e, bool withNumbers)
         {
             if (withNumbers && e.IsText) return "CAST(" + e.Sql + " AS NUMERIC)";
-            return e.IsColumn ? e.Sql : e.Sql + " COLLATE NOCASE";
+            return e.IsColumn ? e.Sql : e.Sql + " COLLATE TSQL";
         }
 
         static Expr Compare(Expr l, string op, Expr r)
@@ -438,7 +439,7 @@ namespace SqlServerStandIn
                 sql = "(tsql_convert(" + l.Sql + ", 'DATETIME', NULL, NULL) " + op + " tsql_convert(" + r.Sql + ", 'DATETIME', NULL, NULL))";   // dates written in any format
             else if (l.IsText && r.IsNumberValue) sql = "(CAST(" + l.Sql + " AS NUMERIC) " + op + " " + r.Sql + ")";
             else if (r.IsText && l.IsNumberValue) sql = "(" + l.Sql + " " + op + " CAST(" + r.Sql + " AS NUMERIC))";
-            else sql = "(" + l.Sql + " " + op + " " + r.Sql + (l.IsColumn || r.IsColumn ? ")" : " COLLATE NOCASE)");
+            else sql = "(" + l.Sql + " " + op + " " + r.Sql + (l.IsColumn || r.IsColumn ? ")" : " COLLATE TSQL)");
             return new Expr { Sql = sql, Type = SqlType.Int };
         }
 
@@ -839,7 +840,7 @@ namespace SqlServerStandIn
             throw new StandInException("The SQL Server stand-in does not support this statement: " + string.Join(" ", t.Take(4).Select(x => x.Text)) + " ….");
         }
 
-        /// <summary>CREATE TABLE: #name becomes a TEMP table; text columns get COLLATE NOCASE (SQL
+        /// <summary>CREATE TABLE: #name becomes a TEMP table; text columns get COLLATE TSQL (SQL
         /// Server's default collation is case-insensitive); IDENTITY becomes INTEGER PRIMARY KEY
         /// AUTOINCREMENT (another primary key then becomes UNIQUE); storage options are dropped.</summary>
         public string CreateTable(out string table)

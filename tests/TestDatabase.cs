@@ -18,6 +18,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
         {
             Folder = Path.Combine(Path.GetTempPath(), "dorsario-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Folder, "RTXTempFiles"));
+            Directory.CreateDirectory(Path.Combine(Folder, "Log"));
             ConnString = "Data Source=" + Path.Combine(Folder, "dorsario.db");
             foreach (string file in new[] { "schema.sql", "sample.sql" })
                 foreach (string batch in Regex.Split(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Database", file)), @"^GO\s*$", RegexOptions.Multiline))

@@ -80,10 +80,11 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 db.Config("SMTP_CREDENTIAL", "variazioni;variazioni");
                 db.Option("S", "SYSTEM", "VARIAZIONI_BUDGET", "SERIALIZE_FIRST_PRT", "S");
 
-                List<string> messages = Run(db,
+                string marker = Path.Combine(db.Folder, "Sospensione", "Variazioni.sosp"), sospesoDa = null;
+                List<string> messages = Run(db, Parametri, null, (w, m) => { if (m.Contains("Creata pratica")) sospesoDa = File.ReadAllLines(marker)[0]; }, new[] {
                     Riga("0001", "0000000000000001", "P000000001", "P000000002"),
                     Riga("0002", "0000000000000002", "P000000002", "P000000001"),
-                    Riga("0002", "0000000000000003", "P000000002", "P000000001"));
+                    Riga("0002", "0000000000000003", "P000000002", "P000000001") });
 
                 Assert.Equal("DONE", messages.Last());
                 // One pratica per group, run to the end: one NDG gives "P.A.<ndg>", more the multi-NDG description.
@@ -100,9 +101,10 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 Assert.Contains("# Creata pratica n. : 0000000002 per Banca : 1 Progr. File: 0002", log);
                 Assert.Equal("", Output(db, "variazioni.txt_recordScartati"));
                 Assert.Contains(messages, m => m.EndsWith(" - Fine trattamento del file - "));
-                // The Controller's configuration dump, and the suspension taken and released.
+                // The Controller's configuration dump; the suspension held by the batch user while the pratiche were made, then released.
                 Assert.Contains("SERIALIZE_FIRST_PRT\t=\tS", File.ReadAllText(Directory.GetFiles(Path.Combine(db.Folder, "Log"), "*.Log").Single()));
-                Assert.Empty(Directory.GetFiles(Path.Combine(db.Folder, "Sospensione")));
+                Assert.Equal("OPERATORE", sospesoDa);
+                Assert.False(File.Exists(marker));
 
                 string mail = File.ReadAllText(Directory.GetFiles(Path.Combine(db.Folder, "mail")).Single());
                 Assert.Contains("To: budget@localhost", mail);
@@ -226,6 +228,64 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 Assert.Equal("0000000001:P000000001:S:,0000000002:P000000001:S:OPERATORE,0000000002:P000000002:S:RDBAUTOMATICO",
                     db.Column("SELECT COD_PRATICA + ':' + COD_ENTITA + ':' + AUTORIZZATA + ':' + ISNULL(UID, '') FROM VWAIter ORDER BY COD_PRATICA, COD_ENTITA"));
                 Assert.Equal("7,7", WorkflowTests.WaitFor(db, "SELECT STATO_PRATICA FROM VWAPRT ORDER BY COD_PRATICA", "7,7"));
+            }
+        }
+
+        [Fact]
+        public void SubPraticaRowsActivateTheSubPraticaPhaseAndReinitialiseIt()
+        {
+            using (TestDatabase db = new TestDatabase())
+            {
+                // The sub-pratica module, and a sub-pratica phase SOTTO of modality AUTO with a process report of its own.
+                db.Option("S", "SYSTEM", "VARIAZIONI_BUDGET", "SOTTOPRATICA_CAMPO_UDV", "CAMPO_R2");
+                db.Execute("INSERT INTO VWDFasi (P_FASE, FASE, DESCRIZIONE) VALUES (3, 'SOTTO', 'Sottopratica')");
+                db.Execute("INSERT INTO VWDReport (P_REPORT, TIPO_REPORT, NOME_REPORT, TIPOLOGIA, DESCRIZIONE, FLAG_MANUALE, NUM_BUDGET) VALUES (3, 'U', 'SOTTOCALC', 'P', 'Calcolo della sottopratica', 'N', '1')");
+                db.Execute("INSERT INTO VWDFasiReport (P_FASE, P_REPORT, PROGRESSIVO) VALUES (3, 3, 1)");
+                db.Execute("INSERT INTO VWDModalitaFasiSottoPratica (P_MODALITA, P_FASE, PROGRESSIVO) VALUES (1, 3, 1)");
+                db.Execute("INSERT INTO VWRELR (PROFILO, TIPO_REPORT, NOME_REPORT) VALUES ('ADMIN', 'U', 'SOTTOCALC')");
+                DORSARIOVariazione var = new DORSARIOVariazione(db.Bag(), null, new DORSARIODiaWriter(db.Folder));
+                foreach (string periodo in new[] { "202612", "202701" })
+                    var.NuovaPratica("1", "Prova", "A", "AUTO", periodo, new Hashtable { { "PTFCED", "P000000001\u0002Uno" }, { "PTFRIC", "P000000002\u0002Due" }, { "NDG", "0000000000000001\u0002ROSSI" } }, "OPERATORE");
+                Assert.Equal("7,7", WorkflowTests.WaitFor(db, "SELECT STATO_PRATICA FROM VWAPRT ORDER BY COD_PRATICA", "7,7"));
+
+                List<string> messages = Run(db, UnaAllaVolta("S"), null, null, new[] { "PrtSP;1;0000000001", "PrtSP;1;202701", "PrtRs;1;0000000001" });
+
+                Assert.Equal("DONE", messages.Last());
+                Assert.Contains(messages, m => m.EndsWith("\u00a7 Trattamento sottopratica per pratica :  0000000001 - per Banca : 1"));
+                Assert.Contains(messages, m => m.EndsWith("\u00a7 Trattamento sottopratica per pratica :  0000000002 - per Banca : 1"));
+                Assert.Contains(messages, m => m.EndsWith("\u00a7 Reinizializzazione fase per pratica : 0000000001 Da fase: -SOTTO- per Banca : 1"));
+                Assert.Equal("0000000001,0000000002", db.Column("SELECT COD_PRATICA FROM VWAPRA WHERE FASE = 'SOTTO' ORDER BY COD_PRATICA"));
+                Assert.Equal("0000000001,0000000002", WorkflowTests.WaitFor(db, "SELECT COD_PRATICA FROM VWAStatoProcessi WHERE P_REPORT = 3 AND STATO_PROCESSO = 2 ORDER BY COD_PRATICA", "0000000001,0000000002"));
+                Assert.Equal("7,7", WorkflowTests.WaitFor(db, "SELECT STATO_PRATICA FROM VWAPRT ORDER BY COD_PRATICA", "7,7"));
+            }
+        }
+
+        [Fact]
+        public void ACancelledRunFromTheRemoteStoreUploadsItsFilesAndTheLinesRead()
+        {
+            using (TestDatabase db = new TestDatabase())
+            {
+                // The store: the input and the service's templates; the local copies go to LocalFSServicePath.
+                string local = Path.Combine(db.Folder, "local");
+                db.Config("LocalFSServicePath", local);
+                Directory.CreateDirectory(Path.Combine(db.Folder, "Template"));
+                File.WriteAllText(Path.Combine(db.Folder, "Template", "modello.xls"), "modello");
+                string bad = Riga("0002", "0000000000000001", "P000000001", "");
+
+                List<string> messages = Run(db, Parametri, new FileNavigationUtility(), (w, m) => { if (m.Contains("Errore a riga: 2 ")) w.Cancel(); },
+                    new[] { Riga("0001", "0000000000000001", "P000000001", "P000000002"), bad, Riga("0003", "0000000000000002", "P000000001", "P000000002") });
+
+                Assert.Equal("CANCELED", messages.Last());
+                Assert.EndsWith("\u00a7  Processo interrotto a riga: 00002", messages[messages.Count - 2]);
+                Assert.Equal("00002", Output(db, "variazioni.txt.spy").Trim());
+                // The group closed before the cancel is created; the configuration dump is uploaded to the store.
+                Assert.Equal("P.A.0000000000000001:7", db.Column("SELECT DESCRIZIONE + ':' + STATO_PRATICA FROM VWAPRT"));
+                Assert.Contains("USER_AUTO", File.ReadAllText(Directory.GetFiles(Path.Combine(db.Folder, "Log"), "*.Log").Single()));
+                string log = Output(db, "variazioni.txt_msgElab");
+                Assert.Contains("# Creata pratica n. : 0000000001 per Banca : 1 Progr. File: 0001", log);
+                Assert.Contains("Motivo dello scarto: Campo [PTF Cedente] non congruente con [PFT Ricevente]", log);
+                Assert.Equal(new[] { bad }, File.ReadAllLines(Path.Combine(db.Folder, "variazioni.txt_recordScartati")));
+                Assert.Equal("modello", File.ReadAllText(Path.Combine(local, "Template", "modello.xls")));
             }
         }
     }

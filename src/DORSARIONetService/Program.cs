@@ -15,10 +15,13 @@ namespace DORSARIONetService
     /// The start of the services, configured by App.config:
     /// "DORSARIONetService01.exe &lt;input file&gt; …" runs the automatic variations worker on each file in turn;
     /// "DORSARIONetService01.exe export" and "… delete" run the export batch.
-    /// The exit code is 0 when every run ended well, 1 otherwise.
+    /// The exit code is 0 when every run ended well, 1 otherwise. Ctrl+C asks the worker in run
+    /// to stop (it writes the lines read in &lt;input&gt;.spy) and skips the files after it.
     /// </summary>
     public class Program
     {
+        private static bool _canceled;
+
         public static int Main(string[] args)
         {
             if (args.Length == 0)
@@ -33,7 +36,7 @@ namespace DORSARIONetService
             DORSARIODiaWriter writer = new DORSARIODiaWriter(ConfigurationManager.AppSettings["LogFile"]);
             int exitCode = 0;
             foreach (string file in args)
-                if (!_Run(new DORSARIOProcFileWorker(file, bag, writer, new StringBuilder(ConfigurationManager.AppSettings["WorkerParameters"]))))
+                if (!_canceled && !_Run(new DORSARIOProcFileWorker(file, bag, writer, new StringBuilder(ConfigurationManager.AppSettings["WorkerParameters"]))))
                     exitCode = 1;
             return exitCode;
         }
@@ -47,8 +50,11 @@ namespace DORSARIONetService
             pWorker.Done += (s, e) => { done = true; end.Set(); };
             pWorker.Canceled += (s, e) => end.Set();
             pWorker.Error += (s, e) => { Console.Error.WriteLine(e.ThreadError); end.Set(); };
+            ConsoleCancelEventHandler stop = (s, e) => { e.Cancel = true; _canceled = true; pWorker.Cancel(); };
+            Console.CancelKeyPress += stop;
             new Thread(pWorker.Elabora).Start();
             end.WaitOne();
+            Console.CancelKeyPress -= stop;
             return done;
         }
 

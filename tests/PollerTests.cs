@@ -61,12 +61,12 @@ namespace NorbeNix.DORSARIONetService01.Tests
             return Parametri.Replace(";OPERATORE;2;", ";OPERATORE;1;").Replace(";6;N;", ";6;" + pSolo + ";");
         }
 
-        /// <summary>Creates an automatic pratica of bank 1 from portfolio 1 to 2 for customer 1 and waits for the states to settle.</summary>
-        static void NuovePratiche(TestDatabase pDb, int pQuante, string pAttese)
+        /// <summary>Creates an automatic pratica of bank 1 from portfolio 1 to 2 for customer 1 per period and waits for the states.</summary>
+        static void NuovePratiche(TestDatabase pDb, string pAttese, params string[] pPeriodi)
         {
             DORSARIOVariazione var = new DORSARIOVariazione(pDb.Bag(), null, new DORSARIODiaWriter(pDb.Folder));
-            for (int i = 0; i < pQuante; i++)
-                var.NuovaPratica("1", "Prova", "A", "AUTO", "202612", new Hashtable { { "PTFCED", "P000000001\u0002Uno" }, { "PTFRIC", "P000000002\u0002Due" }, { "NDG", "0000000000000001\u0002ROSSI" } }, "OPERATORE");
+            foreach (string periodo in pPeriodi)
+                var.NuovaPratica("1", "Prova", "A", "AUTO", periodo, new Hashtable { { "PTFCED", "P000000001\u0002Uno" }, { "PTFRIC", "P000000002\u0002Due" }, { "NDG", "0000000000000001\u0002ROSSI" } }, "OPERATORE");
             Assert.Equal(pAttese, WorkflowTests.WaitFor(pDb, "SELECT STATO_PRATICA FROM VWAPRT ORDER BY COD_PRATICA", pAttese));
         }
 
@@ -190,7 +190,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
         {
             using (TestDatabase db = new TestDatabase())
             {
-                NuovePratiche(db, 2, "7,7");
+                NuovePratiche(db, "7,7", "202612", "202612");
                 string before = db.Column("SELECT CAST(MAX(COUNTER) AS VARCHAR(10)) FROM VWAStatoProcessi");
 
                 List<string> messages = Run(db, UnaAllaVolta("S"), null, null, new[] {
@@ -217,7 +217,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 foreach (string iter in new[] { "0000000001;P000000001", "0000000002;P000000001", "0000000002;P000000002" })
                     db.Execute("INSERT INTO VWAIter (BANCA, COD_PRATICA, P_REPORT, TIPO_ENTITA, PUNTO_DI_VISTA, COD_ENTITA, AUTORIZZATA) VALUES (1, @PRT, 1, '01', 'PTF', @ENT, 'N')",
                         new System.Data.SqlClient.SqlParameter("@PRT", iter.Split(';')[0]), new System.Data.SqlClient.SqlParameter("@ENT", iter.Split(';')[1]));
-                NuovePratiche(db, 2, "4,4");
+                NuovePratiche(db, "4,4", "202612", "202612");
 
                 List<string> messages = Run(db, UnaAllaVolta("N"), null, null, new[] {
                     "PrtAU;1;0000000001;", "PrtIT;1;0000000002;P000000001;OPERATORE", "PrtIT;1;0000000002;P000000002;RDBAUTOMATICO" });
@@ -243,10 +243,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 db.Execute("INSERT INTO VWDFasiReport (P_FASE, P_REPORT, PROGRESSIVO) VALUES (3, 3, 1)");
                 db.Execute("INSERT INTO VWDModalitaFasiSottoPratica (P_MODALITA, P_FASE, PROGRESSIVO) VALUES (1, 3, 1)");
                 db.Execute("INSERT INTO VWRELR (PROFILO, TIPO_REPORT, NOME_REPORT) VALUES ('ADMIN', 'U', 'SOTTOCALC')");
-                DORSARIOVariazione var = new DORSARIOVariazione(db.Bag(), null, new DORSARIODiaWriter(db.Folder));
-                foreach (string periodo in new[] { "202612", "202701" })
-                    var.NuovaPratica("1", "Prova", "A", "AUTO", periodo, new Hashtable { { "PTFCED", "P000000001\u0002Uno" }, { "PTFRIC", "P000000002\u0002Due" }, { "NDG", "0000000000000001\u0002ROSSI" } }, "OPERATORE");
-                Assert.Equal("7,7", WorkflowTests.WaitFor(db, "SELECT STATO_PRATICA FROM VWAPRT ORDER BY COD_PRATICA", "7,7"));
+                NuovePratiche(db, "7,7", "202612", "202701");
 
                 List<string> messages = Run(db, UnaAllaVolta("S"), null, null, new[] { "PrtSP;1;0000000001", "PrtSP;1;202701", "PrtRs;1;0000000001" });
 

@@ -61,12 +61,11 @@ namespace NorbeNix.DORSARIONetService01.Tests
             return Parametri.Replace(";OPERATORE;2;", ";OPERATORE;1;").Replace(";6;N;", ";6;" + pSolo + ";");
         }
 
-        /// <summary>Creates an automatic pratica of bank 1 from portfolio 1 to 2 for customer 1 per period and waits for the states.</summary>
+        /// <summary>Creates an automatic pratica of bank 1 from portfolio 1 to 2 for customer 1 per period, each on its own variazione as the Controller does, and waits for the states.</summary>
         static void NuovePratiche(TestDatabase pDb, string pAttese, params string[] pPeriodi)
         {
-            DORSARIOVariazione var = new DORSARIOVariazione(pDb.Bag(), null, new DORSARIODiaWriter(pDb.Folder));
             foreach (string periodo in pPeriodi)
-                var.NuovaPratica("1", "Prova", "A", "AUTO", periodo, new Hashtable { { "PTFCED", "P000000001\u0002Uno" }, { "PTFRIC", "P000000002\u0002Due" }, { "NDG", "0000000000000001\u0002ROSSI" } }, "OPERATORE");
+                new DORSARIOVariazione(pDb.Bag(), null, new DORSARIODiaWriter(pDb.Folder)).NuovaPratica("1", "Prova", "A", "AUTO", periodo, new Hashtable { { "PTFCED", "P000000001\u0002Uno" }, { "PTFRIC", "P000000002\u0002Due" }, { "NDG", "0000000000000001\u0002ROSSI" } }, "OPERATORE");
             Assert.Equal(pAttese, WorkflowTests.WaitFor(pDb, "SELECT STATO_PRATICA FROM VWAPRT ORDER BY COD_PRATICA", pAttese));
         }
 

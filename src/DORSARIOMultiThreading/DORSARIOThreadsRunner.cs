@@ -13,9 +13,15 @@ namespace DORSARIOMultiThreading
     {
         private readonly Dictionary<DORSARIOThread, Thread> _inRun = new Dictionary<DORSARIOThread, Thread>();
 
+        /// <summary>Works asked for by the done or error handler running on this thread, started when it ends.</summary>
+        [ThreadStatic]
+        private static List<Thread> _startAfterHandler;
+
         /// <summary>
         /// Starts pWork on a new thread; its end raises done, or error with what it threw. The thread
-        /// keeps the process alive until the work and its handlers end.
+        /// keeps the process alive until the work and its handlers end. A work asked for by a done or
+        /// error handler (the next report of a pratica) is in run at once but starts when that
+        /// handler has ended, so that the handler's own updates come before the new work's end.
         /// </summary>
         public void Run(DORSARIOThread pThread, Action pWork)
         {
@@ -26,7 +32,7 @@ namespace DORSARIOMultiThreading
                 try
                 {
                     pWork();
-                    pThread.FireDone(pThread.IdThread);
+                    _Handle(() => pThread.FireDone(pThread.IdThread));
                 }
                 catch (ThreadAbortException)
                 {
@@ -34,11 +40,30 @@ namespace DORSARIOMultiThreading
                 }
                 catch (Exception ex)
                 {
-                    pThread.FireError(pThread.IdThread, ex);
+                    _Handle(() => pThread.FireError(pThread.IdThread, ex));
                 }
             });
             lock (_inRun) _inRun[pThread] = thread;
-            thread.Start();
+            if (_startAfterHandler != null)
+                _startAfterHandler.Add(thread);
+            else
+                thread.Start();
+        }
+
+        private static void _Handle(Action pFire)
+        {
+            _startAfterHandler = new List<Thread>();
+            try
+            {
+                pFire();
+            }
+            finally
+            {
+                List<Thread> start = _startAfterHandler;
+                _startAfterHandler = null;
+                foreach (Thread thread in start)
+                    thread.Start();
+            }
         }
 
         /// <summary>True while some work started by this runner has not finished being handled.</summary>

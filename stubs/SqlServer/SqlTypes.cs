@@ -92,8 +92,8 @@ namespace SqlServerStandIn
         public string DataTypeName { get { return Name == "INTEGER" ? "int" : Name.ToLowerInvariant(); } }
 
         /// <summary>The declared type written into SQLite DDL; text columns compare case-insensitively
-        /// and without trailing blanks (collation TSQL), as under SQL Server's default collation; dates keep text affinity, so '20240101' is not
-        /// stored as a number.</summary>
+        /// and without trailing blanks (collation TSQL), as under SQL Server's default collation; dates
+        /// keep text affinity, so '20240101' is not stored as a number.</summary>
         public string Decl
         {
             get

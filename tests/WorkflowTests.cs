@@ -84,17 +84,16 @@ namespace NorbeNix.DORSARIONetService01.Tests
         {
             using (TestDatabase db = new TestDatabase())
             {
-                db.Option("S", "SYSTEM", "TE_PRATICA", "U", "30");
-                db.Option("S", "SYSTEM", "TE_PRATICA", "VARIAZIONI", "30");
-                db.Execute("INSERT INTO READIML (BANCA, ID_APPLICAZIONE, TIPO_ENTITA, CAMPO_DB) VALUES (1, 'U', '30', 'CAMPO_N1')");
+                // The pratica code of the variations is in CAMPO_R1 (sample.sql).
+                db.Option("S", "SYSTEM", "TE_PRATICA", "VARIAZIONI", "99");
                 DORSARIOVariazione var = Variazione(db);
                 DORSARIOPratica prt = Finished(db, var, "A", "AUTO");
-                db.Execute("INSERT INTO REAUDV (BANCA, NUM_BUDGET, CAMPO_N1, COD_DATO) VALUES (1, '1', @P, 'D001'), (1, '1', '0000000099', 'D001')",
+                db.Execute("INSERT INTO REAUDV (BANCA, NUM_BUDGET, CAMPO_R1, COD_DATO) VALUES (1, '1', @P, 'D001'), (1, '1', '0000000099', 'D001')",
                     new System.Data.SqlClient.SqlParameter("@P", prt.CodPratica));
 
                 prt.Elimina("OPERATORE");
                 Assert.Equal("0,0,0,0", db.Column("SELECT COUNT(*) FROM VWAPRT UNION ALL SELECT COUNT(*) FROM VWAPRA UNION ALL SELECT COUNT(*) FROM VWAStatoProcessi UNION ALL SELECT COUNT(*) FROM VWAStatiHistory"));
-                Assert.Equal("0000000099", db.Column("SELECT CAMPO_N1 FROM REAUDV"));
+                Assert.Equal("0000000099", db.Column("SELECT CAMPO_R1 FROM REAUDV"));
             }
         }
 

@@ -63,11 +63,23 @@ namespace NorbeNix.DORSARIONetService01.Tests
         public void AManualPraticaRunsItsProcessReportsAndIsRejected()
         {
             using (TestDatabase db = new TestDatabase())
+            using (SmtpStandIn.SmtpSink sink = new SmtpStandIn.SmtpSink("127.0.0.1", 0, System.IO.Path.Combine(db.Folder, "mail")))
             {
+                db.Config("SMTP_HOST_SERVER", "127.0.0.1:" + sink.Port);
+                db.Option("S", "SYSTEM", "VARIAZIONI_BUDGET", "NOTIFICA_NEWPRT", "S");
+                db.Option("B", "1", "VARIAZIONI_BUDGET", "MAIL_NEWPRT_TO", "responsabile@localhost");
+                db.Option("S", "SYSTEM", "VARIAZIONI_BUDGET", "PARAMETRI_FILTRO", "PTFCED;Portafoglio cedente|PTFRIC;Portafoglio ricevente");
                 DORSARIOVariazione var = Variazione(db);
                 DORSARIOPratica prt = Finished(db, var, "M", "MAN");
                 Assert.Equal("M", prt.TipoPratica);
                 Assert.Equal(DORSARIOVariazione.StatiPratica.DaEsportare, prt.Stato);
+                // Its creation and its approval when it reached DaEsportare were mailed, in whichever order the threads sent them.
+                string[] mails = null;
+                for (int i = 0; i < 100 && (mails = System.IO.Directory.GetFiles(System.IO.Path.Combine(db.Folder, "mail"))).Length < 2; i++) Thread.Sleep(50);
+                string sent = string.Concat(mails.Select(System.IO.File.ReadAllText));
+                Assert.Equal(2, mails.Length);
+                Assert.Contains("Subject: Variazioni Budget: creazione della pratica n. <" + prt.CodPratica + ">", sent);
+                Assert.Contains("Subject: Variazioni Budget: approvazione della pratica n. <" + prt.CodPratica + ">", sent);
 
                 prt.Respingi("OPERATORE");
                 Assert.Equal("5", db.Column("SELECT STATO_PRATICA FROM VWAPRT"));

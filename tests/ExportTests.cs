@@ -12,12 +12,11 @@ namespace NorbeNix.DORSARIONetService01.Tests
     {
         private static readonly string _Today = DateTime.Now.ToString("yyyyMMdd");
 
-        /// <summary>The pratica codes of the variations are entities of type '99', in column CAMPO_R1 of REAUDV.</summary>
+        /// <summary>The pratica codes of the variations are entities of type '99', in column CAMPO_R1 of REAUDV (sample.sql).</summary>
         private static TestDatabase _Database()
         {
             TestDatabase db = new TestDatabase();
             db.Option("S", "SYSTEM", "TE_PRATICA", "VARIAZIONI", "99");
-            db.Execute("INSERT INTO READIML (BANCA, ID_APPLICAZIONE, TIPO_ENTITA, CAMPO_DB) VALUES (1, 'U', '99', 'CAMPO_R1')");
             return db;
         }
 

@@ -38,7 +38,7 @@ namespace DORSARIONetService
                 // configuration V12Config of the file V12CNFGConnString, for the application V12Application.
                 int v12ExitCode = 0;
                 foreach (string file in args.Skip(1))
-                    if (!_Run(new DORSARIOProcFileWorker(file, new StringBuilder(ConfigurationManager.AppSettings["WorkerParameters"]),
+                    if (!_canceled && !_Run(new DORSARIOProcFileWorker(file, new StringBuilder(ConfigurationManager.AppSettings["WorkerParameters"]),
                         new[] { "V12Config", "V12CNFGConnString", "V12Application" }.ToDictionary(k => k, k => ConfigurationManager.AppSettings[k]))))
                         v12ExitCode = 1;
                 return v12ExitCode;

@@ -95,6 +95,16 @@ namespace NorbeNix.DORSARIONetService01
 		/// <returns>true se tutto aggiornato ok, altrimenti false</returns>
 		private bool _AggiornaStatoPratica(string pBanca, string pCodPratica, string pUser)
 		{
+			// The state is read, worked out and written as one step: a report that ends on another
+			// thread meanwhile would otherwise have its state overwritten with the one read before.
+			lock (_lockStatoPratica)
+				return _AggiornaStatoPraticaLocked(pBanca, pCodPratica, pUser);
+		}
+
+		private static readonly object _lockStatoPratica = new object();
+
+		private bool _AggiornaStatoPraticaLocked(string pBanca, string pCodPratica, string pUser)
+		{
 			StatiPratica mStatoNuovo = StatiPratica.NonDefinito;
 			
 			DORSARIOPratica mPratica = new DORSARIOPratica(this,Convert.ToInt32(pBanca),pCodPratica);

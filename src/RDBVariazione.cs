@@ -7,10 +7,9 @@ using System.Data.SqlClient;
 using DORSARIODataManager;
 using DORSARIOLogger;
 using NorbeNix; using DORSARIO.WebBudget.Common;
-using DORSARIOStructManager; using DORSARIOMultiThreading;
+using DORSARIOStructManager;
 using Microsoft.Win32;
 using System.Collections.Generic;
-using DORSARIOPackageManager;
 using System.Text.RegularExpressions; using System.Linq;
 
 namespace NorbeNix .DORSARIONetService01 {

@@ -1,5 +1,3 @@
-using System;
-
 namespace DORSARIOFileUtility
 {
     /// <summary>Access to the files of the service's file system.</summary>

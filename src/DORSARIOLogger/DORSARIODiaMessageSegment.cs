@@ -1,5 +1,3 @@
-using System;
-
 namespace DORSARIOLogger
 {
     /// <summary>Part of a process a message belongs to; its value is the log level the message is written at.</summary>

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using DORSARIOLogger;
-using DORSARIOMultiThreading;
 using NorbeNix;
 using NorbeNix.DORSARIONetService01.Export;
 using NorbeNix.DORSARIONetService01.Poller;

@@ -5,11 +5,9 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Text;
-using DORSARIO.XL;
 using DORSARIODataManager;
 using NorbeNix;
 using DORSARIOLogger;
-using DORSARIOMultiThreading;
 
 namespace NorbeNix.DORSARIONetService01
 {

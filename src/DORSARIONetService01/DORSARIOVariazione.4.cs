@@ -5,7 +5,6 @@ using System.IO;
 using System.Security.Principal;
 
 using DORSARIODataManager;
-using DORSARIOLogger;
 using NorbeNix;
 using DORSARIOFileUtility;
 

@@ -10,7 +10,6 @@ using DORSARIOLogger;
 using NorbeNix;
 using DORSARIODataManager;
 using DORSARIOPackageManager;
-using DORSARIOMultiThreading;
 
 
 namespace NorbeNix.DORSARIONetService01

@@ -1,4 +1,3 @@
-using System;
 using DORSARIOMultiThreading;
 
 namespace DORSARIOPackageManager

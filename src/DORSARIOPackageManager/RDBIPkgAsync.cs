@@ -1,5 +1,3 @@
-using System;
-
 namespace DORSARIOPackageManager
 {
     /// <summary>A package execution running in the background, as handed back by ExecuteAsync.</summary>

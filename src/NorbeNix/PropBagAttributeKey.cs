@@ -1,5 +1,3 @@
-using System;
-
 namespace NorbeNix
 {
     /// <summary>Attributes of a PropertyBag key that GetKeyForAttribute can resolve.</summary>

@@ -1,7 +1,6 @@
 // Stand-in for the CALC engine, which runs the budget calculations that feed an exported file
 // into the databases. The engine cannot be had here; this plain replacement checks that the file
 // it is handed can be read and answers as the engine does (0 = done), so the export flow can run.
-using System;
 using System.IO;
 using DORSARIOLogger;
 using NorbeNix;

@@ -1,5 +1,4 @@
 // Stand-in for the reporting engine's factory of packages (see DORSARIOPackageManager.cs).
-using System;
 using DORSARIODataManager;
 using DORSARIOPackageManager;
 

@@ -1,6 +1,5 @@
 // Stand-in for the RTX feed engine's in-memory feed (FeedUdvL); see NorbeNix.cs. It reads the
 // streams or the file it is handed and answers as the engine does, writing no UDV rows.
-using System;
 using System.IO;
 
 namespace RDBRtx

@@ -1,7 +1,5 @@
 // Stand-in for the V12 web platform's budget-variation model (see DORSARIO.WebBudget.Common.cs):
 // the entities of the web-budget database and the budget option of the configuration.
-using System;
-
 namespace DORSARIO.WebBdgVar.Common.Model
 {
     public class WebBdgVarDomainEntities

@@ -1,8 +1,6 @@
 // Stand-in for the V12 web platform's converters (see DORSARIO.WebBudget.Common.cs): the company
 // (azienda) of a bank is its number in five digits, as the banks of the input files are written
 // ("1" gives "00001"); no bank gives "".
-using System;
-
 namespace DORSARIO.WebDoc.Helpers
 {
     public static class CommonConverterHelper

@@ -1,6 +1,4 @@
 // Stand-in for the V12 web platform's constants (see DORSARIO.WebBudget.Common.cs).
-using System;
-
 namespace DORSARIO.WebEvo.Common
 {
     public static class CommonBaseConstant

@@ -3,8 +3,6 @@
 // DORSARIOWEBDOC_DBWEBBUDGET the web database, DORSARIOWEBDOC_DBDATI_<provider>_<company> the data
 // database of a provider for a company (DORSARIOWEBDOC_DBDATI_<provider> for every company),
 // DORSARIOWEBDOC_TABLENAMES_<key> the table names of a connection key.
-using System;
-
 namespace DORSARIO.WebShell
 {
     public class AuthContext

@@ -16,7 +16,6 @@ using DORSARIOFileInOut;
 using NorbeNix.DORSARIOSendMail;
 using DORSARIOMultiThreading;
 using DORSARIOPackageManager;
-using DorsarioWebUseCalc;
 using NorbeNix.DORSARIOWebLibrary;
 using System.Security.Principal;
 using System.Linq;

@@ -1,5 +1,3 @@
-using System;
-
 namespace NorbeNix.DORSARIOWebLibrary
 {
     /// <summary>The environments of the web application that can be suspended.</summary>

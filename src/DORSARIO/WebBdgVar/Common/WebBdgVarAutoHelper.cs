@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using DORSARIO.WebShell;
 using NorbeNix;
-using DORSARIOPermission;
 using DORSARIO.WebDoc.Helpers;
 using DORSARIO.WebBudget.Common;
 using DORSARIO.WebBdgVar.Common.Model;
-using DORSARIO.Proxy;
 
 namespace DORSARIO.WebBdgVar.Common {
     /// <summary>

@@ -14,6 +14,7 @@ namespace DORSARIONetService
     /// <summary>
     /// The start of the services, configured by App.config:
     /// "DORSARIONetService01.exe &lt;input file&gt; …" runs the automatic variations worker on each file in turn;
+    /// "… --v12 &lt;input file&gt; …" runs it in the V12 automatic context;
     /// "DORSARIONetService01.exe export" and "… delete" run the export batch.
     /// The exit code is 0 when every run ended well, 1 otherwise. Ctrl+C asks the worker in run
     /// to stop (it writes the lines read in &lt;input&gt;.spy) and skips the files after it.
@@ -26,7 +27,7 @@ namespace DORSARIONetService
         {
             if (args.Length == 0)
             {
-                Console.Error.WriteLine("Uso: DORSARIONetService01.exe <file di input> ... | export | delete");
+                Console.Error.WriteLine("Uso: DORSARIONetService01.exe [--v12] <file di input> ... | export | delete");
                 return 1;
             }
             if (args[0] == "export" || args[0] == "delete")

@@ -32,23 +32,27 @@ namespace DORSARIONetService
             }
             if (args[0] == "export" || args[0] == "delete")
                 return _ExportBatch(args[0] == "export");
+            string parms = ConfigurationManager.AppSettings["WorkerParameters"];
+            string[] files = args;
+            Func<string, DORSARIOProcFileWorker> worker;
             if (args[0] == "--v12")
             {
                 // "--v12 <input file> …": the worker in the V12 automatic context, on the V12 platform's
                 // configuration V12Config of the file V12CNFGConnString, for the application V12Application.
-                int v12ExitCode = 0;
-                foreach (string file in args.Skip(1))
-                    if (!_canceled && !_Run(new DORSARIOProcFileWorker(file, new StringBuilder(ConfigurationManager.AppSettings["WorkerParameters"]),
-                        new[] { "V12Config", "V12CNFGConnString", "V12Application" }.ToDictionary(k => k, k => ConfigurationManager.AppSettings[k]))))
-                        v12ExitCode = 1;
-                return v12ExitCode;
+                files = args.Skip(1).ToArray();
+                worker = file => new DORSARIOProcFileWorker(file, new StringBuilder(parms),
+                    new[] { "V12Config", "V12CNFGConnString", "V12Application" }.ToDictionary(k => k, k => ConfigurationManager.AppSettings[k]));
+            }
+            else
+            {
+                PropertyBag bag = new PropertyBag(ConfigurationManager.AppSettings["ConfigConnectionString"], ConfigurationManager.AppSettings["ConfigTable"]);
+                DORSARIODiaWriter writer = new DORSARIODiaWriter(ConfigurationManager.AppSettings["LogFile"]);
+                worker = file => new DORSARIOProcFileWorker(file, bag, writer, new StringBuilder(parms));
             }
 
-            PropertyBag bag = new PropertyBag(ConfigurationManager.AppSettings["ConfigConnectionString"], ConfigurationManager.AppSettings["ConfigTable"]);
-            DORSARIODiaWriter writer = new DORSARIODiaWriter(ConfigurationManager.AppSettings["LogFile"]);
             int exitCode = 0;
-            foreach (string file in args)
-                if (!_canceled && !_Run(new DORSARIOProcFileWorker(file, bag, writer, new StringBuilder(ConfigurationManager.AppSettings["WorkerParameters"]))))
+            foreach (string file in files)
+                if (!_canceled && !_Run(worker(file)))
                     exitCode = 1;
             return exitCode;
         }

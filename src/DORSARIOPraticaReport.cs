@@ -486,6 +486,7 @@ namespace NorbeNix
                 // The last parameter group is built only when it holds rows. A report with no rows
                 // adds no parameters.
                 if (TmpTrkReport.ReadObject != null && TmpTrkReport.ReadObject.Count > 0) this._LoadParams(TmpTrkReport);
+                DORSARIOPraticaAllegato._LoadAllegati(this._variazione, this.Allegati, this.Banca, this.CodPratica, "R", this.PReport.ToString());
                 tmpRead.Close();
                 tmpRead.Dispose(); tmpRead = null;
                 this._variazione._WriteLog(new ML.DORSARIODiaMessage(ML.DORSARIOMessageType.DORSARIOMessageTypeEnum.Info, "Load Report", 1, this.UserAbil, System.DateTime.Now.Subtract(tmpTime).TotalMilliseconds, "Caricamento report: " + this.Nome), 8);
@@ -568,6 +569,7 @@ namespace NorbeNix
                 }
                 // If ReadObject is null here, this throws, because only Count is checked.
                 if (TmpOldObj.ReadObject.Count > 0) this._LoadParams(TmpOldObj);
+                DORSARIOPraticaAllegato._LoadAllegati(this._variazione, this.Allegati, this.Banca, this.CodPratica, "R", this.PReport.ToString());
 
                 this._variazione._WriteLog(new ML.DORSARIODiaMessage(ML.DORSARIOMessageType.DORSARIOMessageTypeEnum.Info, "Load Report", 1, this.UserAbil, System.DateTime.Now.Subtract(tmpTime).TotalMilliseconds, "Caricamento report: " + this.Nome), 8);
             }

@@ -31,6 +31,9 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 Db.Config("LOCK_FEED", "N");
                 Db.Config("LOG_FOLDER", Db.Folder);
                 Db.Config("LOG_ERROR_PATH_VAR", Db.Folder);
+                // The catalogue's attachments of bank 1: one of the sheet report 3, one of the modality SCHEDA.
+                Db.Execute("INSERT INTO VWDAllegati (P_ALLEGATO, PATH, DESCRIZIONE) VALUES (1, 'Allegati/scheda.pdf', 'Istruzioni'), (2, 'Allegati/norme.pdf', 'Norme'); "
+                    + "INSERT INTO VWDFRMAllegati (P_ALLEGATO, TIPOLOGIA, P_TIPOLOGIA) VALUES (1, 'R', 3), (2, 'M', 3); INSERT INTO VWDAllegatiBanche (P_ALLEGATO, BANCA) VALUES (1, 1), (2, 1)");
                 Var = new DORSARIOVariazione(Db.Bag(), null, new DORSARIOLogger.DORSARIODiaWriter(Db.Folder));
                 Pratica = Var.NuovaPratica("1", "Scheda", pTipologia, "SCHEDA", "202612", new Hashtable { { "PTFCED", "P000000001\u0002Uno" } }, "OPERATORE");
                 Sid = Session("OPERATORE");
@@ -86,8 +89,19 @@ namespace NorbeNix.DORSARIONetService01.Tests
 
                 request = x.Request("LISTALLEGATI", "FASE=\"INPUT\" IR=\"3\"");
                 x.Var.ListAllegati(request);
+                Assert.Equal("R_2;Allegati/scheda.pdf;Istruzioni", Allegati(request));
+                request = x.Request("LISTALLEGATI", "");
+                x.Var.ListAllegati(request);
+                Assert.Equal("P_1;Allegati/norme.pdf;Norme", Allegati(request));
+                request = x.Request("LISTALLEGATI", "FASE=\"VALID\" IR=\"2\"");
+                x.Var.ListAllegati(request);
                 Assert.Empty(request.Allegati);
             }
+        }
+
+        private static string Allegati(DORSARIOBufferVar pRequest)
+        {
+            return string.Join(",", pRequest.Allegati.Cast<DictionaryEntry>().Select(e => e.Key + ";" + ((DORSARIOPraticaAllegato)e.Value).Path + ";" + ((DORSARIOPraticaAllegato)e.Value).Descrizione));
         }
 
         [Fact]

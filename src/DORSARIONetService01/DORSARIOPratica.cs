@@ -1421,6 +1421,7 @@ namespace NorbeNix.DORSARIONetService01
             // caricamento dell'ultima fase, se presente
             if (trkOldFase.ReadObject != null && trkOldFase.ReadObject.Count > 0)
                 this._LoadFasi(trkOldFase);
+            if (!this.SoloProprietaPratica) DORSARIOPraticaAllegato._LoadAllegati(this._variazione, this.Allegati, this.Banca, this.CodPratica, "P", this.CodPratica);
             _variazione._WriteLog(
                 new DORSARIOLogger.DORSARIODiaMessage(
                 DORSARIOLogger.DORSARIOMessageType.DORSARIOMessageTypeEnum.DORSARIOMessageTypeOk,
@@ -1482,6 +1483,7 @@ namespace NorbeNix.DORSARIONetService01
             dtrPratica.Close();
             dtrPratica.Dispose();
             dtrPratica = null;
+            if (!this.SoloProprietaPratica) DORSARIOPraticaAllegato._LoadAllegati(this._variazione, this.Allegati, this.Banca, this.CodPratica, "P", this.CodPratica);
             _variazione._WriteLog(
                 new DORSARIOLogger.DORSARIODiaMessage(
                 DORSARIOLogger.DORSARIOMessageType.DORSARIOMessageTypeEnum.DORSARIOMessageTypeOk,

@@ -50,9 +50,6 @@ namespace NorbeNix.DORSARIONetService01
 
         #region Constructors
 
-        /// <summary>
-        /// _Load does nothing, so only the values passed in are set.
-        /// </summary>
         public DORSARIOPraticaAllegato(DORSARIOVariazione pVariazione, int pBanca, string pCodPratica, string pTipologia, int pPTipologia)
         {
             _variazione = pVariazione;
@@ -70,6 +67,28 @@ namespace NorbeNix.DORSARIONetService01
 
         private void _Load()
         {
+            using (IDataReader myDr = _variazione._mConnectDB.GetDataReader("SELECT PATH,DESCRIZIONE,FLAG_UTENTE FROM VWAAllegati WHERE BANCA=@BANCA AND COD_PRATICA=@COD_PRATICA AND TIPOLOGIA=@TIPOLOGIA AND P_ALLEGATO=@P_ALLEGATO",
+                new SqlParameter("@BANCA", Banca), new SqlParameter("@COD_PRATICA", CodPratica ?? ""), new SqlParameter("@TIPOLOGIA", Tipologia ?? ""), new SqlParameter("@P_ALLEGATO", PTipologia)))
+                if (myDr.Read())
+                {
+                    Path = myDr["PATH"].ToString().Trim();
+                    Descrizione = myDr["DESCRIZIONE"].ToString().Trim();
+                    FlagUtente = myDr["FLAG_UTENTE"].ToString().Trim();
+                }
+        }
+
+        /// <summary>
+        /// Adds to pAllegati one attachment for each VWAAllegati row of the pratica with the given type and key
+        /// (key=TIPOLOGIA_PROGRESSIVO, the progressive being the row's P_ALLEGATO).
+        /// </summary>
+        internal static void _LoadAllegati(DORSARIOVariazione pVariazione, Hashtable pAllegati, int pBanca, string pCodPratica, string pTipologia, string pCodTipologia)
+        {
+            ArrayList myIds = new ArrayList();
+            using (IDataReader myDr = pVariazione._mConnectDB.GetDataReader("SELECT P_ALLEGATO FROM VWAAllegati WHERE BANCA=@BANCA AND COD_PRATICA=@COD_PRATICA AND TIPOLOGIA=@TIPOLOGIA AND COD_TIPOLOGIA=@COD_TIPOLOGIA",
+                new SqlParameter("@BANCA", pBanca), new SqlParameter("@COD_PRATICA", pCodPratica ?? ""), new SqlParameter("@TIPOLOGIA", pTipologia), new SqlParameter("@COD_TIPOLOGIA", pCodTipologia ?? "")))
+                while (myDr.Read()) myIds.Add(Convert.ToInt32(myDr["P_ALLEGATO"]));
+            foreach (int myId in myIds)
+                pAllegati[pTipologia + "_" + myId.ToString()] = new DORSARIOPraticaAllegato(pVariazione, pBanca, pCodPratica, pTipologia, myId);
         }
         #endregion
     }
@@ -590,6 +609,7 @@ namespace NorbeNix.DORSARIONetService01
             // The loop never loads the final group, so it is loaded here. With no rows at all,
             // nothing is loaded and the phase keeps empty fields.
             if(myB.ReadObject.Count > 0) this._LoadReports(myB);
+            DORSARIOPraticaAllegato._LoadAllegati(this._variazione, this.Allegati, this.Banca, this.CodPratica, "F", this.CodFase);
             #region Element Log
             this._variazione._WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.Ok, "Load Fase", 1, this.UserAbil , DateTime.Now.Subtract(myTStart).TotalMilliseconds, "Caricamento fase: " + this.CodFase, (Exception)null, new string[0]), 6);
             #endregion

@@ -286,14 +286,17 @@ namespace NorbeNix .DORSARIONetService01 {
 
             string myReturn = "";
             string myLastResult = "";
-            // Bank and request code are concatenated into the SQL text; only the message goes
-            // through @VALORE.
-            string ErrValidationSql = "INSERT INTO VWAAUTOERR VALUES(" + pPratica.Banca.ToString() + ", '" + pPratica.CodPratica + "', @VALORE)";
+            string ErrValidationSql = "INSERT INTO VWAAUTOERR VALUES(@BANCA, @COD_PRATICA, @VALORE)";
 
             // Script handed to the executor: the {RDBNOTIFICA} placeholder is filled with the
             // notification text; when it is not empty the request is set to in-error and the
-            // message is added to VWAAUTOERR.
-            string NotifyLogSP = "DECLARE @VALORE VARCHAR(2000)" + Environment.NewLine +
+            // message is added to VWAAUTOERR. The script declares the variables that the update
+            // and the insert read, the texts as literals with their quotes doubled.
+            string NotifyLogSP = "DECLARE @VALORE VARCHAR(2000), @BANCA INT, @COD_PRATICA VARCHAR(10), @UID VARCHAR(50), @DATA CHAR(8)" + Environment.NewLine +
+                                                        "SET @BANCA=" + pPratica.Banca.ToString() + Environment.NewLine +
+                                                        "SET @COD_PRATICA='" + pPratica.CodPratica.Replace("'", "''") + "'" + Environment.NewLine +
+                                                        "SET @UID='" + (pUserRequest ?? "").Replace("'", "''") + "'" + Environment.NewLine +
+                                                        "SET @DATA=CONVERT(CHAR(8), GETDATE(), 112)" + Environment.NewLine +
                                                         "SET @VALORE='{RDBNOTIFICA}'" + Environment.NewLine +
                                                         "IF @VALORE<>''" + Environment.NewLine +
                                                         "BEGIN" + Environment.NewLine +
@@ -563,6 +566,7 @@ namespace NorbeNix .DORSARIONetService01 {
                 // An empty DIU buffer is replaced by a single column separator followed by zero,
                 // so the update always receives at least one value.
                 if (!cBV.UpdateBudgetData(pBanca, pCodPratica, pPReport, "0", "", "", (bFile == "" ? cSepCol + "0" : bFile),"VWADIU", false)) {
+                    retVal = "Errore in aggiornamento dati DIU (VWADIU)";
                     DORSARIODiaMessage DM = new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.Diagnostic, "Alimenta dati DIU (Async)", 1, pUid, 0, retVal, null);
                     _WriteLog(DM,0);
                     AggiornaStatoReport(pBanca, pCodPratica,pPReport,DORSARIOVariazione.StatiReport.TerminatoConErrori, pUid, retVal, true, false, DM );

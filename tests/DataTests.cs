@@ -23,6 +23,10 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 Assert.Equal("0000000001", var.GetNewNumPratica("1"));
                 Assert.Equal("0000000002", var.GetNewNumPratica("1"));
                 Assert.Equal("0000000001", var.GetNewNumPratica("2"));
+                // A number already taken is refused, and the pratica that holds it stays.
+                db.Execute("INSERT INTO VWAPRT (BANCA, COD_PRATICA, TIPOLOGIA, STATO_PRATICA) VALUES (2, '0000000002', 'M', '7')");
+                Assert.Contains("inserimento VWAPRT", Assert.Throws<Exception>(() => var.NuovaPratica("2", "Prova", "A", "AUTO", "202612", new Hashtable(), "OPERATORE")).Message);
+                Assert.Equal("7", db.Column("SELECT STATO_PRATICA FROM VWAPRT"));
             }
         }
 

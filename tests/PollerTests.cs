@@ -253,6 +253,12 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 Assert.Equal("0000000001,0000000002", db.Column("SELECT COD_PRATICA FROM VWAPRA WHERE FASE = 'SOTTO' ORDER BY COD_PRATICA"));
                 Assert.Equal("0000000001,0000000002", WorkflowTests.WaitFor(db, "SELECT COD_PRATICA FROM VWAStatoProcessi WHERE P_REPORT = 5 AND STATO_PROCESSO = 2 ORDER BY COD_PRATICA", "0000000001,0000000002"));
                 Assert.Equal("7,7", WorkflowTests.WaitFor(db, "SELECT STATO_PRATICA FROM VWAPRT ORDER BY COD_PRATICA", "7,7"));
+
+                // With no saved type, activating the sub-pratica again keeps the type.
+                db.Execute("UPDATE VWAPRT SET TIPOLOGIA_PRATICA = '' WHERE COD_PRATICA = '0000000001'");
+                DORSARIOVariazione var = new DORSARIOVariazione(db.Bag(), null, new DORSARIODiaWriter(db.Folder));
+                Assert.True(var.AttivaSottoPratica(new DORSARIOPratica(var, 1, "0000000001"), "OPERATORE"));
+                Assert.Equal("M", db.Column("SELECT TIPOLOGIA FROM VWAPRT WHERE COD_PRATICA = '0000000001'"));
             }
         }
 

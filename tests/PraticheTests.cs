@@ -105,6 +105,10 @@ namespace NorbeNix.DORSARIONetService01.Tests
             Assert.Equal("", Codes(new DORSARIOPratiche(var, 1, f, "OPERATORE")));
             f.ParamFiltroOR = "1";
             Assert.Equal("1,2", Codes(new DORSARIOPratiche(var, 1, f, "OPERATORE")));
+            // With no filter parameter the permissions alone decide.
+            f = Filtri(new[] { "PTFCED" });
+            f.ParamFiltroOR = "1";
+            Assert.Equal("1,2", Codes(new DORSARIOPratiche(var, 1, f, "OPERATORE")));
         }
 
         [Fact]

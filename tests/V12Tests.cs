@@ -104,8 +104,9 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 Assert.Equal(DORSARIOVariazione.StatiPratica.DaEsportare, letta.Stato);
                 Assert.Equal(DORSARIOVariazione.StatiPratica.Respinta, new DORSARIOPratica(var, 1, prt.CodPratica, "OPERATORE").Stato);
 
-                // Without its first report, the modality is offered no more.
+                // Without its first report, the modality is offered no more; a report granted twice is offered once.
                 db.Execute("DELETE FROM VWRELR WHERE NOME_REPORT='CALCOLO'");
+                db.Execute("INSERT INTO VWRELR (PROFILO, TIPO_REPORT, NOME_REPORT) VALUES ('ADMIN', 'U', 'scheda')");
                 Assert.Equal("M;SCHEDA;Variazione da scheda Excel", string.Join("|", new DORSARIOVariazione(
                     new WebBdgVarAutoHelper(new AuthContext { Config = "PROVA", User = "OPERATORE" })).ElencoModalita("", "M", "1").ToArray()));
             }

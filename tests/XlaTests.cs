@@ -181,6 +181,10 @@ namespace NorbeNix.DORSARIONetService01.Tests
                     "CONTENITORE=0000000001;Scheda", "PERIODO=202612", "MODALITA=M", "P_REPORT=3", "P_REPORT_VIS=", "PARAMETRI=3|PTFCED;Portafoglio cedente;01;PTF;;0;P000000001;Uno",
                     "FASE=INPUT;Inserimento", "FASE_CORRENTE=INPUT;Inserimento", "MENU=S", "MENU_EXCEL=S", "DISABLE_EXCEL_BTN_CLOSE=N", ""), config);
                 Assert.Equal("OPERATORE", new NorbeNix.DORSARIOWebLibrary.DORSARIOUserInfo(x.Db.Bag(), uid).WEBUserID);
+                // A pratica with no current phase: the configuration of its report names no phase and enables no menu.
+                x.Db.Execute("DELETE FROM VWAStatoProcessi");
+                config = new RDBXLAProperty(x.Db.Bag(), x.Pratica, "OPERATORE").GetConfigAsBuffer(report, "M");
+                Assert.Equal("||N", ConfigValue(config, "FASE") + "|" + ConfigValue(config, "FASE_CORRENTE") + "|" + ConfigValue(config, "MENU"));
             }
         }
 

@@ -44,7 +44,8 @@ namespace NorbeNix.DORSARIONetService01
             _logWriter.WriteLine("DORSARIOVarizionie _useFileNavigation is" + UseFileNavigation.ToString());
 
             // Register Callback
-            this.AsyncExecutionFeedBack += new AsyncExecutionFeedBackHandler(_controller.var_AsyncExecutionFeedBack);
+            if (_controller != null)
+                this.AsyncExecutionFeedBack += new AsyncExecutionFeedBackHandler(_controller.var_AsyncExecutionFeedBack);
         }
 
         /// <summary>
@@ -182,13 +183,13 @@ namespace NorbeNix.DORSARIONetService01
             //--- V12
             ArrayList vTmp = new ArrayList();
 
-            // The key uses "§" between report type and name and ignores case. Add throws if the
-            // permission list holds the same pair twice.
+            // The key uses "§" between report type and name and ignores case. A pair the
+            // permission list holds twice is kept once.
             Dictionary<string, string> vXRepNome = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
 
                 
             foreach (Tuple<string, string, string, string, string> vItem in _GetReportAbil())
-                vXRepNome.Add(vItem.Item2 + "§" + vItem.Item3, vItem.Item3);
+                vXRepNome[vItem.Item2 + "§" + vItem.Item3] = vItem.Item3;
 
 
             string vInst = this._mPropertyBag[this._mPropertyBag.INSTALLAZIONE].ToString();

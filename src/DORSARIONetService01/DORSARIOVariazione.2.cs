@@ -40,7 +40,7 @@ namespace NorbeNix.DORSARIONetService01
             // parametri pratica
             //--------------------
             string sSQL = @"SELECT * FROM VWDReportParametri WHERE P_REPORT=" + _sqlNumero(pPReport);
-            IDataReader ParDatIDataReader = _mConnectDB.GetDataReader(sSQL);
+            using IDataReader ParDatIDataReader = _mConnectDB.GetDataReader(sSQL);
             while (ParDatIDataReader.Read())
                 {
                 string parametro = ParDatIDataReader["PARAMETRO"].ToString().Trim();
@@ -80,10 +80,8 @@ namespace NorbeNix.DORSARIONetService01
                             }
                         else
                             {
-                            // The lookup uses the upper-cased name, while the ContainsKey check
-                            // above uses the name as read. Keys are therefore expected in upper
-                            // case, or the Hashtable lookup returns null and ToString throws.
-                            string valori = pParametri[ParDatIDataReader["PARAMETRO"].ToString().Trim().ToUpper()].ToString();
+                            // The lookup uses the name as read, as the ContainsKey check above does.
+                            string valori = pParametri[parametro].ToString();
                             // A value holds a code and a description separated by char 2. A value
                             // without the separator makes index 1 throw.
                             string[] aValori = valori.Split(Convert.ToChar(2));
@@ -108,7 +106,7 @@ namespace NorbeNix.DORSARIONetService01
                         vl_parametro = "";
                     else
                         {
-                        vl_parametro = pParametri[ParDatIDataReader["PARAMETRO"].ToString().Trim().ToUpper()].ToString();
+                        vl_parametro = pParametri[parametro].ToString();
                         // Entity type 11 carries a list: entries are separated by char 1, and each
                         // entry is split on char 2. Every entry becomes one row, with PROGRESSIVO
                         // starting at 1.
@@ -138,8 +136,7 @@ namespace NorbeNix.DORSARIONetService01
                         new SqlParameter("@P_REPORT", pPReport ?? ""), new SqlParameter("@PARAMETRO", parametro) });
                     }
                 }
-            // The reader is closed only on normal exit. An exception from an insert leaves it
-            // open.
+            // On an exception from an insert, the using declaration closes the reader.
             ParDatIDataReader.Close();
             ParDatIDataReader.Dispose();
             return "";

@@ -255,14 +255,15 @@ namespace NorbeNix.DORSARIONetService01
             if (_cacheCDL == null)
             {
                 // Filled from class 'U' rows only. Both columns are trimmed. A duplicate CAMPO_DB
-                // would make Add throw and leave the cache partly filled.
-                _cacheCDL = new Dictionary<string, string>();
+                // makes Add throw; the cache is set only once all rows are read.
+                Dictionary<string, string> cache = new Dictionary<string, string>();
 
                 string cnstr = _mPropertyBag[_mPropertyBag.DOMDBSTRING].ToString();
                 using(var conn = new DORSARIODataManager.DORSARIOConnection(cnstr))
                 using(var reader = conn.GetDataReader("SELECT CAMPO_DB, COD_DATO FROM REDCLD WHERE CLASSE_DATO = 'U'"))  
                     while(reader.Read())
-                        _cacheCDL.Add(reader.GetString(0).Trim(), reader.GetString(1).Trim());
+                        cache.Add(reader.GetString(0).Trim(), reader.GetString(1).Trim());
+                _cacheCDL = cache;
             }
         }
 
@@ -294,8 +295,8 @@ namespace NorbeNix.DORSARIONetService01
             string ambitoVAR = comune.GetTE(BudgetComune.Ambiente.VARIAZIONI);
             if (ambitoVAR != "")
             {
-                DORSARIODataManager.DORSARIOConnection cn = new DORSARIODataManager.DORSARIOConnection(this._mPropertyBag.GetSpecificKey(this._mPropertyBag.VARIAZIONIDBSTRING, new NorbeNix.PBSKConnectionString(pBanca, "U", null)));
-                return comune.GetCampoDBForTE(cn, this._mPropertyBag[this._mPropertyBag.INSTALLAZIONE].ToString(), "U", ambitoVAR);
+                using (DORSARIODataManager.DORSARIOConnection cn = new DORSARIODataManager.DORSARIOConnection(this._mPropertyBag.GetSpecificKey(this._mPropertyBag.VARIAZIONIDBSTRING, new NorbeNix.PBSKConnectionString(pBanca, "U", null))))
+                    return comune.GetCampoDBForTE(cn, this._mPropertyBag[this._mPropertyBag.INSTALLAZIONE].ToString(), "U", ambitoVAR);
             }
             else
                 return "";

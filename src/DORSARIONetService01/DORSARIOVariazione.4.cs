@@ -510,8 +510,9 @@ namespace NorbeNix.DORSARIONetService01
 
                 // OR mode: each filter table is inner-joined to the first table (the permission
                 // table), and those joins are merged with UNION. The first table only provides the
-                // base and adds no SELECT of its own, so with no filters vSQLInner_1 stays "".
-                if (this.ParamFiltroOR == "1")
+                // base and adds no SELECT of its own, so with no filters the AND mode below selects
+                // the permission table alone.
+                if (this.ParamFiltroOR == "1" && vTab.Count > 1)
                 {
                     foreach (String vNameTable in vTab)
                     {

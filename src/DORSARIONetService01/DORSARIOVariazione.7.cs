@@ -433,8 +433,8 @@ namespace NorbeNix.DORSARIONetService01
 
 
         /// <summary>
-        /// Returns "" when both phase and report are null. A report with no phase still fails
-        /// later, because FASE reads pFase.CodFase.
+        /// Returns "" when both phase and report are null. A report with no phase, as for a case
+        /// with no current phase, gets an empty FASE and MENU=N.
         /// </summary>
         private string _ComposeConfigFile(string pModalita, DORSARIOPraticaFase pFase, 
             DORSARIOPraticaReport pReport, string pVersione, SortedList pParam, SortedList pParamValues)
@@ -534,13 +534,13 @@ namespace NorbeNix.DORSARIONetService01
                 if (pParam != null)
                     w.WriteLine(_FormatExternalParam(pReport,pParam,pParamValues));
                 
-                w.WriteLine("FASE=" + pFase.CodFase + ";" + pFase.Descrizione);
+                w.WriteLine("FASE=" + (pFase != null ? pFase.CodFase + ";" + pFase.Descrizione : ""));
                 string strCurrFaseVarExec =_pratica.GetFase() != null ? _pratica.GetFase().CodFase : "";
                 string strCurrFaseVarExecDesc = _pratica.GetFase() != null ? _pratica.GetFase().CodFase + ";" +  _pratica.GetFase().Descrizione: "";
                 w.WriteLine("FASE_CORRENTE=" + strCurrFaseVarExecDesc);
                 // The menu is enabled only when the requested phase is the case's current phase;
                 // with no current phase, CodFase is compared to "".
-                if (pFase.CodFase != strCurrFaseVarExec)
+                if (pFase == null || pFase.CodFase != strCurrFaseVarExec)
                     w.WriteLine("MENU=N");
                 else
                     w.WriteLine("MENU=S");

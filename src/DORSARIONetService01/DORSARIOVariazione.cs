@@ -489,10 +489,9 @@ namespace NorbeNix.DORSARIONetService01
 				}
 			}
 
-			// Restores TIPOLOGIA and the export date/user saved when the sub-dossier was created.
-			// The filter "NOT IS NULL OR <>''" also matches NULL values, since NULL<>'' is unknown
-			// but the first operand is false only for NULL.
-			this._mConnectDB.ExecuteSql("UPDATE VWAPRT SET TIPOLOGIA=TIPOLOGIA_PRATICA, DATA_ESPORTAZIONE_PRATICA=DATA_ESPORTAZIONE, UID_ESPORTAZIONE_PRATICA=UID_ESPORTAZIONE WHERE BANCA=@BANCA AND COD_PRATICA=@COD_PRATICA AND (NOT TIPOLOGIA_PRATICA IS NULL OR TIPOLOGIA_PRATICA<>'')"
+			// Restores TIPOLOGIA and the export date/user saved when the sub-dossier was created,
+			// only when a type was saved: NULL and empty values do not match.
+			this._mConnectDB.ExecuteSql("UPDATE VWAPRT SET TIPOLOGIA=TIPOLOGIA_PRATICA, DATA_ESPORTAZIONE_PRATICA=DATA_ESPORTAZIONE, UID_ESPORTAZIONE_PRATICA=UID_ESPORTAZIONE WHERE BANCA=@BANCA AND COD_PRATICA=@COD_PRATICA AND (NOT TIPOLOGIA_PRATICA IS NULL AND TIPOLOGIA_PRATICA<>'')"
 				                                          ,_sqlParam("@BANCA", pPratica.Banca), _sqlParam("@COD_PRATICA", pPratica.CodPratica));
 
 			//Aggiorno lo stato della pratica... Mi riposiziono su Pronto per poter riesportare la pratica
@@ -604,8 +603,7 @@ namespace NorbeNix.DORSARIONetService01
 			}
 			catch (Exception e)
 			{
-				string[] myTables = new string[] {"VWAPRT"};
-				this._rollback(myTables, pBanca, pCodPratica);
+				// The failed insert wrote no row: a header already there for the key stays.
 				return "Errore imprevisto in inserimento VWAPRT: " + e.Message;
 			}
 			
@@ -703,7 +701,7 @@ namespace NorbeNix.DORSARIONetService01
 				+ "WHERE M.MODALITA=@MODALITA "
 				+ "ORDER BY MF.PROGRESSIVO,FR.PROGRESSIVO";
 			
-			IDataReader mDr = this._mConnectDB.GetDataReader(mSql, _sqlParam("@MODALITA", pModalita));
+			using IDataReader mDr = this._mConnectDB.GetDataReader(mSql, _sqlParam("@MODALITA", pModalita));
 			
 			string sFase1 = "";
 			string sFase2 = "";
@@ -773,7 +771,7 @@ namespace NorbeNix.DORSARIONetService01
 				mSql = "SELECT R.* FROM VWDReport AS R "
 					+ "INNER JOIN VWDReportCollegati AS RC ON R.P_REPORT=RC.P_COLLEGATO "
 					+ "WHERE RC.P_REPORT=" + mDr["P_REPORT"].ToString();
-				IDataReader mDrCollegati = this._mConnectDB.GetDataReader(mSql);
+				using IDataReader mDrCollegati = this._mConnectDB.GetDataReader(mSql);
 				while ( mDrCollegati.Read() )
 				{
 					// allReport is local to each pass, so a linked report is inserted at most once
@@ -805,8 +803,8 @@ namespace NorbeNix.DORSARIONetService01
 						allReport.Add("K" + mDrCollegati["P_REPORT"].ToString(), "X");
 					}
 				}
-				// Linked readers are closed on each iteration. An exception leaves both readers
-				// open.
+				// Linked readers are closed on each iteration; on an exception the using
+				// declarations close both readers.
 				mDrCollegati.Close();
 				mDrCollegati.Dispose();
 

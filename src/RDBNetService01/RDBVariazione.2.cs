@@ -37,9 +37,7 @@ namespace NorbeNix.DORSARIONetService01
         {
             ArrayList res = new ArrayList();
             string sSql = "SELECT STATO_PROCESSO,UID,IDATTIVITA,VERSIONE,VERS_RIPRISTINATA,DATA,ORA FROM VWAStatiHistory WHERE BANCA=@BANCA AND COD_PRATICA =@COD_PRATICA AND P_REPORT=@P_REPORT ORDER BY COUNTER";
-            // The reader comes back unclosed if an exception is raised inside the loop, because
-            // the catch below swallows it. The caller then gets the rows read so far, with no
-            // error.
+            // An exception raised inside the loop reaches the caller, once the reader is closed.
             IDataReader reader = _mConnectDB.GetDataReader(sSql, _ReportParameters(pBanca, pCodPratica, pPReport));
             // A report's state history is read in COUNTER order, and each row is labelled by
             // comparing it with the row before it. The first row is compared against NonDefinito,
@@ -80,8 +78,9 @@ namespace NorbeNix.DORSARIONetService01
                 reader.Dispose();
                 reader = null;
             }
-            catch
+            finally
             {
+                if (reader != null) reader.Dispose();
             }
             return res;
         }
@@ -504,12 +503,14 @@ namespace NorbeNix.DORSARIONetService01
             finally
             {
                 // The legacy engine is disposed on every path, including the exceptions logged
-                // above.
+                // above, and the temporary file this method wrote is deleted.
                 if (RTXUtil != null)
                 {
                     RTXUtil.Dispose();
                     RTXUtil = null;
                 }
+                if (pRDBFormat && File.Exists(filetmp))
+                    File.Delete(filetmp);
             }
             return res;
         }
@@ -571,10 +572,8 @@ namespace NorbeNix.DORSARIONetService01
             {
                 tmpFile = Comune.GetDORSARIORandomFileName();
             }
-            // The bytes are decoded with the system default code page and re-encoded by
-            // WriteAllText, which writes UTF-8 without a BOM. So non-ASCII content is not
-            // byte-identical to the source.
-            File.WriteAllText(tmpFile, Encoding.Default.GetString(fileBytes));
+            // The bytes are written as they are, so the saved copy is the fed content.
+            File.WriteAllBytes(tmpFile, fileBytes);
             if(UseFileNavigation)
             {
                 // With file navigation the content is first written locally, then uploaded. A

@@ -197,7 +197,7 @@ namespace NorbeNix.DORSARIONetService01
 		public string GetNewNumPratica(string pBanca)
 		{
 			string lRet = "";
-			IDataReader lRdr;
+			IDataReader lRdr = null;
 			bool lFlagSuccesso = false;
 			// Allocation is attempted up to 100 times, back to back. Exceptions are swallowed, and
 			// an empty result set also counts as a failed attempt. The first row read wins.
@@ -221,6 +221,11 @@ namespace NorbeNix.DORSARIONetService01
 					}
 				}
 				catch { }
+				finally
+				{
+					// A reader left with no row, or by an exception, is closed before the next attempt.
+					if (lRdr != null) lRdr.Dispose();
+				}
 			}
 
 			// On failure the method logs and returns an empty string instead of throwing. Callers

@@ -147,7 +147,9 @@ namespace NorbeNix.DORSARIONetService01
 				if (pTrk == "RU")
 					_tracing = _tracing1;
 				int i = _fieldList.IndexOf(pFieldName);
-				return _tracing[i + 1] - _tracing[i];
+				// VALORE, the last field, has no end offset: it is the 24 characters of the signed
+				// amount (sign, 15 digits, dot, 7 decimals).
+				return i + 1 < _tracing.Length ? _tracing[i + 1] - _tracing[i] : 24;
 			}
 
 
@@ -320,7 +322,9 @@ namespace NorbeNix.DORSARIONetService01
 				// The SV layout has a single set of offsets, so pTrk does not change the result.
 				int[] _tracing = _tracing1;
 				int i = _fieldList.IndexOf(pFieldName);
-				return _tracing[i + 1] - _tracing[i];
+				// VALORE, the last field, has no end offset: it is the 24 characters of the signed
+				// amount.
+				return i + 1 < _tracing.Length ? _tracing[i + 1] - _tracing[i] : 24;
 			}
 			public string GetFieldValueByName(string FieldName)
 			{

@@ -746,15 +746,15 @@ namespace NorbeNix
                     foreach (DictionaryEntry tmpParam in tmpParams)
                     {
                         DORSARIOPraticaReportParam tmpRepPar = (DORSARIOPraticaReportParam)tmpParam.Value;
-                        // This appends the separator and ten zeros directly to the parameter
-                        // object. When no pParam is given, that object is the one held in
-                        // Parametri, so the change persists on this report and grows again on
-                        // every execution.
+                        // The separator and ten zeros are appended to the value sent, not to the
+                        // parameter object, which may be the one held in Parametri: a later
+                        // execution sends the same value.
+                        string tmpValParametro = tmpRepPar.ValParametro;
                         if (tmpRepPar.Parametro == "RDBVBNUMPRATICA" && tmpRepPar.PuntoDiVista == "TOTPRT")
-                            tmpRepPar.ValParametro = tmpRepPar.ValParametro + DORSARIOVariazione.cSepElem + "0000000000";
+                            tmpValParametro = tmpRepPar.ValParametro + DORSARIOVariazione.cSepElem + "0000000000";
 
                         //Array Mode [0]=TipoPar, [1]=dati, [2]=val, [3]=liv, [4]=boltype
-                        string tmpValParam = tmpRepPar.ValParametro.Replace(DORSARIOVariazione.cSepElem, DORSARIOVariazione.cSepCol);
+                        string tmpValParam = tmpValParametro.Replace(DORSARIOVariazione.cSepElem, DORSARIOVariazione.cSepCol);
                         // For entity type "11" the entity code is left-padded to three digits and
                         // put in front of the value. For example code "5" with value "A" gives
                         // "005" + cSepCol + "A". The level is sent as three digits only when

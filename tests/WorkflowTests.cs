@@ -204,6 +204,23 @@ namespace NorbeNix.DORSARIONetService01.Tests
         }
     
         [Fact]
+        public void AReportRunAgainKeepsThePraticaNumberOfItsParameter()
+        {
+            using (TestDatabase db = new TestDatabase())
+            {
+                db.Execute("INSERT INTO VWDReportParametri (P_REPORT, PARAMETRO, DESCRIZIONE, TIPO_ENTITA, COD_ENTITA, PUNTO_DI_VISTA, LIVELLO, VALORI_AMMESSI, VAL_DEFAULT, CELLA, TIPO, LUNGHEZZA)"
+                    + " VALUES (2, 'RDBVBNUMPRATICA', 'Pratiche', '99', '', 'TOTPRT', 0, '', '', '', 'C', 10)");
+                DORSARIOVariazione var = Variazione(db);
+                DORSARIOPratica prt = Finished(db, var, "A", "AUTO");
+                DORSARIOPraticaFase fase = prt.GetFase("VALID");
+                DORSARIOPraticaReport rep = fase.GetReport(2);
+                var.EseguiReportBatch(prt, fase, rep, "OPERATORE", false);
+                var.EseguiReportBatch(prt, fase, rep, "OPERATORE", false);
+                Assert.Equal(prt.CodPratica, ((DORSARIOPraticaReportParam)rep.Parametri["RDBVBNUMPRATICA"]).ValParametro);
+            }
+        }
+
+        [Fact]
         public void ASubPraticaIsActivatedAndRunsItsPhase()
         {
             using (TestDatabase db = new TestDatabase())

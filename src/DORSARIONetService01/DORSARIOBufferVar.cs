@@ -500,15 +500,16 @@ namespace NorbeNix.DORSARIONetService01
                             IDataReader idrReportRows = (IDataReader)alAnswerBox[0];
                             while (idrReportRows.Read())
                             {
+                                bool bFirstCol = true;
                                 for (int i = 0; i < idrReportRows.FieldCount; i++)
                                 {
-                                    // A SIMBOLO column is left out of the output, but the
-                                    // separator test still uses the raw index, so the row layout
-                                    // depends on where that column sits.
+                                    // A SIMBOLO column is left out of the output; the separator
+                                    // goes before each column written but the first.
                                     if (idrReportRows.GetName(i).Trim().ToUpper() == "SIMBOLO")
                                         continue;
-                                    if (i > 0)
+                                    if (!bFirstCol)
                                         sbRetVal.Append(DORSARIOBufferVar.cBufferSepCol);
+                                    bFirstCol = false;
                                     sbRetVal.Append(idrReportRows[i].ToString());
                                 }
                                 sbRetVal.Append(DORSARIOBufferVar.cBufferSepRow);

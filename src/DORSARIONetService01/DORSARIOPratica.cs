@@ -679,12 +679,17 @@ namespace NorbeNix.DORSARIONetService01
         public void Esporta(string pUser)
         {
             string sFileRettifica = NorbeNix.Comune.GetDORSARIORandomFileName();
-            // If EsportaSuSingoloFile throws, the writer is not closed here and the file is not
-            // fed.
+            // If EsportaSuSingoloFile throws, the writer is closed and the file is not fed.
             StreamWriter swfr = new StreamWriter(sFileRettifica);
-            this.EsportaSuSingoloFile(swfr, pUser);
-            swfr.Close();
-            swfr.Dispose();
+            try
+            {
+                this.EsportaSuSingoloFile(swfr, pUser);
+            }
+            finally
+            {
+                swfr.Close();
+                swfr.Dispose();
+            }
             this.AlimentaFromEsporta(sFileRettifica, pUser);
         }
 
@@ -1467,22 +1472,28 @@ namespace NorbeNix.DORSARIONetService01
             string strOldFase = "";
             // memorizzo là dove cambia la fase
             DORSARIOVariazione.TrkPrtFaseReportParam trkOldFase = new DORSARIOVariazione.TrkPrtFaseReportParam();
-            while (dtrPratica.Read())
+            try
             {
-                object[] oObj = new object[dtrPratica.FieldCount];
-                dtrPratica.GetValues(oObj);
-                _LoadPratica(oObj, ref trkOldFase, ref strOldFase);
-            }
-
-            // caricamento dell'ultima fase
-            if (!this.SoloProprietaPratica)
-                if (trkOldFase.ReadObject != null && trkOldFase.ReadObject.Count > 0)
+                while (dtrPratica.Read())
                 {
-                    this._LoadFasi(trkOldFase);
+                    object[] oObj = new object[dtrPratica.FieldCount];
+                    dtrPratica.GetValues(oObj);
+                    _LoadPratica(oObj, ref trkOldFase, ref strOldFase);
                 }
-            dtrPratica.Close();
-            dtrPratica.Dispose();
-            dtrPratica = null;
+
+                // caricamento dell'ultima fase
+                if (!this.SoloProprietaPratica)
+                    if (trkOldFase.ReadObject != null && trkOldFase.ReadObject.Count > 0)
+                    {
+                        this._LoadFasi(trkOldFase);
+                    }
+            }
+            finally
+            {
+                dtrPratica.Close();
+                dtrPratica.Dispose();
+                dtrPratica = null;
+            }
             if (!this.SoloProprietaPratica) DORSARIOPraticaAllegato._LoadAllegati(this._variazione, this.Allegati, this.Banca, this.CodPratica, "P", this.CodPratica);
             _variazione._WriteLog(
                 new DORSARIOLogger.DORSARIODiaMessage(

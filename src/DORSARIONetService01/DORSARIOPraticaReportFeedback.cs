@@ -126,6 +126,13 @@ namespace NorbeNix.DORSARIONetService01
                         // This row is written whether or not the report-status update succeeded,
                         // so a failed save always leaves at least one batch-error row.
                         _variazione.WriteTabErroriBatch(_banca, _codPratica, "Alimenta files processo (Async). Errore in alimentazione files di processo. Consultare il log.");
+                        // The package is released as after a failed save, keeping its temporary
+                        // final table.
+                        if (sender is DORSARIOPackage)
+                        {
+                            ((DORSARIOPackage)sender).DropTempFinalTable = false;
+                            ((DORSARIOPackage)sender).Dispose();
+                        }
                     }
                 }
                 finally

@@ -218,7 +218,7 @@ namespace NorbeNix.DORSARIONetService01
                                     return false;
                                 }
                         }
-                        throw Exc;
+                        throw;
                     }
                     // Allowed when any returned structure contains the whole value string as a
                     // key.

@@ -666,9 +666,9 @@ namespace NorbeNix.DORSARIONetService01 {
           retPos.RemoveAll( _PredicateRemoveAll );
         retPos.Sort();
         foreach ( string retVal in retPos ) {
-          // Only the third part, "replace=value", is kept. Entries are joined with ';', and the
-          // leading ';' is cut before adding.
-          retString += ";" + retVal.Split( ';' )[ 2 ];
+          // Only the third part, "replace=value", is kept, with any ';' of the value. Entries are
+          // joined with ';', and the leading ';' is cut before adding.
+          retString += ";" + retVal.Split( new char[] { ';' }, 3 )[ 2 ];
         }
         if ( retString.Length > 0 )
           if ( !ret.Contains( retString.Substring( 1 ) ) )

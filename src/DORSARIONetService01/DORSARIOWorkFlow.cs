@@ -456,8 +456,14 @@ namespace NorbeNix.DORSARIONetService01
                         }
 
                         IDataReader myR = this._variazione._mConnectDB.GetDataReader("SELECT UID FROM VWAIter WHERE BANCA=" + myPrt.Banca.ToString() + " AND COD_PRATICA=@CodPratica AND P_REPORT=" + myPrt.PReport.ToString() + " AND AUTORIZZATA='S'", new SqlParameter[] { new SqlParameter("@CodPratica", myPrt.CodPratica ?? "") });
-                        while(myR.Read()) this._variazione.SendIterMail(myPrt.Banca.ToString(), myPrt.CodPratica, myR["UID"].ToString(), myDescrMail, myDescrMailAggiuntiva);
-                        myR.Close(); myR.Dispose(); myR = null;
+                        try
+                        {
+                            while(myR.Read()) this._variazione.SendIterMail(myPrt.Banca.ToString(), myPrt.CodPratica, myR["UID"].ToString(), myDescrMail, myDescrMailAggiuntiva);
+                        }
+                        finally
+                        {
+                            myR.Close(); myR.Dispose(); myR = null;
+                        }
                     }
 
                     for(int i = 0; i < myT.Length; i++)

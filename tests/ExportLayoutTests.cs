@@ -59,11 +59,7 @@ namespace NorbeNix.DORSARIONetService01.Tests
             Assert.Equal("SVDF" + "00001" + "AB" + "00012" + "1234567890" + "EUR" + "000001" + "C1  " + "PROD      "
                 + "0000000000" + "1" + "P000000001" + "0000000000" + "0000000000" + "0000000000" + "0000000000"
                 + "0000000000" + "0000000000" + "D001" + "202612" + "-000000000000010.0000000", sv.BufferFormatted);
-        }
 
-        [Fact]
-        public void TheLastFieldIsAsWideAsTheAmount()
-        {
             // VALORE has no end offset: it is the 24 characters of the signed amount.
             Assert.Equal(24, DORSARIOPratica.TrkRUSU_DF.GetFieldLength("VALORE", "RU"));
             Assert.Equal(24, DORSARIOPratica.TrkRUSU_DF.GetFieldLength("VALORE", "SU"));

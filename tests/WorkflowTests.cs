@@ -114,6 +114,8 @@ namespace NorbeNix.DORSARIONetService01.Tests
         {
             using (TestDatabase db = new TestDatabase())
             {
+                db.Execute("INSERT INTO VWDReportParametri (P_REPORT, PARAMETRO, DESCRIZIONE, TIPO_ENTITA, COD_ENTITA, PUNTO_DI_VISTA, LIVELLO, VALORI_AMMESSI, VAL_DEFAULT, CELLA, TIPO, LUNGHEZZA)"
+                    + " VALUES (2, 'RDBVBNUMPRATICA', 'Pratiche', '99', '', 'TOTPRT', 0, '', '', '', 'C', 10)");
                 DORSARIOVariazione var = Variazione(db);
                 DORSARIOPratica prt = Finished(db, var, "A", "AUTO");
                 int rows = Convert.ToInt32(db.Value("SELECT COUNT(*) FROM VWAStatoProcessi"));
@@ -122,6 +124,12 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 Assert.Equal("7", WaitFor(db, "SELECT STATO_PRATICA FROM VWAPRT", "7"));
                 // Only the reopened phase's report ran again: to run, running, ended.
                 Assert.Equal("2:0,2:1,2:2", WaitFor(db, "SELECT CAST(P_REPORT AS VARCHAR(5)) + ':' + CAST(STATO_PROCESSO AS VARCHAR(5)) FROM VWAStatoProcessi WHERE COUNTER > " + rows + " ORDER BY COUNTER", "2:0,2:1,2:2"));
+                // A report run twice keeps the pratica number of its parameter.
+                DORSARIOPraticaFase fase = prt.GetFase("VALID");
+                DORSARIOPraticaReport rep = fase.GetReport(2);
+                var.EseguiReportBatch(prt, fase, rep, "OPERATORE", false);
+                var.EseguiReportBatch(prt, fase, rep, "OPERATORE", false);
+                Assert.Equal(prt.CodPratica, ((DORSARIOPraticaReportParam)rep.Parametri["RDBVBNUMPRATICA"]).ValParametro);
                 // An open phase can't be reopened.
                 db.Execute("INSERT INTO VWAStatoProcessi (BANCA, COD_PRATICA, P_REPORT, STATO_PROCESSO) VALUES (1, @P, 2, 0)", new System.Data.SqlClient.SqlParameter("@P", prt.CodPratica));
                 Assert.Throws<DORSARIOApplicationException>(() => new DORSARIOPratica(var, 1, prt.CodPratica).GetFase("VALID").Riapri("VALID", "OPERATORE"));
@@ -203,23 +211,6 @@ namespace NorbeNix.DORSARIONetService01.Tests
             }
         }
     
-        [Fact]
-        public void AReportRunAgainKeepsThePraticaNumberOfItsParameter()
-        {
-            using (TestDatabase db = new TestDatabase())
-            {
-                db.Execute("INSERT INTO VWDReportParametri (P_REPORT, PARAMETRO, DESCRIZIONE, TIPO_ENTITA, COD_ENTITA, PUNTO_DI_VISTA, LIVELLO, VALORI_AMMESSI, VAL_DEFAULT, CELLA, TIPO, LUNGHEZZA)"
-                    + " VALUES (2, 'RDBVBNUMPRATICA', 'Pratiche', '99', '', 'TOTPRT', 0, '', '', '', 'C', 10)");
-                DORSARIOVariazione var = Variazione(db);
-                DORSARIOPratica prt = Finished(db, var, "A", "AUTO");
-                DORSARIOPraticaFase fase = prt.GetFase("VALID");
-                DORSARIOPraticaReport rep = fase.GetReport(2);
-                var.EseguiReportBatch(prt, fase, rep, "OPERATORE", false);
-                var.EseguiReportBatch(prt, fase, rep, "OPERATORE", false);
-                Assert.Equal(prt.CodPratica, ((DORSARIOPraticaReportParam)rep.Parametri["RDBVBNUMPRATICA"]).ValParametro);
-            }
-        }
-
         [Fact]
         public void ASubPraticaIsActivatedAndRunsItsPhase()
         {

@@ -218,6 +218,14 @@ namespace NorbeNix.DORSARIONetService01.Tests
                 Assert.Equal("1/1,1 di 1", string.Join(",", progress));
                 Assert.Equal(new[] { su.Replace("SUDF00001", "SUDF00002") + _Gennaio, su.Replace("SUDF00001", "SUDF00002") + _Febbraio },
                     _Lines(Directory.GetFiles(exportFiles, "2_ExportBdgVarFile_*.inp").Single()));
+
+                // With no handler of the end the file is delivered all the same, at each call.
+                Directory.Delete(exportFiles, true);
+                batch = new DORSARIOExportBatch(param);
+                object[] banche = { new Dictionary<string, List<string>> { { "2", new List<string> { "0000000001" } } } };
+                batch.Export(banche);
+                Assert.Single(Directory.GetFiles(exportFiles, "2_ExportBdgVarFile_*.inp"));
+                batch.Export(banche);
             }
         }
 
@@ -241,6 +249,12 @@ namespace NorbeNix.DORSARIONetService01.Tests
                     Assert.Equal("0000000001,0000000003", db.Column("SELECT COD_PRATICA FROM " + table + " ORDER BY COD_PRATICA"));
                 Assert.Equal("0000000001,0000000003", db.Column("SELECT CAMPO_R1 FROM REAUDV ORDER BY CAMPO_R1"));
                 Assert.False(File.Exists(Path.Combine(db.Folder, "Sospensione", "Variazioni.sosp")));
+
+                // A range of codes not to delete keeps its bounds too.
+                DORSARIOInitParam param = _Param(db, "1", "", "");
+                param.CodPrtNotIn = "1:2";
+                new DORSARIOExportBatch(param).Delete();
+                Assert.Equal("0000000001", db.Column("SELECT COD_PRATICA FROM VWAPRT"));
             }
         }
 

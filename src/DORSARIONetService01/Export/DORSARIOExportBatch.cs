@@ -244,10 +244,10 @@ namespace NorbeNix.DORSARIONetService01.Export
 					{
 						if(vsIntervalli!="")
 							vsIntervalli += " AND ";
-						// The exclusion range keeps codes on or outside the bounds, so the bound
-						// values themselves are still selected, e.g. "45:120" keeps '0000000045'.
+						// The exclusion range keeps only codes outside the bounds, so the bound
+						// values themselves are excluded too, e.g. "45:120" drops '0000000045'.
 						// Each range is joined with AND, so a code must lie outside every range.
-						vsIntervalli += "(COD_PRATICA<='" + vsDa + "' OR COD_PRATICA>='" + vsA + "')";
+						vsIntervalli += "(COD_PRATICA<'" + vsDa + "' OR COD_PRATICA>'" + vsA + "')";
 					}
 				}	
 				else
@@ -482,17 +482,16 @@ namespace NorbeNix.DORSARIONetService01.Export
 				vPraticheEsportate += Export(kvp.Key, kvp.Value);
 			}
 
-			// Files are moved and the end event raised only when a handler is attached; with no
-			// handler the exported temp files stay where they are.
-			if (EndedExportPratiche != null)
+			// Files are always moved, and forgotten so that a later call does not move them again;
+			// the end event is raised only when a handler is attached.
+			for (int i = 0; i < alExportFiles.Count; i++)
 			{
-				for (int i = 0; i < alExportFiles.Count; i++)
-				{
-					string[] par = alExportFiles[i].ToString().Split(';');
-					this.movePrtFile(par[0], par[1]);
-				}
-				EndedExportPratiche.Invoke(this, new EndedExportPraticheEventArgs(vPraticheEsportate, vPraticheTotali, bInterrompi));
+				string[] par = alExportFiles[i].ToString().Split(';');
+				this.movePrtFile(par[0], par[1]);
 			}
+			alExportFiles.Clear();
+			if (EndedExportPratiche != null)
+				EndedExportPratiche.Invoke(this, new EndedExportPraticheEventArgs(vPraticheEsportate, vPraticheTotali, bInterrompi));
 
 			// Unhooking keeps repeated calls from stacking handlers and sending progress twice.
 			_variazione.ExportPratiche -= new DORSARIOVariazione.ExportPraticheHandler(_variazione_ExportPratiche);
@@ -539,8 +538,7 @@ namespace NorbeNix.DORSARIONetService01.Export
 
 			bool vEsportaSuSingoloFile = false;
 			string vFilePrt = Comune.GetDORSARIORandomFileName();
-			// The stream is opened in all cases but written only in single-file mode. It is not
-			// closed on the error path.
+			// The stream is opened in all cases but written only in single-file mode.
 			StreamWriter oTw = new StreamWriter(vFilePrt);
 
 			try
@@ -663,6 +661,8 @@ namespace NorbeNix.DORSARIONetService01.Export
 			}
 			finally
 			{
+				if (oTw != null)
+					oTw.Close();
 				//Se il sospendi non è stato istanziato non faccio nulla
 				if(vSospendiServizio != null && vSospendiServizio.GetUser(DORSARIOWebSospendiAmbiente.TipoAmbiente.Variazioni) == "RDBEXPORTAUTO")
 					vSospendiServizio.AnnullaSospendi(DORSARIOWebSospendiAmbiente.TipoAmbiente.Variazioni);

@@ -48,15 +48,17 @@ namespace NorbeNix.DORSARIONetService01 {
 		/// </summary>
 		internal static VarBdgImplementationContextEnum _GetImplementationContext() {
 			if (!_currentimplementationcontext.HasValue) { 
-				// The default is stored before the configuration is read, so a failed parse still
-				// leaves the cache filled.
-				_currentimplementationcontext = DefaultImplementationContext;
+				// The context is worked out first and stored once, so a thread reading at the same
+				// time never sees the default in place of the configured value; a failed parse still
+				// fills the cache with the default.
+				VarBdgImplementationContextEnum context = DefaultImplementationContext;
 			
 				string tmp = ConfigLocalXmlHelper._GetLocalConfigAttribute(new ClassForGenericXmlAttribute(), "VarBdgImplementationContext");		
 				int implementationcontext = 0;
 				if (tmp != null && Int32.TryParse(tmp, out implementationcontext))
 					if (Enum.IsDefined(typeof(VarBdgImplementationContextEnum), implementationcontext))
-						_currentimplementationcontext = (VarBdgImplementationContextEnum) implementationcontext;		
+						context = (VarBdgImplementationContextEnum) implementationcontext;		
+				_currentimplementationcontext = context;
 		
 			}
 			return _currentimplementationcontext.Value;

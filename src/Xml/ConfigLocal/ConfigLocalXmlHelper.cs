@@ -81,18 +81,22 @@ namespace NorbeNix.Xml.ConfigLocal
         {
             try
             {
-                // Marked inactive before probing, so an exception below leaves the system off.
-                _issystemactive = false;
                 UriBuilder UriCodeBase = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
                 string PathAsm = Path.GetDirectoryName(Uri.UnescapeDataString(UriCodeBase.Path));
                 // Both the XML file and the helper library must sit in the program's own folder;
-                // either one missing disables local configuration.
+                // either one missing disables local configuration. The state is set only once the
+                // probe is over, and the path before the system is marked active, so a thread
+                // calling meanwhile never finds the system off or without its path.
                 if (!File.Exists(PathAsm + @"\RDBConfigLocal.xml") || !File.Exists(PathAsm + @"\RDBConfigLocalManager.dll"))
+                {
+                    _issystemactive = false;
                     return null;
+                }
+                _dllpath = PathAsm + @"\RDBConfigLocalManager.dll";
                 _issystemactive = true;
-                return PathAsm + @"\RDBConfigLocalManager.dll";
+                return _dllpath;
             }
-            catch { } return null;
+            catch { _issystemactive = false; } return null;
         }
 
         static bool _GetCache(object Instance, string AttributeName, out string Ret)

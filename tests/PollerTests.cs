@@ -185,6 +185,19 @@ namespace NorbeNix.DORSARIONetService01.Tests
         }
 
         [Fact]
+        public void APraticaWhoseCreationMessageFailsIsStillWaitedFor()
+        {
+            using (TestDatabase db = new TestDatabase())
+            {
+                List<string> messages = Run(db, Parametri, null, (w, m) => { if (m.Contains("Creata pratica")) throw new IOException("console"); },
+                    new[] { Riga("0001", "0000000000000001", "P000000001", "P000000002") });
+
+                Assert.Equal("DONE", messages.Last());
+                Assert.Equal("7", db.Column("SELECT STATO_PRATICA FROM VWAPRT"));
+            }
+        }
+
+        [Fact]
         public void RestartRowsRunThePhasesAgainOneAtATimeFollowingTheProcesses()
         {
             using (TestDatabase db = new TestDatabase())

@@ -227,6 +227,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
        private void _RunPrt(Object Objects)
        {
             string ProgrFile = "";
+            bool feedBack = false;
 
             try
             {
@@ -249,6 +250,9 @@ namespace NorbeNix.DORSARIONetService01.Poller
                     variazione = new DORSARIOVariazione(_propertyBag, null, _diaWriter, _fileUtility);
                     variazione.AsyncExecutionFeedBack +=   new DORSARIOVariazione.AsyncExecutionFeedBackHandler(var_AsyncExecutionFeedBack);
                 }
+                // Notes the first feedback, which moves the request out of "starting", so that a
+                // later failure does not count it out a second time.
+                variazione.AsyncExecutionFeedBack += (source, pkg) => feedBack = true;
 
                 // Double check: the unlocked test skips the lock on later runs, and the locked
                 // test makes sure only one thread prints the config and applies the first-run log
@@ -282,7 +286,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
             catch (Exception ex)
             {
                 
-                _objectInStart--;
+                lock (_lockObject) { if (!feedBack) _objectInStart--; }
 
                 if (CreatePraticaError != null)
                     CreatePraticaError(this, new PraticaDetails() { ProgrFile = ProgrFile, Exc = ex });

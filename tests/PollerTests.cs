@@ -162,23 +162,38 @@ namespace NorbeNix.DORSARIONetService01.Tests
         }
 
         [Fact]
-        public void AGroupOfMoreThan500NdgsIsLookedUpThroughTheGlobalTempTable()
+        public void GroupsOfMoreThan500NdgsAreLookedUpThroughATempTableOfTheirOwn()
         {
             using (TestDatabase db = new TestDatabase())
             {
-                List<string> lines = new List<string>();
+                // Two files run at the same time, each with a group of 501 NDGs of its own.
+                List<string>[] files = { new List<string>(), new List<string>() };
                 using (DORSARIODataManager.DORSARIOConnection cn = new DORSARIODataManager.DORSARIOConnection(db.ConnString))
-                    for (int i = 1; i <= 501; i++)
+                    for (int i = 1; i <= 1002; i++)
                     {
                         string ndg = (1000000000000000L + i).ToString();
                         cn.ExecuteSql("INSERT INTO REAGDG (BANCA, NDG, INTESTAZIONE) VALUES (1, @NDG, @NOME)",
                             new System.Data.SqlClient.SqlParameter("@NDG", ndg), new System.Data.SqlClient.SqlParameter("@NOME", "CLIENTE " + i));
-                        lines.Add(Riga("0001", ndg, "P000000001", "P000000002"));
+                        files[(i - 1) / 501].Add(Riga("0001", ndg, "P000000001", "P000000002"));
                     }
 
-                Assert.Equal("DONE", Run(db, lines.ToArray()).Last());
-                Assert.Equal("Variazione multi NDG", db.Column("SELECT DESCRIZIONE FROM VWAPRT"));
-                Assert.Equal("501", db.Column("SELECT CAST(COUNT(*) AS VARCHAR(10)) FROM VWARepParNDG"));
+                DORSARIODiaWriter log = new DORSARIODiaWriter(db.Folder);
+                string[] last = new string[2];
+                System.Threading.Thread[] runs = Enumerable.Range(0, 2).Select(f => new System.Threading.Thread(() =>
+                {
+                    string file = Path.Combine(db.Folder, "variazioni" + f + ".txt");
+                    File.WriteAllLines(file, files[f]);
+                    DORSARIOProcFileWorker worker = new DORSARIOProcFileWorker(file, db.Bag(), log, new StringBuilder(Parametri));
+                    worker.Message += (s, e) => last[f] = e.Message;
+                    worker.Done += (s, e) => last[f] = "DONE";
+                    worker.Elabora();
+                })).ToArray();
+                foreach (System.Threading.Thread run in runs) run.Start();
+                foreach (System.Threading.Thread run in runs) run.Join();
+
+                Assert.Equal(new[] { "DONE", "DONE" }, last);
+                Assert.Equal("Variazione multi NDG,Variazione multi NDG", db.Column("SELECT DESCRIZIONE FROM VWAPRT"));
+                Assert.Equal("501:1000000000000001,501:1000000000000502", db.Column("SELECT CAST(COUNT(*) AS VARCHAR(10)) + ':' + MIN(NDG) FROM VWARepParNDG GROUP BY COD_PRATICA ORDER BY 1"));
                 using (DORSARIODataManager.DORSARIOConnection cn = new DORSARIODataManager.DORSARIOConnection(db.ConnString))
                     Assert.False(cn.ExistTable("##NDGLIST"));
             }
@@ -230,6 +245,10 @@ namespace NorbeNix.DORSARIONetService01.Tests
                     db.Execute("INSERT INTO VWAIter (BANCA, COD_PRATICA, P_REPORT, TIPO_ENTITA, PUNTO_DI_VISTA, COD_ENTITA, AUTORIZZATA) VALUES (1, @PRT, 1, '01', 'PTF', @ENT, 'N')",
                         new System.Data.SqlClient.SqlParameter("@PRT", iter.Split(';')[0]), new System.Data.SqlClient.SqlParameter("@ENT", iter.Split(';')[1]));
                 NuovePratiche(db, "4,4", "202612", "202612");
+
+                // A pair whose second row has no user is refused, and says so.
+                Assert.Contains(Run(db, "PrtIT;1;0000000002;P000000001;OPERATORE", "PrtIT;1;0000000002;P000000002"),
+                    m => m.EndsWith("\u00a7 Autorizzazione automatica non ammessa per pratica: 0000000002 - per Banca : 1"));
 
                 List<string> messages = Run(db, UnaAllaVolta("N"), null, null, new[] {
                     "PrtAU;1;0000000001;", "PrtIT;1;0000000002;P000000001;OPERATORE", "PrtIT;1;0000000002;P000000002;RDBAUTOMATICO" });

@@ -344,6 +344,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 
             string _fileRecErr = _fileName + "_recordScartati";
 
+			StreamReader sr = null;
 			try
 			{
 				if (_fileUtility.Exists(_fileName))
@@ -364,7 +365,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 						_fileRecErr = Comune.GetDORSARIORandomFileName();
 					}
 					
-					StreamReader sr = new StreamReader(_fileBanc);				
+					sr = new StreamReader(_fileBanc);				
 
 					errFileWriter = new StreamWriter(_fileRecErr);
 
@@ -976,6 +977,8 @@ namespace NorbeNix.DORSARIONetService01.Poller
 			}
 			catch(Exception eFile)
 			{
+				if (sr != null)
+					sr.Close();
 				_getDate();
 
 				infoMsg = "Errore: " + eFile.Message + " - Fine trattamento del file - ";
@@ -1273,6 +1276,8 @@ namespace NorbeNix.DORSARIONetService01.Poller
 							FireMessage(IdThread, toAdd);
 							errFileWriter.WriteLine(saveInString);
 							activityLogger.WriteLine(toAdd.Replace('§','#'));
+							conn.CloseConnection();
+							conn.Dispose();
 							return false;
 						}
 						
@@ -1294,6 +1299,8 @@ namespace NorbeNix.DORSARIONetService01.Poller
 								FireMessage(IdThread, toAdd);
 								errFileWriter.WriteLine(saveInString);
 								activityLogger.WriteLine(toAdd.Replace('§','#'));
+								conn.CloseConnection();
+								conn.Dispose();
 								return false;
 							}
 							else
@@ -1315,6 +1322,8 @@ namespace NorbeNix.DORSARIONetService01.Poller
 								FireMessage(IdThread, toAdd);
 								errFileWriter.WriteLine(saveInString);
 								activityLogger.WriteLine(toAdd.Replace('§','#'));
+								conn.CloseConnection();
+								conn.Dispose();
 								return false;
 							}
 							else
@@ -1375,21 +1384,23 @@ namespace NorbeNix.DORSARIONetService01.Poller
 
                 string dynSql = "";
 
-                // Above 500 NDGs, the values are loaded row by row into a global temp table and
-                // joined, instead of being put in an IN list. The table is dropped first if it is
-                // left over, and dropped again after the read.
+                // Above 500 NDGs, the values are loaded row by row into a temp table of this
+                // connection's own session, which other workers do not see, and joined, instead of
+                // being put in an IN list. The table is dropped first if it is left over, and
+                // dropped again after the read.
                 if (globArray.Length > 500)
                 {
-                    if (connNdg.ExistTable("##NDGLIST"))
+                    connNdg.ForceSameConnection = true;
+                    if (connNdg.ExistTable("#NDGLIST"))
                     {
-                        dynSql = "DROP TABLE ##NDGLIST";
+                        dynSql = "DROP TABLE #NDGLIST";
                         connNdg.ExecuteSql(dynSql);
                     }
 
-                    dynSql = "CREATE TABLE ##NDGLIST (NDG CHAR(16), BANCA INT)";
+                    dynSql = "CREATE TABLE #NDGLIST (NDG CHAR(16), BANCA INT)";
                     connNdg.ExecuteSql(dynSql);
 
-                    dynSql = "INSERT INTO ##NDGLIST VALUES (";
+                    dynSql = "INSERT INTO #NDGLIST VALUES (";
 
                     for (int myInx = 0; myInx < globArray.Length; myInx++)
                     {
@@ -1399,7 +1410,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
                         connNdg.ExecuteSql(dynSql + globArray[myInx] + "," + Int32.Parse(banca).ToString() + ")");
                     }
 
-                    dynSql = "SELECT G.NDG, G.INTESTAZIONE FROM ##NDGLIST L INNER JOIN REAGDG G ON "
+                    dynSql = "SELECT G.NDG, G.INTESTAZIONE FROM #NDGLIST L INNER JOIN REAGDG G ON "
                     + " G.NDG = L.NDG "
                     + " AND G.BANCA = L.BANCA " 
                     + " WHERE G.BANCA = " + Int32.Parse(banca).ToString();
@@ -1437,9 +1448,9 @@ namespace NorbeNix.DORSARIONetService01.Poller
                 dr2.Close();
                 dr2.Dispose();
 
-                if (connNdg.ExistTable("##NDGLIST"))
+                if (connNdg.ExistTable("#NDGLIST"))
                 {
-                    dynSql = "DROP TABLE ##NDGLIST";
+                    dynSql = "DROP TABLE #NDGLIST";
                     connNdg.ExecuteSql(dynSql);
                 }
 
@@ -1701,7 +1712,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 				DORSARIOPraticaFase f0 = prt.GetFase(parStr[3]);
                 int r0 = Int32.Parse(parStr[4]);
 
-                DORSARIOPraticaReport rep = f0.GetReport(r0);
+                DORSARIOPraticaReport rep = f0 != null ? f0.GetReport(r0) : null;
 	
  
 				dorsarioVar.AsyncExecutionFeedBack += 
@@ -2070,6 +2081,8 @@ namespace NorbeNix.DORSARIONetService01.Poller
 					+ " - " + ora + ":" + minuti + ":" + secondi + ":" + millisec
 					+ " § Autorizzazione automatica non ammessa per pratica: " + parStr[2] + " - per Banca : " + parStr[1];
 				FireMessage(IdThread, feedBackMsg);
+				conn.CloseConnection();
+				conn.Dispose();
 				return;
 			}
 
@@ -2235,8 +2248,17 @@ namespace NorbeNix.DORSARIONetService01.Poller
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception eAut)
 			{
+				_getDate();
+
+				infoMsg = "Autorizzazione automatica non ammessa per pratica: " + parStr[2] + " - per Banca : " + parStr[1];
+				feedBackMsg = _fileName +
+					" § - Thread: " + IdThread.ToString("00") + " - " + giorno + "/" + mese + "/" + anno
+					+ " - " + ora + ":" + minuti + ":" + secondi + ":" + millisec
+					+ " § " + infoMsg;
+				_diaWriter.WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.DORSARIOMessageTypeError, "Console variazioni di budget", 0, 1, infoMsg, eAut));
+				FireMessage(IdThread, feedBackMsg);
 			}
 
 			gestisciStack(prt, false);
@@ -2413,6 +2435,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 								// In onlyProcesses "S" mode a case counts as running while any of
 								// its feedback runners still reports ThreadsInRunAndStateInRun.
 								// The case is retired only when every runner has stopped.
+								lock (_praticheInterface[de.Key])
 								foreach (DORSARIOPraticaReportFeedback f1 in (List<DORSARIOPraticaReportFeedback>)_praticheInterface[de.Key])
 								{
 									try
@@ -2445,6 +2468,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 									// running. The key is then queued for removal, so the
 									// dictionary is not changed while the foreach over
 									// _praticheInRun is still enumerating it.
+									lock (_praticheInterface[de.Key])
 									foreach (DORSARIOPraticaReportFeedback f1 in (List<DORSARIOPraticaReportFeedback>)_praticheInterface[de.Key])
 										f1.Dispose();
 
@@ -2494,6 +2518,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 							{
 								if (onlyProcesses == "S")
 								{
+									lock (_praticheInterface[de.Key])
 									foreach (DORSARIOPraticaReportFeedback f1 in (List<DORSARIOPraticaReportFeedback>)_praticheInterface[de.Key])
 									{
 										if (!_KeysToRemove.Contains(de.Key))
@@ -2550,7 +2575,8 @@ namespace NorbeNix.DORSARIONetService01.Poller
 						foreach (string _key in _KeysToRemove)
 						{
 							_praticheInRun.Remove(_key);
-							_praticheStart.Remove(_key);
+							lock (_praticheStartSyncRoot)
+								_praticheStart.Remove(_key);
 							if (onlyProcesses == "S")
 							{
 								_praticheInterface.Remove(_key);
@@ -2560,6 +2586,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 							}
 							else if (_praticheInterface.ContainsKey(_key))
 							{
+								lock (_praticheInterface[_key])
 								foreach (DORSARIOPraticaReportFeedback f1 in (List<DORSARIOPraticaReportFeedback>)_praticheInterface[_key])
 									f1.Dispose();
 
@@ -2614,9 +2641,13 @@ namespace NorbeNix.DORSARIONetService01.Poller
 						{
 							_praticheStart[_key] = DateTime.Now;
 						}
-						_praticheInterface[aPrt.Banca.ToString() + "§" + aPrt.CodPratica] = new List<DORSARIOPraticaReportFeedback>();
+						lock (_praticheInRunSyncRoot)
+						{
+							_praticheInterface[aPrt.Banca.ToString() + "§" + aPrt.CodPratica] = new List<DORSARIOPraticaReportFeedback>();
+						}
 					}
-					((List<DORSARIOPraticaReportFeedback>)_praticheInterface[_key]).Add((DORSARIOPraticaReportFeedback)pIPkgAsync);
+					lock (_praticheInterface[_key])
+						((List<DORSARIOPraticaReportFeedback>)_praticheInterface[_key]).Add((DORSARIOPraticaReportFeedback)pIPkgAsync);
 				}
 			}
 			catch (Exception ex)

@@ -5,12 +5,12 @@ namespace DORSARIOLogger
 {
     /// <summary>
     /// Text log: each line is appended to the log file, or to DORSARIO.log inside it when the path
-    /// names a folder. Threads share one writer, so writes are serialised.
+    /// names a folder. Writes are serialised across all writers, as several may write to one file.
     /// </summary>
     public class DORSARIODiaWriter
     {
         private readonly string _path;
-        private readonly object _lock = new object();
+        private static readonly object _lock = new object();
 
         public DORSARIODiaWriter(string pLogFile)
         {

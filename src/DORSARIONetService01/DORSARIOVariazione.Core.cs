@@ -77,7 +77,7 @@ namespace NorbeNix.DORSARIONetService01
 		internal int _logInfoLevel = 0;
 		internal int _logWarnLevel = 0;
 
-		private System.Collections.Generic.Dictionary<string, string> _cacheCDL = null;
+		private System.Collections.Generic.Dictionary<string, string> _cacheCLD = null;
 
 		private DORSARIOLogger.DORSARIODiaMessage _rtxTraceLog = null;
 
@@ -450,12 +450,12 @@ namespace NorbeNix.DORSARIONetService01
 
 			var sqlParams = new SqlParameter[] { new SqlParameter("@TIPOLOGIA", pTipologia ?? "") };
 
-			object _modalitaDeafult = _mConnectDB.GetSingleValue(lModalitaDefaultSql, sqlParams);
+			object oModalitaDefault = _mConnectDB.GetSingleValue(lModalitaDefaultSql, sqlParams);
 			// The default is resolved before a number is allocated, so a missing default does not
 			// use up a case number.
-			if (_modalitaDeafult == null || _modalitaDeafult == DBNull.Value)
+			if (oModalitaDefault == null || oModalitaDefault == DBNull.Value)
 				throw new Exception("Impossibile determinare una modalità di default");
-			string lModalitaDefault = _modalitaDeafult.ToString().Trim();
+			string lModalitaDefault = oModalitaDefault.ToString().Trim();
 
 			string NumPratica = GetNewNumPratica(pBanca);
 

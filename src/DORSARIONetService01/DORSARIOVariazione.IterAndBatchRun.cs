@@ -400,8 +400,8 @@ namespace NorbeNix .DORSARIONetService01 {
 									// state to whoever handles the execution feedback.
 									if (!pAsync) {
 										string[] aResFile = myReport.FinalFileResult;
-										MemoryStream[] aResSream = myReport.FinalMemoryResult;
-										string myReturnError = _AlimentaFiles(pPratica.Banca.ToString(), pPratica.CodPratica, myReport.PReport.ToString(), User, aResFile, aResSream, myReport.RecordingFile .RtxPathTempFile);
+										MemoryStream[] aResStream = myReport.FinalMemoryResult;
+										string myReturnError = _AlimentaFiles(pPratica.Banca.ToString(), pPratica.CodPratica, myReport.PReport.ToString(), User, aResFile, aResStream, myReport.RecordingFile .RtxPathTempFile);
 										if (myReturnError == "") {
 											AggiornaStatoReport(pPratica.Banca.ToString(), pPratica.CodPratica, myReport.PReport.ToString(), StatiReport.Terminato, User, true, true);
 										} else {						

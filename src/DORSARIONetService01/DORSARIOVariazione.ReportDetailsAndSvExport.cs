@@ -40,10 +40,10 @@ namespace NorbeNix.DORSARIONetService01
             // parametri pratica
             //--------------------
             string sSQL = @"SELECT * FROM VWDReportParametri WHERE P_REPORT=" + _sqlNumero(pPReport);
-            using IDataReader ParDatIDataReader = _mConnectDB.GetDataReader(sSQL);
-            while (ParDatIDataReader.Read())
+            using IDataReader drParametri = _mConnectDB.GetDataReader(sSQL);
+            while (drParametri.Read())
                 {
-                string parametro = ParDatIDataReader["PARAMETRO"].ToString().Trim();
+                string parametro = drParametri["PARAMETRO"].ToString().Trim();
                 string vl_parametro = "";
                 string vl_descri = "";
 
@@ -51,9 +51,9 @@ namespace NorbeNix.DORSARIONetService01
                 // The exception is RDBVBNUMPRATICA, which is filled with the request code and
                 // description. When pParametri is null, every parameter is saved empty.
                 if (pParametri != null)
-                    if (!pParametri.ContainsKey(ParDatIDataReader["PARAMETRO"].ToString().Trim()))
+                    if (!pParametri.ContainsKey(drParametri["PARAMETRO"].ToString().Trim()))
                         {
-                        if (ParDatIDataReader["PARAMETRO"].ToString().Trim().ToUpper() == "RDBVBNUMPRATICA")
+                        if (drParametri["PARAMETRO"].ToString().Trim().ToUpper() == "RDBVBNUMPRATICA")
                             {
                             vl_parametro = pCodPratica;
                             vl_descri = pDescriPratica;
@@ -71,7 +71,7 @@ namespace NorbeNix.DORSARIONetService01
                         continue;
                         }
 
-                if (((string)ParDatIDataReader["TIPO_ENTITA"].ToString().Trim()) != "11")
+                if (((string)drParametri["TIPO_ENTITA"].ToString().Trim()) != "11")
                     {
                         if (pParametri == null)
                             {
@@ -137,8 +137,8 @@ namespace NorbeNix.DORSARIONetService01
                     }
                 }
             // On an exception from an insert, the using declaration closes the reader.
-            ParDatIDataReader.Close();
-            ParDatIDataReader.Dispose();
+            drParametri.Close();
+            drParametri.Dispose();
             return "";
             }
 
@@ -334,9 +334,9 @@ namespace NorbeNix.DORSARIONetService01
                 WriteLog(new DORSARIOLogger.DORSARIODiaMessage(DORSARIOLogger.DORSARIOMessageType.DORSARIOMessageTypeEnum.Error, "Esportazione pratica", 0, 1, msg1), 0);
                 throw new DORSARIOApplicationException(GetType(), 1, msg1);
                 }
-            bool sModuleSottopraticaActive = ModuleSottoPraticaActive();
+            bool bModuleSottopraticaActive = ModuleSottoPraticaActive();
             string sCampoSottoPratica = "";
-            if (sModuleSottopraticaActive)
+            if (bModuleSottopraticaActive)
                 {
                 sCampoSottoPratica = GetCampoDbSottoPratica();
                 if (sCampoSottoPratica == "")
@@ -400,7 +400,7 @@ namespace NorbeNix.DORSARIONetService01
                     //Identifichiamo le pratiche …
                     //-------------------------------
                     string b1 = "", b2 = "";
-                    if (sModuleSottopraticaActive)
+                    if (bModuleSottopraticaActive)
                         {
                         b1 = ", SOTTOPRATICA INT, STATO_SOTTOPRATICA CHAR(1) COLLATE " + myDbVar.SQLServerCollate;
                         b2 = ", b.data_esportazione_pratica, b.sottopratica, b.stato_sottopratica";
@@ -444,7 +444,7 @@ namespace NorbeNix.DORSARIONetService01
 
                     //Leggo il SV
                     string sSV2 = "";
-                    if (sModuleSottopraticaActive) sSV2 = ", b.sottopratica";
+                    if (bModuleSottopraticaActive) sSV2 = ", b.sottopratica";
                     // The count of the requests to export and the rejected count are embedded as
                     // constants in every row, because MakeSV reads them from the first row and adds
                     // them up to the count of requests listed.
@@ -455,7 +455,7 @@ namespace NorbeNix.DORSARIONetService01
                         + "where " + Environment.NewLine
                         + "a.num_budget in (select items from DORSARIOSplitNumBudget(b.num_budget, ',')) ",
                         TempPratica, campoCodPratica, pPratiche.Length - pScartate.Count, pScartate.Count, sSV2);
-                    if (sModuleSottopraticaActive)
+                    if (bModuleSottopraticaActive)
                         {
                         // A sub-request in state 4 that already has an export date is excluded,
                         // unless its reaudv sub-request column equals '1'.
@@ -478,7 +478,7 @@ namespace NorbeNix.DORSARIONetService01
                         // USA_TRK_SU defaults to "S", so MakeRUSU is used unless the option is
                         // explicitly "N".
                         if (o.GetOption(o.TIPO_SYSTEM, o.ENTITA_SYSTEM, "VARIAZIONI_BUDGET", "USA_TRK_SU", "S") == "N")                                       
-                            totEsportate = MakeSV(sw, myDbVar, ltPeriodi, sSV, campoCodPratica, sCampoSottoPratica, sModuleSottopraticaActive, pUser);
+                            totEsportate = MakeSV(sw, myDbVar, ltPeriodi, sSV, campoCodPratica, sCampoSottoPratica, bModuleSottopraticaActive, pUser);
                         else
                             {
                             using (DORSARIODataManager.DORSARIOConnection myDbConsuntivi = new DORSARIODataManager.DORSARIOConnection(
@@ -487,7 +487,7 @@ namespace NorbeNix.DORSARIONetService01
                                 int.Parse(_mPropertyBag[_mPropertyBag.LOG_ERROR_LEVEL].ToString()),
                                 _mPropertyBag[_mPropertyBag.LOG_SQL_PATH].ToString()))
                                 {
-                                totEsportate = MakeRUSU(sw, myDbVar, myDbConsuntivi, ltPeriodi, sSV, campoCodPratica, sCampoSottoPratica, sModuleSottopraticaActive, pUser);
+                                totEsportate = MakeRUSU(sw, myDbVar, myDbConsuntivi, ltPeriodi, sSV, campoCodPratica, sCampoSottoPratica, bModuleSottopraticaActive, pUser);
                                 }
                             }
                         }

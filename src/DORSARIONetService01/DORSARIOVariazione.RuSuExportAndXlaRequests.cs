@@ -245,14 +245,14 @@ namespace NorbeNix.DORSARIONetService01
         /// </summary>
         private string _AddKey(string key, string value)
         {
-            if(_cacheCDL.ContainsKey(key))
-                return _cacheCDL[key] + value + ";";
+            if(_cacheCLD.ContainsKey(key))
+                return _cacheCLD[key] + value + ";";
             return "";
         }
 
         private void _InitCacheCLD()
         {
-            if (_cacheCDL == null)
+            if (_cacheCLD == null)
             {
                 // Filled from class 'U' rows only. Both columns are trimmed. A duplicate CAMPO_DB
                 // makes Add throw; the cache is set only once all rows are read.
@@ -263,7 +263,7 @@ namespace NorbeNix.DORSARIONetService01
                 using(var reader = conn.GetDataReader("SELECT CAMPO_DB, COD_DATO FROM REDCLD WHERE CLASSE_DATO = 'U'"))  
                     while(reader.Read())
                         cache.Add(reader.GetString(0).Trim(), reader.GetString(1).Trim());
-                _cacheCDL = cache;
+                _cacheCLD = cache;
             }
         }
 

@@ -497,9 +497,8 @@ namespace NorbeNix.DORSARIONetService01
 			try
             {
 				// Character 2 separates multiple values inside a parameter and is shown as " - "
-				// in the mail body. Character 9 is not used in the body.
+				// in the mail body.
 				string wcar1 = System.Convert.ToChar(2).ToString();
-				string wcar2 = System.Convert.ToChar(9).ToString();
 
 				string subject = "Variazioni Budget: creazione della pratica n. <" + pCodPratica + ">";
 				string mailctt = "E' stata inserita la pratica manuale numero " + pCodPratica + " per Banca " + pBanca + " ";
@@ -754,14 +753,13 @@ namespace NorbeNix.DORSARIONetService01
 				string lOra = System.DateTime.Now.Hour.ToString("00") + System.DateTime.Now.Minute.ToString("00") + System.DateTime.Now.Second.ToString("00");
 
                 var lSql = "INSERT INTO VWAStatoProcessi ([BANCA],[COD_PRATICA],[P_REPORT],[DATA],[ORA],[STATO_PROCESSO],[DESCRIZIONE],[UID]) VALUES (@BANCA,@COD_PRATICA,@P_REPORT,@DATA,@ORA,@STATO_PROCESSO,@DESCRIZIONE,@UID)";
-                SqlParameter b = new SqlParameter("@BANCA", pBanca), c = new SqlParameter("@COD_PRATICA", pCodPratica ?? ""), 
-                     d = new SqlParameter("@P_REPORT", pReport), e = new SqlParameter("@DATA", lData), f = new SqlParameter("@ORA", lOra), 
-                     g = new SqlParameter("@STATO_PROCESSO", Convert.ToInt32(pStato).ToString()), 
-                     h = new SqlParameter("@DESCRIZIONE", (pDescri == null ? "" : pDescri + tempLogRef)), 
-                     i = new SqlParameter("@UID", pUser ?? "");
                 // The state row is written before any follow-up. If a later step fails, this row
                 // stays and the exception is rethrown.
-                this._mConnectDB.ExecuteSql(lSql, b, c, d, e, f, g, h, i);
+                this._mConnectDB.ExecuteSql(lSql, new SqlParameter("@BANCA", pBanca), new SqlParameter("@COD_PRATICA", pCodPratica ?? ""),
+                     new SqlParameter("@P_REPORT", pReport), new SqlParameter("@DATA", lData), new SqlParameter("@ORA", lOra),
+                     new SqlParameter("@STATO_PROCESSO", Convert.ToInt32(pStato).ToString()),
+                     new SqlParameter("@DESCRIZIONE", (pDescri == null ? "" : pDescri + tempLogRef)),
+                     new SqlParameter("@UID", pUser ?? ""));
 
                 // Finishing a report can start the next phase, which in turn writes DaEseguire
                 // rows for that phase's reports.

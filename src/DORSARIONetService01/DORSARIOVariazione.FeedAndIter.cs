@@ -162,7 +162,7 @@ namespace NorbeNix.DORSARIONetService01
                     pResult = "I dati sono stati modificati da un altro utente.";
             }
             // The buffer is valid only when no message was set.
-            return (pResult == "" ? true : false);
+            return pResult == "";
         }
 
         /// <summary>

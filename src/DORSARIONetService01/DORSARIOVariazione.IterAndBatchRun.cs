@@ -589,7 +589,7 @@ namespace NorbeNix .DORSARIONetService01 {
 
                     // The last argument is false only when the request still awaits VBVP
                     // authorisation.
-                    AggiornaStatoReport(pBanca, pCodPratica, pPReport, NuovoStato, pUid, "", true, true, myError == DORSARIOBufferVar.FunctionErrors.FeedVBVPNoAut ? false : true, null);
+                    AggiornaStatoReport(pBanca, pCodPratica, pPReport, NuovoStato, pUid, "", true, true, myError != DORSARIOBufferVar.FunctionErrors.FeedVBVPNoAut, null);
 
                     bNoError = true;
                 }   

@@ -61,7 +61,7 @@ namespace NorbeNix.DORSARIONetService01
             }
             public int Banca
             {
-                get { return Convert.ToInt32(_GetValueInt(_buffer[0])); }
+                get { return _GetValueInt(_buffer[0]); }
                 set { _buffer[0] = value; }
             }
             public string CodPratica
@@ -141,17 +141,17 @@ namespace NorbeNix.DORSARIONetService01
             }
             public int PReportContainer
             {
-                get { return Convert.ToInt32(_GetValueInt(_buffer[16])); }
+                get { return _GetValueInt(_buffer[16]); }
                 set { _buffer[16] = value; }
             }
             public int PReport
             {
-                get { return Convert.ToInt32(_GetValueInt(_buffer[17])); }
+                get { return _GetValueInt(_buffer[17]); }
                 set { _buffer[17] = value; }
             }
             public int ProgressivoFase
             {
-                get { return Convert.ToInt32(_GetValueInt(_buffer[18])); }
+                get { return _GetValueInt(_buffer[18]); }
                 set { _buffer[18] = value; }
             }
             public string Fase
@@ -166,7 +166,7 @@ namespace NorbeNix.DORSARIONetService01
             }
             public int ProgressivoReport
             {
-                get { return Convert.ToInt32(_GetValueInt(_buffer[21])); }
+                get { return _GetValueInt(_buffer[21]); }
                 set { _buffer[21] = value; }
             }
             public string TipoReport
@@ -232,7 +232,7 @@ namespace NorbeNix.DORSARIONetService01
             }
             public int Livello
             {
-                get { return Convert.ToInt32(_GetValueInt(_GetValue(_buffer[34]))); }
+                get { return _GetValueInt(_GetValue(_buffer[34])); }
                 set { _buffer[34] = value; }
             }
             public string ValoriAmmessi
@@ -257,7 +257,7 @@ namespace NorbeNix.DORSARIONetService01
             }
             public int Lunghezza
             {
-                get { return Convert.ToInt32(_GetValueInt(_GetValue(_buffer[39]))); }
+                get { return _GetValueInt(_GetValue(_buffer[39])); }
                 set { _buffer[39] = value; }
             }
             public string ValParam

@@ -71,7 +71,7 @@ namespace NorbeNix.DORSARIONetService01
                         continue;
                         }
 
-                if (((string)drParametri["TIPO_ENTITA"].ToString().Trim()) != "11")
+                if (drParametri["TIPO_ENTITA"].ToString().Trim() != "11")
                     {
                         if (pParametri == null)
                             {
@@ -172,7 +172,7 @@ namespace NorbeNix.DORSARIONetService01
                 }            
 
             string sSql = "";
-            if (V12CommonHelper._IsV12Context == true)
+            if (V12CommonHelper._IsV12Context)
                 {
                 try
                     {
@@ -198,7 +198,7 @@ namespace NorbeNix.DORSARIONetService01
                     lastIDAllegato = Convert.ToInt32(scopeID);
 
                     // recupero il raccordo con gli allegati storicizzati                    
-                    int? allegatoWdID = Convert.ToInt32(_mConnectDB.GetSingleValue(string.Format("SELECT P_ALLEGATO FROM VWDFRMAllegati"
+                    int allegatoWdID = Convert.ToInt32(_mConnectDB.GetSingleValue(string.Format("SELECT P_ALLEGATO FROM VWDFRMAllegati"
                         + " WHERE TIPOLOGIA='{0}' AND P_TIPOLOGIA={1}", _sqlTesto(newTipologia), _sqlNumero(pKeyFrom))));
 
                     // This looks up the catalogue entry linked to the source attachment and then
@@ -653,8 +653,7 @@ namespace NorbeNix.DORSARIONetService01
                                             }
                                         else
                                             {
-                                            string codice = "";
-                                            codice = codice.PadLeft(DORSARIOPratica.TrkSV_DF.GetFieldLength(pCampoSottoPratica, trk.TRK), '0'); 
+                                            string codice = "".PadLeft(DORSARIOPratica.TrkSV_DF.GetFieldLength(pCampoSottoPratica, trk.TRK), '0'); 
                                             trk.SetFieldValueByName(pCampoSottoPratica, codice);
                                             }
                                         }

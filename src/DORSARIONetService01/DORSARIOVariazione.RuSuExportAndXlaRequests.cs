@@ -124,9 +124,7 @@ namespace NorbeNix.DORSARIONetService01
                                     if (_ExportUseField("PTF_CLIENTE_OLD", mExportExcludeColumns)) trk.PtfClienteOld = myDr.GetString(myDr.GetOrdinal("PTF_CLIENTE_OLD"));
                                     if (_ExportUseField("SEGMENTO", mExportExcludeColumns)) trk.Segmento = myDr.GetString(myDr.GetOrdinal("SEGMENTO"));
                                     if (_ExportUseField("TIPO_OPERAZIONE", mExportExcludeColumns)) trk.TipoOperazione = myDr.GetString(myDr.GetOrdinal("TIPO_OPERAZIONE"));
-                                    // Non-short-circuit &, but both operands are plain booleans,
-                                    // so the result is the same as &&.
-                                    if (campiR1R2InConsuntivi & campiR1R2InBudget)
+                                    if (campiR1R2InConsuntivi && campiR1R2InBudget)
                                     {
                                         if (_ExportUseField("CAMPO_R1", mExportExcludeColumns)) trk.CampoR1 = myDr.GetString(myDr.GetOrdinal("CAMPO_R1"));
                                         if (_ExportUseField("CAMPO_R2", mExportExcludeColumns)) trk.CampoR2 = myDr.GetString(myDr.GetOrdinal("CAMPO_R2"));
@@ -153,8 +151,7 @@ namespace NorbeNix.DORSARIONetService01
                                         }
                                         else
                                         {
-                                            string empty = "";
-                                            empty = empty.PadLeft(DORSARIOPratica.TrkRUSU_DF.GetFieldLength(pCampoSottoPratica, trk.TRK), '0');
+                                            string empty = "".PadLeft(DORSARIOPratica.TrkRUSU_DF.GetFieldLength(pCampoSottoPratica, trk.TRK), '0');
                                             trk.SetFieldValueByName(pCampoSottoPratica, empty);
                                         }
                                     }
@@ -344,7 +341,7 @@ namespace NorbeNix.DORSARIONetService01
                     mBool = (pLevel <= _logErrorLevel);
                     break;
             }
-            if ((pLogWriter != null) & mBool)
+            if (pLogWriter != null && mBool)
                 pLogWriter.WriteLog(diaMsg);
         }
 
@@ -487,7 +484,7 @@ namespace NorbeNix.DORSARIONetService01
                         mStatoReport = DORSARIOVariazione.StatiReport.InEsecuzione;
                     // The boolean after the two true flags is false only when the practice was not
                     // authorized.
-                    AggiornaStatoReport(pBuffer.Banca, pBuffer.CodPratica, pBuffer.PReport, mStatoReport, pBuffer.UserInfo.WEBUserID, "", true, true, (mErrore == DORSARIOBufferVar.FunctionErrors.FeedVBVPNoAut ? 0 : 1) != 0, pBuffer.IDAttivitaDIU);
+                    AggiornaStatoReport(pBuffer.Banca, pBuffer.CodPratica, pBuffer.PReport, mStatoReport, pBuffer.UserInfo.WEBUserID, "", true, true, mErrore != DORSARIOBufferVar.FunctionErrors.FeedVBVPNoAut, pBuffer.IDAttivitaDIU);
                 }
             }
             return mErrore;
@@ -752,8 +749,8 @@ namespace NorbeNix.DORSARIONetService01
         {
             // Scartata, Respinta, Esportata and DaRespingere are the frozen states. Every other
             // state counts as still open.
-            if (myStato == DORSARIOVariazione.StatiPratica.Scartata | myStato == DORSARIOVariazione.StatiPratica.Respinta |
-               myStato == DORSARIOVariazione.StatiPratica.Esportata | myStato == DORSARIOVariazione.StatiPratica.DaRespingere)
+            if (myStato == DORSARIOVariazione.StatiPratica.Scartata || myStato == DORSARIOVariazione.StatiPratica.Respinta ||
+               myStato == DORSARIOVariazione.StatiPratica.Esportata || myStato == DORSARIOVariazione.StatiPratica.DaRespingere)
                 return true;
             return false;
         }

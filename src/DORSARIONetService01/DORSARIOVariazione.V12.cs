@@ -200,8 +200,8 @@ namespace NorbeNix.DORSARIONetService01
             vSQL = "SELECT DISTINCT M.TIPOLOGIA,M.P_MODALITA,M.MODALITA,M.DESCRIZIONE,R.TIPO_REPORT,R.NOME_REPORT FROM VWDModalita AS M INNER JOIN VWDModalitaFasi AS MF ON M.P_MODALITA=MF.P_MODALITA INNER JOIN VWDModalitaBanche AS MB ON M.P_MODALITA=MB.P_MODALITA INNER JOIN VWDFasiReport AS FR ON MF.P_FASE=FR.P_FASE INNER JOIN VWDReport AS R ON FR.P_REPORT=R.P_REPORT WHERE MF.PROGRESSIVO=1 AND FR.PROGRESSIVO=1 AND M.TIPOLOGIA=@TIPOLOGIA AND (MB.BANCA=@BANCA OR MB.BANCA=" + vInst + ") ORDER BY M.MODALITA";
             SqlParameter[] vParams = new SqlParameter[]
             {
-                new SqlParameter("@TIPOLOGIA", (object)pTipologia ?? ""),
-                new SqlParameter("@BANCA", (object)Convert.ToInt32(pBanca))
+                new SqlParameter("@TIPOLOGIA", pTipologia ?? ""),
+                new SqlParameter("@BANCA", Convert.ToInt32(pBanca))
             };
             using (IDataReader vReader = this._mConnectDB.GetDataReader(vSQL, vParams))
             {

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using System.Linq;
 using System.Security.Principal;
 using NorbeNix;
 using NorbeNix.DORSARIONetService01.Poller;

@@ -2,11 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Principal;
 
 using DORSARIODataManager;
 using NorbeNix;
-using DORSARIOFileUtility;
 
 using DORSARIO.WebBudget.Common;
 

@@ -6,13 +6,11 @@ using System.IO;
 using System.Data.SqlClient;
 using DORSARIODataManager;
 using DORSARIOLogger;
-using NorbeNix; using DORSARIO.WebBudget.Common;
+using NorbeNix;
 using DORSARIOStructManager;
-using Microsoft.Win32;
 using System.Collections.Generic;
-using System.Text.RegularExpressions; using System.Linq;
 
-namespace NorbeNix .DORSARIONetService01 {
+namespace NorbeNix.DORSARIONetService01 {
 	public partial class DORSARIOVariazione : IDisposable {  
 
         /// <summary>

@@ -49,7 +49,8 @@ namespace NorbeNix.DORSARIONetService01
                     _TEST_orderByForMultiPrtFilter + Environment.NewLine +
                     "END ";
                 return _retVal;
-            } private object[] _buffer;
+            }
+            private object[] _buffer;
             public ArrayList ReadObject;
             public object GetFieldValueByName(string FieldName)
             {

@@ -6,8 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 
-using NorbeNix.DORSARIONetService01;
-using DORSARIO.WebBudget.Common;
 using DORSARIO.WebBdgVar.Common;
 
 namespace NorbeNix.DORSARIONetService01

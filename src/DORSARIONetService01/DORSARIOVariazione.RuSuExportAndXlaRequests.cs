@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Text;
-using DORSARIODataManager;
 using NorbeNix;
 using DORSARIOLogger;
 

@@ -7,9 +7,7 @@ using System.Data.SqlClient;
 using DORSARIODataManager;
 using DORSARIOPermission;
 using NorbeNix;
-using DORSARIOLogger;
 using DORSARIOFileUtility;
-using NorbeNix.DORSARIONetService01;
 
 using DORSARIO.WebBudget.Common;
 

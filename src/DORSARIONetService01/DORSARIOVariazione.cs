@@ -3,7 +3,6 @@ using System.Collections;
 using System.Data;
 using System.Data.SqlClient;
 using DORSARIOLogger;
-using DORSARIOMultiThreading;
 using NorbeNix;
 
 namespace NorbeNix.DORSARIONetService01

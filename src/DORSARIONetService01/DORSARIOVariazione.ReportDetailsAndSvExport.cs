@@ -408,10 +408,10 @@ namespace NorbeNix.DORSARIONetService01
                         + "inner join vwaprt b on" + Environment.NewLine
                         + "a.banca=b.banca and" + Environment.NewLine
                         + "a.cod_pratica= b.cod_pratica" + Environment.NewLine, b2, TempPraticaApp);
-                    // Only requests in states 7 and 6 are exported. Every other listed request
-                    // that exists in vwaprt is reported as rejected. Codes not found in vwaprt
-                    // appear in neither list.
-                    string sStati = "'7', '6'";
+                    // Only requests in states DaEsportare and Esportata are exported. Every other
+                    // listed request that exists in vwaprt is reported as rejected. Codes not found
+                    // in vwaprt appear in neither list.
+                    string sStati = "'" + (int)StatiPratica.DaEsportare + "', '" + (int)StatiPratica.Esportata + "'";
                     string sWherePratiche = string.Format("where b.stato_pratica in ({0})", sStati);
                     string sWhereScartate = string.Format("where b.stato_pratica not in ({0})", sStati);
 
@@ -455,13 +455,13 @@ namespace NorbeNix.DORSARIONetService01
                         TempPratica, campoCodPratica, pPratiche.Length - pScartate.Count, pScartate.Count, sSV2);
                     if (bModuleSottopraticaActive)
                         {
-                        // A sub-request in state 4 that already has an export date is excluded,
-                        // unless its reaudv sub-request column equals '1'.
+                        // A sub-request in state DaEsportare that already has an export date is
+                        // excluded, unless its reaudv sub-request column equals '1'.
                         string sSV3 = string.Format("and " + Environment.NewLine
                             + "(" + Environment.NewLine
                             + "Not (b.sottopratica<>0 and b.stato_sottopratica='{0}' and isnull(b.data_esportazione_pratica, '') <> '') or" + Environment.NewLine
                             + "(b.sottopratica<>0 and b.stato_sottopratica='{0}' and isnull(data_esportazione_pratica, '') <> '' and a.{1}='1')" + Environment.NewLine
-                            + ")", 4, sCampoSottoPratica);
+                            + ")", (int)StatiSottoPratica.DaEsportare, sCampoSottoPratica);
                         sSV = sSV + Environment.NewLine + sSV3;
                         }
                     // Ordering by bank and request code is required, because MakeSV detects the

@@ -48,8 +48,7 @@ namespace NorbeNix.DORSARIONetService01
 					// The reporting buffer is rebuilt with the new error-log path as LogPointer
 					// and then written back, so reporting logs follow the redirect. It must run
 					// after LOG_ERROR_PATH has been rewritten.
-					TrkReportingProperty tempReporting;
-					tempReporting = new TrkReportingProperty
+					TrkReportingProperty tempReporting = new TrkReportingProperty
 					{
 						Buffer = this._mPropertyBag[this._mPropertyBag.REPORTING_PROP].ToString(),
 						LogPointer = this._mPropertyBag[this._mPropertyBag.LOG_ERROR_PATH].ToString()
@@ -239,7 +238,7 @@ namespace NorbeNix.DORSARIONetService01
 		}
 
 		/// <summary>
-		/// RESTITUISCE L'ELENCO DEI REPORT PER I QUALI Ã IL PROFILO IMPOSTATO Ã INIDOVEO ALL'ABILITAZIONE
+		/// RESTITUISCE L'ELENCO DEI REPORT PER I QUALI È IL PROFILO IMPOSTATO È INIDOVEO ALL'ABILITAZIONE
 		/// </summary>
 		/// <param name="pProfile">PROFILO UTENTE</param>
 		/// <returns>ELENCO DEI REPORT ABILITATI</returns>

@@ -397,17 +397,17 @@ namespace NorbeNix.DORSARIONetService01
                     //-------------------------------
                     //Identifichiamo le pratiche …
                     //-------------------------------
-                    string b1 = "", b2 = "";
+                    string sDefSottoPratica = "", sSelSottoPratica = "";
                     if (bModuleSottopraticaActive)
                         {
-                        b1 = ", SOTTOPRATICA INT, STATO_SOTTOPRATICA CHAR(1) COLLATE " + myDbVar.SQLServerCollate;
-                        b2 = ", b.data_esportazione_pratica, b.sottopratica, b.stato_sottopratica";
+                        sDefSottoPratica = ", SOTTOPRATICA INT, STATO_SOTTOPRATICA CHAR(1) COLLATE " + myDbVar.SQLServerCollate;
+                        sSelSottoPratica = ", b.data_esportazione_pratica, b.sottopratica, b.stato_sottopratica";
                         }
 
                     string sSQL = string.Format("select b.banca, b.cod_pratica, b.stato_pratica, b.num_budget{0} from {1} a" + Environment.NewLine
                         + "inner join vwaprt b on" + Environment.NewLine
                         + "a.banca=b.banca and" + Environment.NewLine
-                        + "a.cod_pratica= b.cod_pratica" + Environment.NewLine, b2, TempPraticaApp);
+                        + "a.cod_pratica= b.cod_pratica" + Environment.NewLine, sSelSottoPratica, TempPraticaApp);
                     // Only requests in states DaEsportare and Esportata are exported. Every other
                     // listed request that exists in vwaprt is reported as rejected. Codes not found
                     // in vwaprt appear in neither list.
@@ -428,7 +428,7 @@ namespace NorbeNix.DORSARIONetService01
                         + @", STATO_PRATICA CHAR(1) COLLATE {0}"
                         + @", NUM_BUDGET VARCHAR(255) COLLATE {0}"
                         + @", DATA_ESPORTAZIONE_PRATICA CHAR(8) COLLATE {0}{1})",
-                        myDbVar.SQLServerCollate, b1));
+                        myDbVar.SQLServerCollate, sDefSottoPratica));
 
                     // The exportable requests are copied into a temporary table on the variations
                     // database, because the reaudv query joins it on that session.
@@ -519,8 +519,8 @@ namespace NorbeNix.DORSARIONetService01
             bool trk_v2_1 = pDbVar.ExistColumn("REAUDV", "CANALE");
             bool trk_v2_2 = pDbVar.ExistColumn("REAUDV", "PRODOTTO_COMM");
 
-            WOption L = new WOption(_mPropertyBag);
-            string colonneNoExport = L.GetOption(L.TIPO_SYSTEM, L.ENTITA_SYSTEM, L.VAR_COLONNE_NO_EXPORT, L.VAR_COLONNE_NO_EXPORT, "");
+            WOption opt = new WOption(_mPropertyBag);
+            string colonneNoExport = opt.GetOption(opt.TIPO_SYSTEM, opt.ENTITA_SYSTEM, opt.VAR_COLONNE_NO_EXPORT, opt.VAR_COLONNE_NO_EXPORT, "");
 
             // This holds the request of the previous row. It stays null until the first row is
             // read.
@@ -529,7 +529,7 @@ namespace NorbeNix.DORSARIONetService01
             trk.TRK = "SV";
             trk.Buffer = "";
 
-            IDictionaryEnumerator e0 = pListaPeriodi.GetEnumerator();
+            IDictionaryEnumerator myPeriodi = pListaPeriodi.GetEnumerator();
             //Serve apposta per leggere i dati di ogni riga in sequenza
             using (IDataReader sv = pDbVar.GetDataReader(pSelectSV))
                 {
@@ -556,19 +556,19 @@ namespace NorbeNix.DORSARIONetService01
 
                     // The period enumerator is shared across rows, so it must be reset for every
                     // row. Without the reset, only the first row would see any periods.
-                    e0.Reset();
+                    myPeriodi.Reset();
                     bool bPraticaTrovata = false;
                     // The header fields are filled only for the first non-zero period of a row.
                     // Each later non-zero period of the same row reuses those fields and changes
                     // only the period and the value.
                     trk.Buffer = "";
-                    while (e0.MoveNext()) //Scorro la lista di periodi associata
+                    while (myPeriodi.MoveNext()) //Scorro la lista di periodi associata
                         {
                         // Each Hashtable value is a column name in REARIP. GetOrdinal throws if
                         // that column is not in the reaudv result. Hashtable enumeration order is
                         // not guaranteed, so the period lines of a row may not come out in
                         // PERIODO_RIF order.
-                        int p = sv.GetOrdinal(e0.Value.ToString());
+                        int p = sv.GetOrdinal(myPeriodi.Value.ToString());
                         if (!sv.IsDBNull(p))
                             {
                             double valore = sv.GetDouble(p);
@@ -656,7 +656,7 @@ namespace NorbeNix.DORSARIONetService01
                                             }
                                         }
                                     }
-                                trk.PeriodoRif = e0.Key.ToString();
+                                trk.PeriodoRif = myPeriodi.Key.ToString();
                                 // The format has three sections: positive, negative and zero. Each
                                 // pads to 15 integer digits and 7 decimals with an explicit sign,
                                 // so every value has the same width. For example, 12.5 becomes

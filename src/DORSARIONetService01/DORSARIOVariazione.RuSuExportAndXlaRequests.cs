@@ -271,8 +271,8 @@ namespace NorbeNix.DORSARIONetService01
         {
             // The added outer semicolons make only whole names match. With "CONTO;GESTORE",
             // "CONTO" is excluded but "CONTO_X" is not. An empty list excludes nothing.
-            string mystr = ";" + ExcludeColumn + ";";
-            return mystr.IndexOf(";" + Field + ";", System.StringComparison.CurrentCultureIgnoreCase) < 0;
+            string mElenco = ";" + ExcludeColumn + ";";
+            return mElenco.IndexOf(";" + Field + ";", System.StringComparison.CurrentCultureIgnoreCase) < 0;
         }
 
         public string GetCampoDbSottoPratica()
@@ -324,23 +324,23 @@ namespace NorbeNix.DORSARIONetService01
         private void _WriteLog(DORSARIODiaWriter pLogWriter, DORSARIODiaMessage diaMsg, int pLevel)
         {
             
-            bool mBool = false;
+            bool mScrivi = false;
             switch (diaMsg.Type)
             {
                 case DORSARIOMessageType.DORSARIOMessageTypeEnum.Info:
-                    mBool = (pLevel <= _logInfoLevel);
+                    mScrivi = (pLevel <= _logInfoLevel);
                     break;
                 case DORSARIOMessageType.DORSARIOMessageTypeEnum.Warning:
-                    mBool = (pLevel <= _logWarnLevel);
+                    mScrivi = (pLevel <= _logWarnLevel);
                     break;
                 case DORSARIOMessageType.DORSARIOMessageTypeEnum.Error:
-                    mBool = (pLevel <= _logErrorLevel);
+                    mScrivi = (pLevel <= _logErrorLevel);
                     break;
                 default:
-                    mBool = (pLevel <= _logErrorLevel);
+                    mScrivi = (pLevel <= _logErrorLevel);
                     break;
             }
-            if (pLogWriter != null && mBool)
+            if (pLogWriter != null && mScrivi)
                 pLogWriter.WriteLog(diaMsg);
         }
 

@@ -646,9 +646,9 @@ namespace NorbeNix.DORSARIONetService01
 
             // Per generare la stringa escpeted dal client XLA
             // Devo chiedere parametri per eventuali report multipli
-            SortedList spsubj = new SortedList();
-            spsubj[pReport.PReport.ToString()] = pParam;
-            bv.Parametri = spsubj;
+            SortedList paramPerReport = new SortedList();
+            paramPerReport[pReport.PReport.ToString()] = pParam;
+            bv.Parametri = paramPerReport;
 
             // With no values the parameter definitions are formatted; otherwise the given values
             // are used, so values fixed by the report reach the user already set.

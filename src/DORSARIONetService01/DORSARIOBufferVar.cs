@@ -361,9 +361,9 @@ namespace NorbeNix.DORSARIONetService01
                 this.PReport = this.Ctrl.GetAttribute("IR").Trim();
                 this.WINUserIDCtrl = this.Ctrl.GetAttribute("WUID").Trim();
                 this.WINWorkStationIDCtrl = this.Ctrl.GetAttribute("WKSTID").Trim();
-                string tos = this.Ctrl.GetAttribute("HWND").Trim();
+                string sHWnd = this.Ctrl.GetAttribute("HWND").Trim();
                 // An empty HWND gives 0; any other text that is not an integer throws.
-                this.XLAHWndCtrl = (tos == "") ? 0 : Convert.ToInt32(tos);
+                this.XLAHWndCtrl = (sHWnd == "") ? 0 : Convert.ToInt32(sHWnd);
                 this.TipoReport = this.Ctrl.GetAttribute("TR").Trim();
                 this.NomeCampoDIML = this.Ctrl.GetAttribute("NC").Trim();
                 this.CodicePeriodo = this.Ctrl.GetAttribute("CP").Trim();

@@ -1412,17 +1412,15 @@ namespace NorbeNix.DORSARIONetService01
         #region Caricamento programmatico
         private bool _Load(DORSARIOVariazione.TrkPrtFaseReportParam pTrkPratiche)
         {
-            DateTime iStart = System.DateTime.Now;
+            DateTime dtStart = System.DateTime.Now;
             /// CASO IN CUI L'ACCESSO ALLA PRATICA DIPENDE DALLA TABELLA VWAPRT.SOTTOPRATICA E DALLA TABELLA VWAPRA.STATO
             /// IN CASO DI SOTTOPRATICA = 1 IL CALCOLO DELL'ACCESSO ALLA PRATICA DIPENDE DA VWAPRT.STATO_SOTTOPRATICA E VWAPRA.STATO
-            String strPrtSottopartica = "";
+            String strOldFase = "";
 
             DORSARIOVariazione.TrkPrtFaseReportParam trkOldPratica = new DORSARIOVariazione.TrkPrtFaseReportParam();
             DORSARIOVariazione.TrkPrtFaseReportParam trkOldFase = new DORSARIOVariazione.TrkPrtFaseReportParam();
-            // strPrtSottopartica serves here only as the tracker of the previous phase code, which
-            // _LoadPratica needs.
             foreach (object[] oObj in pTrkPratiche.ReadObject)
-                _LoadPratica(oObj, ref trkOldFase, ref strPrtSottopartica);
+                _LoadPratica(oObj, ref trkOldFase, ref strOldFase);
             // caricamento dell'ultima fase, se presente
             if (trkOldFase.ReadObject != null && trkOldFase.ReadObject.Count > 0)
                 this._LoadFasi(trkOldFase);
@@ -1433,7 +1431,7 @@ namespace NorbeNix.DORSARIONetService01
                 "Load Pratica",
                 1,
                 this.UserAbil,
-                System.DateTime.Now.Subtract(iStart).TotalMilliseconds,
+                System.DateTime.Now.Subtract(dtStart).TotalMilliseconds,
                 "Caricamento pratica: " + this.CodPratica, null),
                 (int)DORSARIOVariazione.TipoLog.TipoFunz);
             // No rows, or rows with an empty code, leave CodPratica as "", and the caller treats
@@ -1443,7 +1441,7 @@ namespace NorbeNix.DORSARIONetService01
 
         private bool _Load(int pBanca, String pCodPratica)
         {
-            DateTime iStart = System.DateTime.Now;
+            DateTime dtStart = System.DateTime.Now;
             /// CASO IN CUI L'ACCESSO ALLA PRATICA DIPENDE DALLA TABELLA VWAPRT.SOTTOPRATICA E DALLA TABELLA VWAPRA.STATO
             /// IN CASO DI SOTTOPRATICA = 1 IL CALCOLO DELL'ACCESSO ALLA PRATICA DIPENDE DA VWAPRT.STATO_SOTTOPRATICA E VWAPRA.STATO
             String strPrtSottopartica = this._variazione.ModuleSottoPraticaActive() ? ", P.TIPOLOGIA_PRATICA,P.DATA_ESPORTAZIONE_PRATICA,P.UID_ESPORTAZIONE_PRATICA, P.SOTTOPRATICA,"+
@@ -1501,7 +1499,7 @@ namespace NorbeNix.DORSARIONetService01
                 "Load Pratica",
                 1,
                 this.UserAbil,
-                System.DateTime.Now.Subtract(iStart).TotalMilliseconds,
+                System.DateTime.Now.Subtract(dtStart).TotalMilliseconds,
                 "Caricamento pratica: " + this.CodPratica, null),
                 (int)DORSARIOVariazione.TipoLog.TipoFunz);
             return this.CodPratica != "";

@@ -61,7 +61,7 @@ namespace NorbeNix.DORSARIONetService01
                         // works when attached to a package run; any other sender throws
                         // InvalidCastException and lands in the catch below, which marks the
                         // report as failed.
-                        string RecordingFileProperties_RtxPathTempFile = ((DORSARIOPackage)sender).RecordingFileProperties.RtxPathTempFile;
+                        string rtxPathTempFile = ((DORSARIOPackage)sender).RecordingFileProperties.RtxPathTempFile;
                         string[] FinalFileResult = ((DORSARIOPackage)sender).FinalFileResult;
                         System.IO.MemoryStream[] FinalMemoryResult = ((DORSARIOPackage)sender).FinalMemoryResult;
                         Dictionary<string, List<string[,]>> FinalSpecialAreaType = ((DORSARIOPackage)sender).FinalSpecialAreaType;
@@ -71,9 +71,9 @@ namespace NorbeNix.DORSARIONetService01
                         // FinalMemoryResult is null or empty, even if FinalFileResult is also
                         // populated.
                         if (FinalMemoryResult != null && FinalMemoryResult.Length > 0)
-                            bRet = _variazione.SalvaDatiProcessoFeedUdvL(_banca, _codPratica, _PReport, _uid, FinalMemoryResult, RecordingFileProperties_RtxPathTempFile, FinalSpecialAreaType);
+                            bRet = _variazione.SalvaDatiProcessoFeedUdvL(_banca, _codPratica, _PReport, _uid, FinalMemoryResult, rtxPathTempFile, FinalSpecialAreaType);
                         else
-                            bRet = _variazione.SalvaDatiProcesso(_banca, _codPratica, _PReport, _uid, FinalFileResult, RecordingFileProperties_RtxPathTempFile, FinalSpecialAreaType);
+                            bRet = _variazione.SalvaDatiProcesso(_banca, _codPratica, _PReport, _uid, FinalFileResult, rtxPathTempFile, FinalSpecialAreaType);
                         if (_variazione.TraceVar) DORSARIODataUtils.TRACE_SPOT(_variazione._mPropertyBag[_variazione._mPropertyBag.WEBDBSTRING].ToString(), CodPratica, "USCITA SALVA DATI: " + PReport.ToString());
                         
                         // When the save reports failure the temporary final table is kept, so the

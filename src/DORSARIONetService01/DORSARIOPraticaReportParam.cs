@@ -95,14 +95,14 @@ namespace NorbeNix.DORSARIONetService01
                 
                 // Splits on the first character of cSepCol only, so a multi-character separator
                 // would leave its remaining characters inside each piece.
-                string[] s = ValParametro.Split(DORSARIOVariazione.cSepCol.ToCharArray()[0]);
-                string[] w = ValParametroDescr.Split(DORSARIOVariazione.cSepCol.ToCharArray()[0]);
-                // The description must have at least as many pieces as the value, or w[x] goes out
-                // of range; a repeated identifier makes _ndgList.Add throw.
-                for (int x = 0; x < s.Length; x++)
+                string[] aValori = ValParametro.Split(DORSARIOVariazione.cSepCol.ToCharArray()[0]);
+                string[] aDescrizioni = ValParametroDescr.Split(DORSARIOVariazione.cSepCol.ToCharArray()[0]);
+                // The description must have at least as many pieces as the value, or
+                // aDescrizioni[x] goes out of range; a repeated identifier makes _ndgList.Add throw.
+                for (int x = 0; x < aValori.Length; x++)
                 {
-                    NdgList.Add(x.ToString(), s[x] + DORSARIOVariazione.cSepCol + w[x]);
-                    _ndgList.Add(s[x], x.ToString());
+                    NdgList.Add(x.ToString(), aValori[x] + DORSARIOVariazione.cSepCol + aDescrizioni[x]);
+                    _ndgList.Add(aValori[x], x.ToString());
                 }
             }
         }
@@ -117,56 +117,54 @@ namespace NorbeNix.DORSARIONetService01
 		/// </summary>
 		private void _Load(DORSARIOVariazione.TrkPrtFaseReportParam pTrkReport)
 		{
-            DateTime s;
-            s = System.DateTime.Now;
-			System.Text.StringBuilder s1 = new System.Text.StringBuilder();
-            System.Text.StringBuilder s2 = new System.Text.StringBuilder();
-            DORSARIOVariazione.TrkPrtFaseReportParam w;
-            w = new DORSARIOVariazione.TrkPrtFaseReportParam();
-			foreach (object[] ss in pTrkReport.ReadObject)
+            DateTime dtStart = System.DateTime.Now;
+			System.Text.StringBuilder sbValori = new System.Text.StringBuilder();
+            System.Text.StringBuilder sbDescrizioni = new System.Text.StringBuilder();
+            DORSARIOVariazione.TrkPrtFaseReportParam trkParam = new DORSARIOVariazione.TrkPrtFaseReportParam();
+			foreach (object[] oRow in pTrkReport.ReadObject)
 			{
-				w.Buffer = ss;
+				trkParam.Buffer = oRow;
                 // The header fields are copied from the first row only, since CodPratica is still
                 // empty until then.
                 if (CodPratica == "")
                 {
-                    Banca = w.Banca;
-                    CodPratica=w.CodPratica;
-                    PReport = w.PReport;
-                    Parametro = w.Parametro;
-                    Descrizione = w.DescrizioneParametro;
-                    TipoEntita = w.TipoEntita;
-                    CodEntita = w.CodEntita;
-                    PuntoDiVista = w.PuntoDiVista;
-                    Livello = w.Livello;
-                    ValoriAmmessi = w.ValoriAmmessi;
-                    ValDefault = w.ValDefault;
-                    Cella = w.Cella;
-                    Tipo = w.TipoParam;
-                    Lunghezza = w.Lunghezza;
+                    Banca = trkParam.Banca;
+                    CodPratica=trkParam.CodPratica;
+                    PReport = trkParam.PReport;
+                    Parametro = trkParam.Parametro;
+                    Descrizione = trkParam.DescrizioneParametro;
+                    TipoEntita = trkParam.TipoEntita;
+                    CodEntita = trkParam.CodEntita;
+                    PuntoDiVista = trkParam.PuntoDiVista;
+                    Livello = trkParam.Livello;
+                    ValoriAmmessi = trkParam.ValoriAmmessi;
+                    ValDefault = trkParam.ValDefault;
+                    Cella = trkParam.Cella;
+                    Tipo = trkParam.TipoParam;
+                    Lunghezza = trkParam.Lunghezza;
                 }
                 // Separators are added to both builders on every row after the first, so for type
-                // "11" s2 collects only separators and no descriptions.
-                if (s1.Length > 0) s1.Append(DORSARIOVariazione.cSepCol);
-                if (s2.Length > 0) s2.Append(DORSARIOVariazione.cSepCol);
-                if (w.TipoEntita == "11")
+                // "11" sbDescrizioni collects only separators and no descriptions.
+                if (sbValori.Length > 0) sbValori.Append(DORSARIOVariazione.cSepCol);
+                if (sbDescrizioni.Length > 0) sbDescrizioni.Append(DORSARIOVariazione.cSepCol);
+                if (trkParam.TipoEntita == "11")
                 {
-                    s1.Append(w.Ndg);
-                    NdgList.Add(w.ProgressivoNdg, w.Ndg + DORSARIOVariazione.cSepCol + w.Intestazione);
+                    sbValori.Append(trkParam.Ndg);
+                    NdgList.Add(trkParam.ProgressivoNdg, trkParam.Ndg + DORSARIOVariazione.cSepCol + trkParam.Intestazione);
                     // A repeated identifier or progressive number makes Add throw and stops the
                     // load.
-                    _ndgList.Add(w.Ndg, w.ProgressivoNdg);
+                    _ndgList.Add(trkParam.Ndg, trkParam.ProgressivoNdg);
                 }
                 else
                 {
-                    s1.Append(w.ValParam);
-                    s2.Append(w.ValParamDescr);
+                    sbValori.Append(trkParam.ValParam);
+                    sbDescrizioni.Append(trkParam.ValParamDescr);
                 }
 			}
-            ValParametro = s1.ToString();
-            ValParametroDescr = s2.ToString();
+            ValParametro = sbValori.ToString();
+            ValParametroDescr = sbDescrizioni.ToString();
             // Logs the elapsed load time in milliseconds, measured from the start of the method.
-            _variazione._WriteLog(new DORSARIOLogger.DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.Status, "Load Parametri", 1, UserAbil, System.DateTime.Now.Subtract(s).TotalMilliseconds, "Caricamento parametro: " + Parametro), 10);
+            _variazione._WriteLog(new DORSARIOLogger.DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.Status, "Load Parametri", 1, UserAbil, System.DateTime.Now.Subtract(dtStart).TotalMilliseconds, "Caricamento parametro: " + Parametro), 10);
 		}
 
         /// <summary>
@@ -177,22 +175,22 @@ namespace NorbeNix.DORSARIONetService01
             if (UserAbil.Trim() == "") return true;
             if (TipoEntita == "11")
             {
-                DORSARIOPermission.RDBNDGAbil s = new DORSARIOPermission.RDBNDGAbil(_variazione._mPropertyBag, UserAbil,
+                DORSARIOPermission.RDBNDGAbil ndgAbil = new DORSARIOPermission.RDBNDGAbil(_variazione._mPropertyBag, UserAbil,
                                                                     Banca.ToString(),
                                                                     _variazione._mPropertyBag[_variazione._mPropertyBag.RICANA_ENTITYFORABIL].ToString());
                 // Valid only if the user is enabled for every identifier in the value; the check
                 // compares the count returned with the count of pieces split from the value.
-                System.Collections.ArrayList s1 = s.GetNDGAbil(ValParametro.Split(DORSARIOVariazione.cSepCol.ToCharArray()[0]));
-                if (s1.Count == ValParametro.Split(DORSARIOVariazione.cSepCol.ToCharArray()[0]).Length) return true;
+                System.Collections.ArrayList alNdgAbil = ndgAbil.GetNDGAbil(ValParametro.Split(DORSARIOVariazione.cSepCol.ToCharArray()[0]));
+                if (alNdgAbil.Count == ValParametro.Split(DORSARIOVariazione.cSepCol.ToCharArray()[0]).Length) return true;
             }
             else
             {
-                using (DORSARIOPermission.DORSARIOWebPermission s = new DORSARIOPermission.DORSARIOWebPermission(_variazione._mPropertyBag))
+                using (DORSARIOPermission.DORSARIOWebPermission perm = new DORSARIOPermission.DORSARIOWebPermission(_variazione._mPropertyBag))
                 {
-                    System.Collections.ArrayList s1 = null;
+                    System.Collections.ArrayList alStrutture = null;
                     try
                     {
-                        s1 = s.GetUserParamPermission(UserAbil,
+                        alStrutture = perm.GetUserParamPermission(UserAbil,
                                                         _variazione._mPropertyBag[_variazione._mPropertyBag.INSTALLAZIONE].
                                                             ToString(),
                                                         Banca.ToString(),
@@ -222,8 +220,8 @@ namespace NorbeNix.DORSARIONetService01
                     }
                     // Allowed when any returned structure contains the whole value string as a
                     // key.
-                    foreach (DORSARIOStructManager.DORSARIOStrutture w in s1)
-                        if (w.Elementi.ContainsKey(ValParametro)) 
+                    foreach (DORSARIOStructManager.DORSARIOStrutture struttura in alStrutture)
+                        if (struttura.Elementi.ContainsKey(ValParametro)) 
                             return true;
                 }
             }

@@ -583,7 +583,7 @@ namespace NorbeNix.DORSARIONetService01
         {
             DateTime myTStart = DateTime.Now;
 
-            int myIdFase = -1;
+            int myPReport = -1;
             DORSARIOVariazione.TrkPrtFaseReportParam myA;
             DORSARIOVariazione.TrkPrtFaseReportParam myB;
             myA = default(DORSARIOVariazione.TrkPrtFaseReportParam);
@@ -603,12 +603,12 @@ namespace NorbeNix.DORSARIONetService01
 
                 // A change of PReport closes the previous group. myB still holds the last row of
                 // that group when it is handed to _LoadReports.
-                if(myIdFase != -1 && myA.PReport != myIdFase)
+                if(myPReport != -1 && myA.PReport != myPReport)
                 {
                     ArrayList myNoUs=this._LoadReports(myB);
                     myB.ReadObject = myNoUs;
                 }
-                myIdFase = myA.PReport;
+                myPReport = myA.PReport;
                 myB.Buffer = myRD;
             }
 

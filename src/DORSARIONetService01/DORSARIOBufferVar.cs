@@ -759,7 +759,7 @@ namespace NorbeNix.DORSARIONetService01
                     // is more than one, " (+ altri)" is added to the description.
                     if (pRepPar.TipoEntita == "11" && pRepPar.NdgList.Count > 0)
                     {
-                        sRealCodEntita = pRepPar.NdgList.Count.ToString(); ;
+                        sRealCodEntita = pRepPar.NdgList.Count.ToString();
                         if (pRepPar.NdgList.Count > 1)
                         {
                             sBufferVBIAValParametro = pRepPar.NdgList.GetByIndex(0).ToString().Split(DORSARIOBufferVar.cBufferSepCol.ToCharArray()[0])[0];
@@ -796,10 +796,10 @@ namespace NorbeNix.DORSARIONetService01
             SortedList slRetVal = new SortedList();
 
             DORSARIOVariazione pVar = new DORSARIOVariazione
-                (this._propBag, new DORSARIOLogger.DORSARIODiaWriter(((object)this._propBag[this._propBag.LOG_ERROR_PATH_VAR]).ToString())
-                , Convert.ToInt32(((object)this._propBag[this._propBag.LOG_ERROR_LEVEL]).ToString())
-                , Convert.ToInt32(((object)this._propBag[this._propBag.LOG_WARN_LEVEL]).ToString())
-                , Convert.ToInt32(((object)this._propBag[this._propBag.LOG_INFO_LEVEL]).ToString()));
+                (this._propBag, new DORSARIOLogger.DORSARIODiaWriter(this._propBag[this._propBag.LOG_ERROR_PATH_VAR].ToString())
+                , Convert.ToInt32(this._propBag[this._propBag.LOG_ERROR_LEVEL].ToString())
+                , Convert.ToInt32(this._propBag[this._propBag.LOG_WARN_LEVEL].ToString())
+                , Convert.ToInt32(this._propBag[this._propBag.LOG_INFO_LEVEL].ToString()));
             // Rows without ";" open a new report by its number; rows with ";" override a parameter
             // of the most recently opened report, using fields 6 and 7.
             string[] sReportsArraysBuffer = this.ParametriReportCtrl.Split(DORSARIOBufferVar.cBufferSepRow.ToCharArray()[0]);
@@ -816,7 +816,7 @@ namespace NorbeNix.DORSARIONetService01
                 }
                 else
                 {
-                    pRep = new DORSARIOPraticaReport(pVar, Convert.ToInt32(this.Banca), this.CodPratica, Convert.ToInt32(sReportsArraysBuffer[i].ToString()));
+                    pRep = new DORSARIOPraticaReport(pVar, Convert.ToInt32(this.Banca), this.CodPratica, Convert.ToInt32(sReportsArraysBuffer[i]));
                     slRetVal[pRep.PReport.ToString()] = pRep.Parametri;
                 }
             }

@@ -1088,7 +1088,7 @@ namespace NorbeNix.DORSARIONetService01
                 if (!System.IO.Directory.Exists(sVar_Output_Path))
                     System.IO.Directory.CreateDirectory(sVar_Output_Path);
                 // ricaviamo il nome del file di output
-                string mFileOut = sVar_Output_Path + @"\" + this.Banca.ToString() + "_" + this.CodPratica.ToString() + "_" + str_Prefix + Comune.GetNowDate4DB() + ".inp";
+                string mFileOut = sVar_Output_Path + @"\" + this.Banca.ToString() + "_" + this.CodPratica + "_" + str_Prefix + Comune.GetNowDate4DB() + ".inp";
                 // se esiste il file di output lo cancello
                 if (System.IO.File.Exists(mFileOut))
                     System.IO.File.Delete(mFileOut);
@@ -1417,7 +1417,6 @@ namespace NorbeNix.DORSARIONetService01
             /// IN CASO DI SOTTOPRATICA = 1 IL CALCOLO DELL'ACCESSO ALLA PRATICA DIPENDE DA VWAPRT.STATO_SOTTOPRATICA E VWAPRA.STATO
             String strOldFase = "";
 
-            DORSARIOVariazione.TrkPrtFaseReportParam trkOldPratica = new DORSARIOVariazione.TrkPrtFaseReportParam();
             DORSARIOVariazione.TrkPrtFaseReportParam trkOldFase = new DORSARIOVariazione.TrkPrtFaseReportParam();
             foreach (object[] oObj in pTrkPratiche.ReadObject)
                 _LoadPratica(oObj, ref trkOldFase, ref strOldFase);

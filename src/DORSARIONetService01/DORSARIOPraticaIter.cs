@@ -29,9 +29,9 @@ namespace NorbeNix.DORSARIONetService01
             /// <summary>
             /// Returns -1 when the value is null, DBNull or not numeric.
             /// </summary>
-            public int Banca { get { return Convert.ToInt32(_GetValueInt(this._buffer[0])); } set { _buffer[0] = value; } }
+            public int Banca { get { return _GetValueInt(this._buffer[0]); } set { _buffer[0] = value; } }
             public string CodPratica { get { return _GetValue(this._buffer[1]); } set { _buffer[1] = value; } }
-            public int PReport { get { return Convert.ToInt32(_GetValueInt(this._buffer[2])); } set { _buffer[2] = value; } }
+            public int PReport { get { return _GetValueInt(this._buffer[2]); } set { _buffer[2] = value; } }
             public string TipoReport { get { return _GetValue(this._buffer[3]); } set { _buffer[3] = value; } }
             public string NomeReport { get { return _GetValue(this._buffer[4]); } set { _buffer[4] = value; } }
             public string DescrReport { get { return _GetValue(this._buffer[5]); } set { _buffer[5] = value; } }
@@ -168,7 +168,7 @@ namespace NorbeNix.DORSARIONetService01
                     ((ArrayList)IterComplete[pFaseRepCheck]).Add(rdbio);
                     // The sorted list points at the same ArrayList as IterComplete, keyed by
                     // PROGRESSIVO. Keys are strings, so they sort as text rather than as numbers.
-                    IterCompleteSorted[pProgressivo] = (ArrayList)IterComplete[pFaseRepCheck];
+                    IterCompleteSorted[pProgressivo] = IterComplete[pFaseRepCheck];
                 }
                 else
                 {

@@ -55,7 +55,7 @@ namespace NorbeNix.DORSARIONetService01
                 {
                     try
                     {
-                        if (_variazione.TraceVar) DORSARIODataUtils.TRACE_SPOT(_variazione._mPropertyBag[_variazione._mPropertyBag.WEBDBSTRING].ToString(), CodPratica, "TERMINE ESEC/INIZIO ALIM: "+PReport.ToString());
+                        if (_variazione.TraceVar) DORSARIODataUtils.TRACE_SPOT(_variazione._mPropertyBag[_variazione._mPropertyBag.WEBDBSTRING].ToString(), CodPratica, "TERMINE ESEC/INIZIO ALIM: "+PReport);
                         
                         // The sender is always cast to DORSARIOPackage here, so this handler only
                         // works when attached to a package run; any other sender throws
@@ -74,7 +74,7 @@ namespace NorbeNix.DORSARIONetService01
                             bRet = _variazione.SalvaDatiProcessoFeedUdvL(_banca, _codPratica, _PReport, _uid, FinalMemoryResult, rtxPathTempFile, FinalSpecialAreaType);
                         else
                             bRet = _variazione.SalvaDatiProcesso(_banca, _codPratica, _PReport, _uid, FinalFileResult, rtxPathTempFile, FinalSpecialAreaType);
-                        if (_variazione.TraceVar) DORSARIODataUtils.TRACE_SPOT(_variazione._mPropertyBag[_variazione._mPropertyBag.WEBDBSTRING].ToString(), CodPratica, "USCITA SALVA DATI: " + PReport.ToString());
+                        if (_variazione.TraceVar) DORSARIODataUtils.TRACE_SPOT(_variazione._mPropertyBag[_variazione._mPropertyBag.WEBDBSTRING].ToString(), CodPratica, "USCITA SALVA DATI: " + PReport);
                         
                         // When the save reports failure the temporary final table is kept, so the
                         // package's Dispose does not drop data that was not stored.

@@ -738,7 +738,7 @@ namespace NorbeNix.DORSARIONetService01 {
       if ( pFiltri.ParametriAbilitazioni != null && pFiltri.ParametriAbilitazioni.Count > 0 ) {
         // creo sicuramente la tabella di work x le abilitazioni degli utenti
         tmpNameAb = _variazione._mConnectDB.TableTemporaryNameDefString( DORSARIOVariazione.TrkFiltriPratiche.FilterParamAbilTableName );
-        string strSqlTable = DORSARIOVariazione.TrkFiltriPratiche.GetFilterParamTableDef( tmpNameAb, _variazione._mConnectDB ); ;
+        string strSqlTable = DORSARIOVariazione.TrkFiltriPratiche.GetFilterParamTableDef( tmpNameAb, _variazione._mConnectDB );
         _variazione._mConnectDB.ExecuteSql( strSqlTable );
 
         objBulk = new DORSARIODataManager.DORSARIOBulkCopy( _variazione._mConnectDB, tmpNameAb, DORSARIOVariazione.TrkFiltriPratiche.BatchSize, _variazione._mConnectDB.ForceSameConnection );
@@ -772,7 +772,7 @@ namespace NorbeNix.DORSARIONetService01 {
       if ( pFiltri.ParametriFiltro != null && pFiltri.ParametriFiltro.Count > 0 ) {
         // creo sicuramente la tabella di work x i filtri
         tmpName = _variazione._mConnectDB.TableTemporaryNameDefString( DORSARIOVariazione.TrkFiltriPratiche.FilterParamTableName );
-        string strSqlTable = DORSARIOVariazione.TrkFiltriPratiche.GetFilterParamTableDef( tmpName, _variazione._mConnectDB ); ;
+        string strSqlTable = DORSARIOVariazione.TrkFiltriPratiche.GetFilterParamTableDef( tmpName, _variazione._mConnectDB );
         _variazione._mConnectDB.ExecuteSql( strSqlTable );
 
         objBulk = new DORSARIODataManager.DORSARIOBulkCopy( _variazione._mConnectDB, tmpName, DORSARIOVariazione.TrkFiltriPratiche.BatchSize, _variazione._mConnectDB.ForceSameConnection );

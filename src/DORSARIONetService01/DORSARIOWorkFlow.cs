@@ -605,8 +605,7 @@ namespace NorbeNix.DORSARIONetService01
                 // that group when it is handed to _LoadReports.
                 if(myPReport != -1 && myA.PReport != myPReport)
                 {
-                    ArrayList myNoUs=this._LoadReports(myB);
-                    myB.ReadObject = myNoUs;
+                    myB.ReadObject = this._LoadReports(myB);
                 }
                 myPReport = myA.PReport;
                 myB.Buffer = myRD;
@@ -617,7 +616,7 @@ namespace NorbeNix.DORSARIONetService01
             if(myB.ReadObject.Count > 0) this._LoadReports(myB);
             DORSARIOPraticaAllegato._LoadAllegati(this._variazione, this.Allegati, this.Banca, this.CodPratica, "F", this.CodFase);
             #region Element Log
-            this._variazione._WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.Ok, "Load Fase", 1, this.UserAbil , DateTime.Now.Subtract(myTStart).TotalMilliseconds, "Caricamento fase: " + this.CodFase, (Exception)null, new string[0]), 6);
+            this._variazione._WriteLog(new DORSARIODiaMessage(DORSARIOMessageType.DORSARIOMessageTypeEnum.Ok, "Load Fase", 1, this.UserAbil , DateTime.Now.Subtract(myTStart).TotalMilliseconds, "Caricamento fase: " + this.CodFase, null, new string[0]), 6);
             #endregion
         }
 

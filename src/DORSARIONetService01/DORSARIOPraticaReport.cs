@@ -919,16 +919,16 @@ namespace NorbeNix
             {
                 string tmpQuery = string.Format("SELECT TOP 1 STATO_PROCESSO FROM VWAStatoProcessi WHERE BANCA={0} AND COD_PRATICA=@CodPratica AND P_REPORT={1} ORDER BY COUNTER DESC", this.Banca, this.PReport);
                 object obj = this._variazione._mConnectDB.GetSingleValue(tmpQuery, new SqlParameter[] { new SqlParameter("@CodPratica", this.CodPratica ?? "") });
-                // When there is no row, or the value is a database null, the result is NoStato.
+                // When there is no row, or the value is a database null, the result is NonDefinito.
                 // Any other value is cast to the enum as an integer, without checking that it is
                 // defined.
                 return obj == null || obj == DBNull.Value ? DORSARIOVariazione.StatiReport.NonDefinito : (DORSARIOVariazione.StatiReport)Convert.ToInt32(obj);
             }
             private string[] _GetLogErrorReference()
             {
-                // The state code 3 is passed through the format string. The query takes only the
-                // most recent row with that state, ordered by COUNTER descending.
-                string tmpQuery = string.Format("SELECT TOP 1 DESCRIZIONE FROM VWAStatoProcessi WHERE BANCA={0} AND COD_PRATICA=@CodPratica AND P_REPORT={1} AND STATO_PROCESSO={2} ORDER BY COUNTER DESC", this.Banca, this.PReport, 3);
+                // The state TerminatoConErrori is passed through the format string. The query takes
+                // only the most recent row with that state, ordered by COUNTER descending.
+                string tmpQuery = string.Format("SELECT TOP 1 DESCRIZIONE FROM VWAStatoProcessi WHERE BANCA={0} AND COD_PRATICA=@CodPratica AND P_REPORT={1} AND STATO_PROCESSO={2} ORDER BY COUNTER DESC", this.Banca, this.PReport, (int)DORSARIOVariazione.StatiReport.TerminatoConErrori);
                 object obj = this._variazione._mConnectDB.GetSingleValue(tmpQuery, new SqlParameter[] { new SqlParameter("@CodPratica", this.CodPratica ?? "") });
                 if (obj == null || obj == DBNull.Value) return new string[] { };
                 var value = obj?.ToString() ?? "";

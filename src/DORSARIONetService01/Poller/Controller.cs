@@ -362,7 +362,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
            return ((DORSARIOPraticaReportFeedback)(pIPkgAsync)).Banca + "§" + ((DORSARIOPraticaReportFeedback)(pIPkgAsync)).CodPratica;
        }
       
-       private void _QueueChecker(object ObjecState)
+       private void _QueueChecker(object ObjectState)
        {
            try
            {

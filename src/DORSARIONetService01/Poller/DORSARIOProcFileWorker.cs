@@ -32,7 +32,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 	{
 		private delegate void LstBoxCallback(string text);
 
-		private static object _myObj = new object();
+		private static object _lockSospensione = new object();
 
 		public DORSARIOProcFileWorker.NomiEntitaParametro nomiEntitaParms = new DORSARIOProcFileWorker.NomiEntitaParametro();
 
@@ -374,7 +374,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 					long lTotKo = 0;
 
 					// peer variazioni viene messo il conto cliente in sostituzione del pool name
-					string v02Save = "";
+					string progressivoSave = "";
 
 					string bancaSave = "";	
 					string periodoRifSave = "";
@@ -500,12 +500,12 @@ namespace NorbeNix.DORSARIONetService01.Poller
 									if (lTotRecordRead == 1)
 									{
 										saveInString = inString;
-										v02Save = myRecIn.Progressivo;
+										progressivoSave = myRecIn.Progressivo;
 										try
 										{
                                             // The static lock serialises the suspension step
                                             // across every worker instance in the process.
-                                            lock (_myObj)
+                                            lock (_lockSospensione)
                                             {
                                                 if (V12CommonHelper._IsV12Context)
                                                 {
@@ -568,7 +568,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 									// group is checked and submitted only if none of its rows were
 									// rejected. The new group then starts clean, with recordKo
 									// reset and the NDG list emptied.
-									if (myRecIn.Progressivo != v02Save)
+									if (myRecIn.Progressivo != progressivoSave)
 									{
 										if (! recordKo)
 										{
@@ -577,10 +577,10 @@ namespace NorbeNix.DORSARIONetService01.Poller
 
                                             // The values passed in are the ones saved from the
                                             // previous group: bancaSave, ndgString, cntEntVar,
-                                            // periodoRifSave and v02Save. They must not be
+                                            // periodoRifSave and progressivoSave. They must not be
                                             // overwritten before this call.
-                                            if (controlloRecord(bancaSave, ndgString, cntEntVar, periodoRifSave, v02Save, out htParms))
-                                                trattaPratica(bancaSave, periodoRifSave, v02Save, false, htParms);
+                                            if (controlloRecord(bancaSave, ndgString, cntEntVar, periodoRifSave, progressivoSave, out htParms))
+                                                trattaPratica(bancaSave, periodoRifSave, progressivoSave, false, htParms);
 										}
 										recordKo = false;
 										lTotRec = 1;
@@ -719,7 +719,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 											periodoRifSave = myRecIn.PeriodoRif;							
 									}//fine else entità presenti
 
-									v02Save = myRecIn.Progressivo;
+									progressivoSave = myRecIn.Progressivo;
 									saveInString = inString;
 								}//fine righe comuni
 								else
@@ -852,8 +852,8 @@ namespace NorbeNix.DORSARIONetService01.Poller
 					if(lTotRec > 0)
 					{
                         Hashtable htParms = null;
-                        if (controlloRecord(bancaSave, ndgString, cntEntVar, periodoRifSave, v02Save, out htParms))
-                            trattaPratica(bancaSave, periodoRifSave, v02Save, true, htParms);
+                        if (controlloRecord(bancaSave, ndgString, cntEntVar, periodoRifSave, progressivoSave, out htParms))
+                            trattaPratica(bancaSave, periodoRifSave, progressivoSave, true, htParms);
 					}					    					
 					//chiudo file input
 					sr.Close();
@@ -1379,8 +1379,8 @@ namespace NorbeNix.DORSARIONetService01.Poller
 
                 // This strips the trailing comma left by the list builder. For example,
                 // "'12','34'," becomes "'12','34'".
-                var inString = parNdgString.Substring(0, parNdgString.LastIndexOf(","));
-                var globArray = inString.Split(new char[] { ',' });
+                var ndgInList = parNdgString.Substring(0, parNdgString.LastIndexOf(","));
+                var globArray = ndgInList.Split(new char[] { ',' });
 
                 string dynSql = "";
 
@@ -1418,7 +1418,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
                 else
                 {
                     // With 500 NDGs or fewer, the quoted list is inlined into a single IN clause.
-                    dynSql = "SELECT NDG, INTESTAZIONE FROM REAGDG WHERE BANCA = " + Int32.Parse(banca).ToString() + " AND NDG IN (" + inString + ")";
+                    dynSql = "SELECT NDG, INTESTAZIONE FROM REAGDG WHERE BANCA = " + Int32.Parse(banca).ToString() + " AND NDG IN (" + ndgInList + ")";
                 }
                 
 
@@ -2116,7 +2116,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 			}
 
 			string utenteCed = "";
-			string uteteRic = "";
+			string utenteRic = "";
 			string updStmt = "";
 			
 			DORSARIOVariazione dorsarioVar = V12CommonHelper._IsV12Context
@@ -2155,14 +2155,14 @@ namespace NorbeNix.DORSARIONetService01.Poller
 					if(parStr[4].Trim().Length > 0 && parStr1[4].Trim().Length > 0)
 					{
 						utenteCed = parStr[4];
-						uteteRic = parStr1[4];
+						utenteRic = parStr1[4];
 						
 	                    // verifico se uid censito
 						int uidCntr = 0;
 						selStmt = "SELECT UID from VWDUSR where UID in (@UCED, @URIC) ";
 						IDataReader dr10 = conn.GetDataReader(selStmt, new SqlParameter[] {
 							new SqlParameter("@UCED", utenteCed.Trim()),
-							new SqlParameter("@URIC", uteteRic.Trim()) });
+							new SqlParameter("@URIC", utenteRic.Trim()) });
 						while (dr10.Read())
 							uidCntr++;
 
@@ -2186,7 +2186,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 					else
 					{
 						utenteCed = myUtente;
-						uteteRic = myUtente;
+						utenteRic = myUtente;
 					}
 				
 					if (!uidError)
@@ -2195,10 +2195,10 @@ namespace NorbeNix.DORSARIONetService01.Poller
 						_getDate();
 						// The date is formatted as yyyyMMdd and the time as HHmmss, both without
 						// separators.
-						string gmodds = anno.Trim() + mese.Trim() + giorno.Trim();
-						string hmodms = ora.Trim() + minuti.Trim() + secondi.Trim();
+						string dataMod = anno.Trim() + mese.Trim() + giorno.Trim();
+						string oraMod = ora.Trim() + minuti.Trim() + secondi.Trim();
 						updStmt = "UPDATE VWAITER SET AUTORIZZATA = 'S', UID= @UID"
-							+ ", DATA='" + gmodds.Trim() + "', ORA ='" + hmodms.Trim()
+							+ ", DATA='" + dataMod.Trim() + "', ORA ='" + oraMod.Trim()
 							+ "' WHERE BANCA= " + prt.Banca.ToString() + " AND COD_PRATICA= @PRT"
 							+ " AND COD_ENTITA= @ENT";
 						conn.ExecuteSql(updStmt, new SqlParameter[] {
@@ -2211,14 +2211,14 @@ namespace NorbeNix.DORSARIONetService01.Poller
 						// their order.
 						System.Threading.Thread.Sleep(1000);
 						_getDate();
-						gmodds = anno.Trim() + mese.Trim() + giorno.Trim();
-						hmodms = ora.Trim() + minuti.Trim() + secondi.Trim();
+						dataMod = anno.Trim() + mese.Trim() + giorno.Trim();
+						oraMod = ora.Trim() + minuti.Trim() + secondi.Trim();
 						updStmt = "UPDATE VWAITER SET AUTORIZZATA = 'S', UID= @UID"
-							+ ", DATA='" + gmodds.Trim() + "', ORA ='" + hmodms.Trim()
+							+ ", DATA='" + dataMod.Trim() + "', ORA ='" + oraMod.Trim()
 							+ "' WHERE BANCA= " + prt.Banca.ToString() + " AND COD_PRATICA= @PRT"
 							+ " AND COD_ENTITA= @ENT";
 						conn.ExecuteSql(updStmt, new SqlParameter[] {
-							new SqlParameter("@UID", uteteRic.Trim()),
+							new SqlParameter("@UID", utenteRic.Trim()),
 							new SqlParameter("@PRT", prt.CodPratica),
 							new SqlParameter("@ENT", parStr1[3]) });
 
@@ -2231,7 +2231,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 								string phReport = f0.GetReport(report.PReport).ToString();
 
 								dorsarioVar.AggiornaStatoReport(parStr[1], parStr[2], report.PReport.ToString(),
-									DORSARIOVariazione.StatiReport.Terminato, uteteRic, true, true);
+									DORSARIOVariazione.StatiReport.Terminato, utenteRic, true, true);
 
 								break;
 							}

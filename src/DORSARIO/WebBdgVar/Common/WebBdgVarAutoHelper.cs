@@ -15,9 +15,9 @@ namespace DORSARIO.WebBdgVar.Common {
         public WebBdgVarAutoHelper(AuthContext Context) : base(Context, true, DORSARIO.WebEvo.Common.CommonBaseConstant.SystemContextEnum.VariazioniAuto, CreateWebBdgVarDomainEntities) {
             // Clones made through the base helper must be of this type, so they get the same
             // context and the same overridden property bag.
-            SetCloneHelperDelegate(CloneBdgVarServiceHelper);
+            SetCloneHelperDelegate(CloneBdgVarAutoHelper);
         }
-        public WebBdgVarAutoHelper CloneBdgVarServiceHelper() {
+        public WebBdgVarAutoHelper CloneBdgVarAutoHelper() {
             return new WebBdgVarAutoHelper(__context);
         }
         private static WebBdgVarDomainEntities CreateWebBdgVarDomainEntities(ShellHelper sh) {

@@ -696,7 +696,7 @@ namespace NorbeNix.DORSARIONetService01.Export
 				// The default path joins FSSERVICESPATH and "ExportFiles\\" directly, so
 				// FSSERVICESPATH must end with a separator.
 				if (vpath == "" || vpath == null || vpath == "N")
-					vDestPath = _propBag[_propBag.FSSERVICESPATH].ToString() + "ExportFiles\\"+ pBanca.ToString()+ "_ExportBdgVarFile_" + ExportFileTime + ".inp";
+					vDestPath = _propBag[_propBag.FSSERVICESPATH].ToString() + "ExportFiles\\"+ pBanca+ "_ExportBdgVarFile_" + ExportFileTime + ".inp";
 				else
 					vDestPath = vpath + @"\"+ pBanca+ "_ExportBdgVarFile_" + ExportFileTime + ".inp";
 
@@ -714,7 +714,7 @@ namespace NorbeNix.DORSARIONetService01.Export
 					if(!Directory.Exists(_propBag[_propBag.FSSERVICESPATH].ToString() + "ExportFiles\\"))
 						Directory.CreateDirectory(_propBag[_propBag.FSSERVICESPATH].ToString() + "ExportFiles");
 				
-					string vDestPath = _propBag[_propBag.FSSERVICESPATH].ToString() + "ExportFiles\\" + pBanca.ToString() + "_ExportBdgVarFile_" + ExportFileTime + ".inp";
+					string vDestPath = _propBag[_propBag.FSSERVICESPATH].ToString() + "ExportFiles\\" + pBanca + "_ExportBdgVarFile_" + ExportFileTime + ".inp";
 					if(File.Exists(vDestPath))
 						File.Delete(vDestPath);
 					File.Move(pNomeFile, vDestPath);

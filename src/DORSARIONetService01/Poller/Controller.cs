@@ -312,8 +312,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
                        _objectInStart--;
 
 
-                       if (!_queue.ContainsKey(Key))
-                           _queue[Key] = new List<DORSARIOPraticaReportFeedback>();
+                       _queue[Key] = new List<DORSARIOPraticaReportFeedback>();
 
                        if (_trace_var)
                            DORSARIODataUtils.TRACE_SPOT(_propertyBag[_propertyBag.WEBDBSTRING].ToString(), new string[] { ((DORSARIOPraticaReportFeedback) pIPkgAsync).CodPratica, "END CREAZIONE. Thread in run: " + PraticheInRun.ToString() });

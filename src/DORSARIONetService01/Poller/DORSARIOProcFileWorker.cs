@@ -224,20 +224,20 @@ namespace NorbeNix.DORSARIONetService01.Poller
 			// the user, 11 is the maximum number of parallel cases, and 12–19 are the remaining
 			// options.
 			string[] v = _parms.ToString().Split(new char[]{';'});
-			tipoEntitaPtf = v[0].ToString();
-			tipoEntitaSeg = v[1].ToString();
-			tipoEntitaUo = v[2].ToString();
-			nomeParPtfCed = v[3].ToString();
-			nomeParSegCed = v[5].ToString();
-			nomeParUoCed = v[7].ToString();
-			nomeParPtfRic = v[4].ToString();
-			nomeParSegRic = v[6].ToString();
-			nomeParUoRic = v[8].ToString();
-			nomeParNdg = v[9].ToString();
-			myUtente = v[10].ToString();
+			tipoEntitaPtf = v[0];
+			tipoEntitaSeg = v[1];
+			tipoEntitaUo = v[2];
+			nomeParPtfCed = v[3];
+			nomeParSegCed = v[5];
+			nomeParUoCed = v[7];
+			nomeParPtfRic = v[4];
+			nomeParSegRic = v[6];
+			nomeParUoRic = v[8];
+			nomeParNdg = v[9];
+			myUtente = v[10];
 			// This value caps how many cases gestioneParallelismo lets run at once. 1 means
 			// strictly sequential.
-			_maxPraticheInRun = Convert.ToInt32(v[11].ToString());
+			_maxPraticheInRun = Convert.ToInt32(v[11]);
 
 			_praticheInRun = new Hashtable();
 			// SyncRoot serves as the lock object for each table. The worker thread and the async
@@ -249,16 +249,16 @@ namespace NorbeNix.DORSARIONetService01.Poller
 			_praticheInterfaceSyncRoot = _praticheInterface.SyncRoot;
 
 
-			nomeParPtfOldCed = v[12].ToString();
-			nomeParPtfOldRic = v[13].ToString();
-			tipoEntitaTPF = v[14].ToString();
-			periodoLen = v[15].ToString();
+			nomeParPtfOldCed = v[12];
+			nomeParPtfOldRic = v[13];
+			tipoEntitaTPF = v[14];
+			periodoLen = v[15];
 
-            onlyProcesses = v[16].ToString();
-            prtDescrMass = v[17].ToString();
-            tracePrtTime = v[18].ToString();
+            onlyProcesses = v[16];
+            prtDescrMass = v[17];
+            tracePrtTime = v[18];
 
-            writeEventToGrid = v[19].ToString();
+            writeEventToGrid = v[19];
 
             // The status query is prepared once only when state polling is needed. With
             // onlyProcesses "S", completion is tracked through feedback objects instead.
@@ -1129,7 +1129,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 				" § - Thread: " + IdThread.ToString("00")
 				+ " - " + giorno + "/" + mese + "/" + anno
 				+ " - " + ora + ":" + minuti + ":" + secondi + ":" + millisec
-				+ " § Creata pratica n. : " + Details.CodPratica + " per Banca : " + Details.Banca.ToString() + " Progr. File: " + Details.ProgrFile;
+				+ " § Creata pratica n. : " + Details.CodPratica + " per Banca : " + Details.Banca + " Progr. File: " + Details.ProgrFile;
 			totPrtCreate++;
 			if (totPrtCreate == 1)
 				primaPratica = Details.CodPratica;
@@ -1199,29 +1199,29 @@ namespace NorbeNix.DORSARIONetService01.Poller
 			{
 				if(parEntita[i].Trim() != "")
 				{
-					string[] strEntArray = parEntita[i].ToString().Split(new char[]{'§'});
+					string[] strEntArray = parEntita[i].Split(new char[]{'§'});
 					if (strEntArray.Length > 0)
 					{			
 						strEnt = "";
 						// The first three characters of the slot name the entity type. The UO name
 						// is " UO", with a leading space, so that it is also three characters
 						// long.
-						if (strEntArray[0].ToString().Substring(0,3) == nomiEntitaParms.cEntPtf)
+						if (strEntArray[0].Substring(0,3) == nomiEntitaParms.cEntPtf)
 						{
 							strEnt = tipoEntitaPtf;
 							divIn = strEntArray[0].Split(new char[]{';'});
 						}
-						else if (strEntArray[0].ToString().Substring(0,3) == nomiEntitaParms.cEntSeg)
+						else if (strEntArray[0].Substring(0,3) == nomiEntitaParms.cEntSeg)
 						{
 							strEnt = tipoEntitaSeg;
 							divIn = strEntArray[0].Split(new char[]{';'});
 						}
-						else if (strEntArray[0].ToString().Substring(0,3) == nomiEntitaParms.cEntUo)
+						else if (strEntArray[0].Substring(0,3) == nomiEntitaParms.cEntUo)
 						{
 							strEnt = tipoEntitaUo;
 							divIn = strEntArray[0].Split(new char[]{';'});
 						}
-						else if (strEntArray[0].ToString().Substring(0,3) == nomiEntitaParms.cEntPtfOld)
+						else if (strEntArray[0].Substring(0,3) == nomiEntitaParms.cEntPtfOld)
 						{
 							strEnt = tipoEntitaTPF;
 							divIn = strEntArray[0].Split(new char[]{';'});
@@ -2066,8 +2066,8 @@ namespace NorbeNix.DORSARIONetService01.Poller
 						feedBackMsg = _fileName +
 							" § - Thread: " + IdThread.ToString("00") + " - " + giorno + "/" + mese + "/" + anno
 							+ " - " + ora + ":" + minuti + ":" + secondi + ":" + millisec
-							+ " § Autorizzazione automatica pratica : " + parStr[2].ToString()
-							+ " - per Banca : " + parStr[1].ToString();
+							+ " § Autorizzazione automatica pratica : " + parStr[2]
+							+ " - per Banca : " + parStr[1];
 						FireMessage(IdThread, feedBackMsg);
 					}
 				}
@@ -2242,8 +2242,8 @@ namespace NorbeNix.DORSARIONetService01.Poller
 						feedBackMsg = _fileName +
 							" § - Thread: " + IdThread.ToString("00") + " - " + giorno + "/" + mese + "/" + anno
 							+ " - " + ora + ":" + minuti + ":" + secondi + ":" + millisec
-							+ " § Autorizzazione automatica pratica : " + parStr[2].ToString()
-							+ " - per Banca : " + parStr[1].ToString();
+							+ " § Autorizzazione automatica pratica : " + parStr[2]
+							+ " - per Banca : " + parStr[1];
 						FireMessage(IdThread, feedBackMsg);
 					}
 				}
@@ -2302,7 +2302,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 					" § - Thread: " + IdThread.ToString("00")
 					+ " - " + giorno + "/" + mese + "/" + anno
 					+ " - " + ora + ":" + minuti + ":" + secondi + ":" + millisec
-					+ " § Trattamento sottopratica per pratica :  " + parStr[2].ToString() + " - per Banca : " + parStr[1].ToString();
+					+ " § Trattamento sottopratica per pratica :  " + parStr[2] + " - per Banca : " + parStr[1];
 										
 				FireMessage(IdThread, toAdd);
 				gestisciStack(prt, false);
@@ -2339,7 +2339,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 				Convert.ToInt32(_mPropertyBag[_mPropertyBag.LOG_ERROR_LEVEL]),
 				(string)_mPropertyBag[_mPropertyBag.LOG_SQL_PATH]);
 
-			IDataReader recSs = conn.GetDataReader(tipoSelect, new SqlParameter[] { new SqlParameter("@PERIODO", parStr[2].ToString().Trim()) });
+			IDataReader recSs = conn.GetDataReader(tipoSelect, new SqlParameter[] { new SqlParameter("@PERIODO", parStr[2].Trim()) });
 
 			// One failing case is logged and skipped; the remaining rows of the reader are still
 			// processed.
@@ -2440,7 +2440,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 								{
 									try
 									{
-										if (((DORSARIOThreadsRunner)f1).ThreadsInRunAndStateInRun)
+										if (f1.ThreadsInRunAndStateInRun)
 										{
 											foundPthInRun = true;
 											break;
@@ -2523,7 +2523,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 									{
 										if (!_KeysToRemove.Contains(de.Key))
 										{
-											((DORSARIOThreadsRunner)f1).CancelAllThreadInRun();
+											f1.CancelAllThreadInRun();
 											// The one-second pause after each cancel gives the
 											// runner time to stop before the case is marked in
 											// error.
@@ -3014,7 +3014,7 @@ namespace NorbeNix.DORSARIONetService01.Poller
 			string[] parStr = Parameters.ToString().Split(new char[] { ';' });
 			// The user name is field 10 of the semicolon-separated parameter string, the same
 			// position the constructor reads into myUtente.
-			return parStr[10].ToString();
+			return parStr[10];
 		}
 
     }

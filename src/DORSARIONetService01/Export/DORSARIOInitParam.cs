@@ -12,7 +12,7 @@ namespace NorbeNix.DORSARIONetService01.Export
 		/// </summary>
 		public string ConnString;
 		/// <summary>
-		/// E' il rawfileDescribingDB di PCFG_TABLE_CONFIG,
+		/// E' il nome della tabella di configurazione (PCFG_TABLE_CONFIG),
 		/// se non è definito allora non dovrebbe esistere nessun eccesione
 		/// </summary>
 		public string TableConfig;

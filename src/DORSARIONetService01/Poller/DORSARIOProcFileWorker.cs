@@ -2488,8 +2488,8 @@ namespace NorbeNix.DORSARIONetService01.Poller
                                 ((SqlParameter)_idbcCheckStati.Parameters["@PRT"]).Value = aPrt.CodPratica;
 
                                 idStato = Int32.Parse(_idbcCheckStati.ExecuteScalar().ToString());
-                                // Any state other than InEsecuzione, DaTrattare, DaAutorizzare or
-                                // InTratto counts as finished. A new in-progress state added to
+                                // Any state other than InLavorazione, NonDefinito, DaAutorizzare or
+                                // AutorizzataInLavorazione counts as finished. A new in-progress state added to
                                 // StatiPratica must also be listed here, or its cases will be
                                 // freed from the parallelism slot too early.
                                 if (idStato != (int)DORSARIOVariazione.StatiPratica.InLavorazione

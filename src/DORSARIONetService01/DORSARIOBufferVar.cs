@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Data;
 using System.Collections;
-using System.Security.Principal;
 using NorbeNix.DORSARIOWebLibrary;
 
 /// <remarks>

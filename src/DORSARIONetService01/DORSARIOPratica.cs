@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
-using System.Reflection;
 
 namespace NorbeNix.DORSARIONetService01
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using DORSARIOLogger;
 using NorbeNix;
-using NorbeNix.DORSARIONetService01;
 
 
 namespace NorbeNix.DORSARIONetService01

@@ -1,10 +1,7 @@
 namespace NorbeNix.DORSARIONetService01 {
   using System;
-  using System.Text;
-  using DORSARIODataManager;
   using DORSARIOPermission;
   using NorbeNix;
-  using DORSARIO.WebBdgVar.Common;
   using System.Collections;
   using System.Collections.Generic;
   using System.Xml;

@@ -2,17 +2,12 @@ using System;
 using System.Data;
 using System.Collections;
 using System.Data.SqlClient;
-using System.Web;
 
-using System.IO;
 
 using DORSARIOLogger;
 using DORSARIODataManager;
 using NorbeNix;
-using DORSARIO;
 
-using System.Xml.Serialization;
-using DORSARIOMultiThreading;
 
 #region Namespace NorbeNix.DORSARIONetService01
 

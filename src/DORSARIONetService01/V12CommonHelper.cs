@@ -2,17 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Data;
-using System.Data.SqlClient;
-using System.Security.Permissions;
 using System.Security.Principal;
 
-using Microsoft.Win32;
 
 
 using NorbeNix;
 using NorbeNix.Xml.ConfigLocal;
-using NorbeNix.DORSARIONetService01;
-using NorbeNix.DORSARIOWebLibrary;
 
 using DORSARIO.WebBudget.Common;
 

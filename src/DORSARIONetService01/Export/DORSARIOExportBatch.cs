@@ -3,8 +3,6 @@ using System.Globalization;
 using System.Collections;
 using System.IO;
 using System.Data;
-using System.Data.SqlClient;
-using NorbeNix.DORSARIOSendMail ;
 using DORSARIODataManager;
 using DORSARIOLogger;
 using NorbeNix.DORSARIOWebLibrary;
